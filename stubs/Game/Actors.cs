@@ -1,0 +1,230 @@
+// Stand-in for the game's characters, creatures and their parts (global namespace): fields hold
+// what the mod sets; moves and AI are plain so the mod's patches see real calls.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+public struct HitData
+{
+    public enum HitType { Undefined, Tree = 20, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart }
+    public struct DamageTypes { public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire; public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire; }
+    public DamageTypes m_damage;
+    public Vector3 m_point, m_dir;
+    public HitType m_hitType;
+    public short m_toolTier;
+}
+
+public class Character : MonoBehaviour
+{
+    public static readonly List<Character> s_characters = new List<Character>();
+    public string m_name = "";
+    public bool m_canSwim = true;
+    public float m_speed = 4f, m_walkSpeed = 2f, m_runSpeed = 7f, m_turnSpeed = 300f, m_runTurnSpeed = 300f;
+    public float Health = 100f;
+    protected Vector3 m_moveDir, m_lookDir;
+    protected bool m_run;
+    public ZNetView m_nview;
+    protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); lock (s_characters) s_characters.Add(this); }
+    protected virtual void OnDestroy() { lock (s_characters) s_characters.Remove(this); }
+    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public Vector3 GetMoveDir() => m_moveDir;
+    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
+    public void SetLookDir(Vector3 dir, float transitionTime = 0f) => m_lookDir = dir;
+    public void SetRun(bool run) => m_run = run;
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+    public Vector3 GetVelocity() => GetComponent<Rigidbody>() is Rigidbody rb && rb ? rb.linearVelocity : Vector3.zero;
+    public float GetRadius() => 0.5f;
+    public float GetHeight() => 1.8f;
+    public bool InInterior() => transform.position.y > 3000f;
+    public bool IsDead() => Health <= 0f;
+    public bool IsOnGround() => true;
+    public bool IsSwimming() => false;
+    public bool IsTeleporting() => false;
+    public virtual bool IsAttached() => false;
+    public void Damage(HitData hit) { if (m_nview == null || m_nview.IsOwner()) ApplyDamage(hit, true, true); }
+    protected void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects) => Health -= hit.m_damage.GetTotalDamage();
+}
+
+public class Humanoid : Character
+{
+    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    public ItemDrop.ItemData RightItem;
+    public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetCurrentWeapon() => RightItem;
+    /// <summary>Uses an item: the base game equips or consumes it; here that is recorded.</summary>
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui) => Used.Add(item);
+    public readonly List<ItemDrop.ItemData> Used = new List<ItemDrop.ItemData>();
+}
+
+public class Player : Humanoid
+{
+    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public static Player m_localPlayer;
+    public static readonly List<Player> s_players = new List<Player>();
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    public Transform m_eye;
+    public long PlayerID = 1;
+    public string Name = "Player";
+    public float Stamina = 100f;
+    public bool PlaceMode, Attached, NoCost;
+    public Piece Selected;
+    public IDoodadController Doodad;
+    public IDoodadController GetDoodadController() => Doodad;
+    public readonly List<string> Messages = new List<string>();
+    public readonly Dictionary<Skills.SkillType, float> Skill = new Dictionary<Skills.SkillType, float>();
+    protected override void Awake() { base.Awake(); lock (s_players) s_players.Add(this); if (m_localPlayer == null) m_localPlayer = this; }
+    protected override void OnDestroy() { base.OnDestroy(); lock (s_players) s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
+    public static List<Player> GetAllPlayers() { lock (s_players) return new List<Player>(s_players); }
+    public long GetPlayerID() => PlayerID;
+    public string GetPlayerName() => Name;
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { Messages.Add(msg); System.Console.WriteLine("[" + type + "] " + msg); }
+    public Piece GetSelectedPiece() => Selected;
+    public bool InPlaceMode() => PlaceMode;
+    public override bool IsAttached() => Attached;
+    public bool NoCostCheat() => NoCost;
+    public bool HaveStamina(float amount = 0f) => Stamina >= amount;
+    public void UseStamina(float v) => Stamina -= v;
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f) => Skill[skill] = (Skill.TryGetValue(skill, out var s) ? s : 0f) + value;
+    /// <summary>True when the inventory holds every resource the piece needs.</summary>
+    public bool HaveRequirements(Piece piece, RequirementMode mode)
+    {
+        if (NoCost || piece.m_resources == null) return true;
+        return piece.m_resources.All(r => r.m_resItem == null || m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.m_amount);
+    }
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (var r in requirements) if (r.m_resItem != null) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount * multiplier);
+    }
+    public bool CheckCanRemovePiece(Piece piece) => piece.m_canBeRemoved;
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport) { transform.position = pos; transform.rotation = rot; return true; }
+    public GameObject m_placementGhost;
+    public int m_placementStatus;
+    /// <summary>Moves the ghost of the selected piece to where the player looks (the point the host set).</summary>
+    public void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        if (Selected == null) { if (m_placementGhost) Object.Destroy(m_placementGhost); m_placementGhost = null; return; }
+        if (m_placementGhost == null || m_placementGhost.name != Selected.name) { if (m_placementGhost) Object.Destroy(m_placementGhost); m_placementGhost = Object.Instantiate(Selected.gameObject); m_placementGhost.name = Selected.name; }
+        m_placementGhost.transform.position = LookPoint;
+        m_placementStatus = 0;
+    }
+    public Vector3 LookPoint;
+    /// <summary>What the build ray hits: the host's look point, on the ground.</summary>
+    public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
+    {
+        point = LookPoint; normal = Vector3.up; piece = null; heightmap = null; waterSurface = null;
+        return true;
+    }
+    /// <summary>Places the selected piece where the ghost is, when the status allows it.</summary>
+    public bool TryPlacePiece(Piece piece)
+    {
+        if (m_placementStatus != 0 || m_placementGhost == null) return false;
+        if (!HaveRequirements(piece, RequirementMode.CanBuild)) return false;
+        var go = Object.Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
+        if (!NoCost && piece.m_resources != null) ConsumeResources(piece.m_resources, 0);
+        Placed = go;
+        return true;
+    }
+    public GameObject Placed;
+    public void UpdatePlacement(bool takeInput, float dt) { UpdatePlacementGhost(false); if (takeInput && Selected != null) TryPlacePiece(Selected); }
+}
+
+public class BaseAI : MonoBehaviour
+{
+    public float m_randomMoveRange = 20f;
+    public bool m_avoidFire, m_afraidOfFire;
+    protected Character m_character;
+    protected virtual void Awake() { m_character = GetComponent<Character>(); }
+    public static bool IsEnemy(Character a, Character b) => a != b && (a is Player) != (b is Player) && !(a.GetComponent<Tameable>() && b is Player) && !(b.GetComponent<Tameable>() && a is Player);
+    public bool IsEnemy(Character other) => IsEnemy(m_character, other);
+    public void StopMoving() { if (m_character) m_character.SetMoveDir(Vector3.zero); }
+    public bool MoveTowards(Vector3 dir, bool run) { if (m_character) { m_character.SetMoveDir(dir.normalized); m_character.SetRun(run); } return true; }
+}
+
+public class MonsterAI : BaseAI
+{
+    public bool m_enableHuntPlayer;
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+    public GameObject Follow;
+    public bool UpdateAI(float dt) { if (Follow) MoveTowards(Follow.transform.position - transform.position, false); return true; }
+    public void SetFollowTarget(GameObject go) => Follow = go;
+}
+
+public class Tameable : MonoBehaviour, Interactable, Hoverable
+{
+    public bool m_commandable, m_startsTamed, m_dropSaddleOnDeath = true;
+    public List<string> m_randomStartingName = new List<string>();
+    public ItemDrop m_saddleItem;
+    public Sadle m_saddle;
+    public float Fed;
+    public bool IsHungry() => Time.time > Fed;
+    public string GetHoverText() => Localization.instance.Localize(GetComponent<Character>()?.m_name ?? name);
+    public string GetHoverName() => GetComponent<Character>()?.m_name ?? name;
+    public bool Interact(Humanoid user, bool hold, bool alt) => false;
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { Fed = Time.time + 60f; return true; }
+}
+
+public interface IDoodadController { }
+
+public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
+{
+    public Character m_character;
+    public long User;
+    public bool HaveValidUser() => User != 0;
+    public bool Interact(Humanoid character, bool repeat, bool alternativeMode) { if (repeat) return false; User = (character as Player)?.GetPlayerID() ?? 0; if (character is Player p) p.Doodad = this; return true; }
+    public void RPC_RemoveSaddle(long sender, Vector3 userPoint) => Object.Destroy(gameObject);
+    public string GetHoverText() => Localization.instance.Localize("Saddle");
+    public string GetHoverName() => "Saddle";
+    public bool UpdateRiding(float dt) => HaveValidUser();
+}
+
+public class Chair : MonoBehaviour, Interactable
+{
+    public string m_name = "Chair";
+    public bool Interact(Humanoid human, bool hold, bool alt) { if (hold) return false; if (human is Player p) { p.Attached = true; p.transform.position = m_attachPoint != null ? m_attachPoint.position : transform.position; } return true; }
+    public bool m_inShip;
+    public float m_useDistance = 2f;
+    public Vector3 m_detachOffset;
+    public string m_attachAnimation = "";
+    public Transform m_attachPoint;
+}
+
+public class Procreation : MonoBehaviour { }
+public class CharacterDrop : MonoBehaviour { }
+public class Vagon : MonoBehaviour { }
+public class TombStone : MonoBehaviour { }
+public class Sign : MonoBehaviour { public TMPro.TMP_Text m_textWidget; }
+
+public interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); }
+public interface Hoverable { string GetHoverText(); string GetHoverName(); }
+
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+    public float m_maxDistance = 6f, m_distance = 4f;
+    void Awake() { instance = this; }
+    void LateUpdate() => UpdateCamera(Time.deltaTime);
+    void UpdateCamera(float dt) { }
+    bool RayTestPoint(Vector3 point, Vector3 offset, out Vector3 hit) { hit = point; return false; }
+}
+
+public class Minimap : MonoBehaviour
+{
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1 }
+    public class PinData { public string m_name; public PinType m_type; public Vector3 m_pos; public Sprite m_icon; public bool m_save; }
+    public static Minimap instance;
+    public readonly List<PinData> m_pins = new List<PinData>();
+    void Awake() { instance = this; }
+    void Update() { UpdatePlayerPins(Time.deltaTime); UpdatePins(); }
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, Splatform.PlatformUserID author)
+    {
+        var p = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save }; m_pins.Add(p); return p;
+    }
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+    void UpdatePlayerPins(float dt) { }
+    void UpdatePins() { }
+    bool IsPointVisible(Vector3 p, UnityEngine.UI.RawImage map) => true;
+}
+
+namespace Splatform { public struct PlatformUserID { } }
