@@ -239,14 +239,15 @@ namespace TordaVik
             internal string Name = "";
             internal int RoomId;
             internal bool Large, Side, Passenger;
+            internal TrailerKind Kind;
             internal float RoomSize;
             internal Vector3 RoomPos;
         }
         internal readonly List<Car> Cars = new List<Car>();
 
         // Format 2 added the passenger flag; format 1 crates read as "not a
-        // passenger".
-        private const int Format = 2;
+        // passenger". Format 3 added the kind; older crates take it from the passenger flag.
+        private const int Format = 3;
         internal string ToBase64()
         {
             var p = new ZPackage();
@@ -258,7 +259,7 @@ namespace TordaVik
             p.Write(Cars.Count);
             foreach (var c in Cars)
             {
-                p.Write(c.RoomId); p.Write(c.Name); p.Write(c.Large); p.Write(c.Side); p.Write(c.RoomSize); p.Write(c.RoomPos); p.Write(c.Passenger);
+                p.Write(c.RoomId); p.Write(c.Name); p.Write(c.Large); p.Write(c.Side); p.Write(c.RoomSize); p.Write(c.RoomPos); p.Write(c.Kind == TrailerKind.Passenger); p.Write((int)c.Kind);
             }
             return p.GetBase64();
         }
@@ -277,7 +278,12 @@ namespace TordaVik
                 var n = p.ReadInt();
                 // The && short-circuits, so a format-1 record reads no passenger byte and gets
                 // false.
-                for (var i = 0; i < n; i++) r.Cars.Add(new Car { RoomId = p.ReadInt(), Name = p.ReadString(), Large = p.ReadBool(), Side = p.ReadBool(), RoomSize = p.ReadSingle(), RoomPos = p.ReadVector3(), Passenger = format >= 2 && p.ReadBool() });
+                for (var i = 0; i < n; i++)
+                {
+                    var c = new Car { RoomId = p.ReadInt(), Name = p.ReadString(), Large = p.ReadBool(), Side = p.ReadBool(), RoomSize = p.ReadSingle(), RoomPos = p.ReadVector3(), Passenger = format >= 2 && p.ReadBool() };
+                    c.Kind = format >= 3 ? (TrailerKind)p.ReadInt() : c.Passenger ? TrailerKind.Passenger : TrailerKind.Room;
+                    r.Cars.Add(c);
+                }
                 return r;
             }
             catch (Exception e) { Plugin.Warn("packed caravan data unreadable: " + e.Message); return null; }

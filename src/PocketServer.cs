@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Text;
 using HarmonyLib;
 using UnityEngine;
 
@@ -7,96 +9,47 @@ namespace TordaVik
 {
     internal static class PocketServer
     {
-        static float _nextIntake;
-        static readonly Dictionary<ZDOID, float> _asked = new Dictionary<ZDOID, float>();
+        internal sealed class Pocket
+        {
+            internal int Pid;
+            internal ZDO Shell;
+            internal Vector3 Center;
+            internal float RoomSize;
+            internal ZDOID WagonId;
+            internal ZDO WagonZdo;
+            internal int Stuff;
+            internal int Pieces;
+            internal int Players;        // the varcis's own rooms only
+            internal int OrphanEmptyScans;
+            internal int AllPlayers;
+            internal bool Packed {
+                get { return Shell != null && Shell.GetBool("lv_packed", false); }
+            }
+            internal readonly List<Vector2s> Zones = new List<Vector2s>();
+            internal readonly List<Room> Rooms = new List<Room>();
+        }
+
+        internal sealed class Room
+        {
+            internal ZDO Zdo;
+            internal int RoomId;
+            internal Vector3 Center;
+            internal float Size;
+            internal float Corridor;
+            internal bool Large;
+            internal bool Side;
+            internal ZDO Trailer;
+            internal int Stuff;
+            internal int Pieces;
+            internal int Players;
+            internal int OrphanEmptyScans;
+            internal float West { get { return Center.x - Size * 0.5f - 0.5f; } }
+            internal float East { get { return Center.x + Size * 0.5f; } }
+        }
+
+        private static readonly Dictionary<ZDOID, float> _asked = new Dictionary<ZDOID, float>();
         static readonly List<ZDO> _intakeTmp = new List<ZDO>();
-        static readonly AccessTools.FieldRef<Inventory, List<ItemDrop.ItemData>> _invList =
-            AccessTools.FieldRefAccess<Inventory, List<ItemDrop.ItemData>>("m_inventory");
-        static readonly Func<Inventory, bool, Vector2i> _findEmpty =
-            AccessTools.MethodDelegate<Func<Inventory, bool, Vector2i>>(
-                AccessTools.Method(typeof(Inventory), "FindEmptySlot", new[] { typeof(bool) }));
-        static readonly Dictionary<int, (int Hash, float Until)> _stuck = new Dictionary<int, (int, float)>();
-        static float _nextPackedSend;
-        internal static readonly int LoxHash = "LV_DraftLox".GetStableHashCode();
         static readonly List<ZDO> _scratch = new List<ZDO>();
-        static System.Reflection.MethodInfo _loadFromZdo;
-        static readonly Dictionary<int, string> _groundCrates = new Dictionary<int, string>();
-        static string _lastPacked;
-        static bool Own(ZDO z, bool ask)
-        {
-            if (z.IsOwner()) return true;
-            long owner = z.GetOwner();
-            if (owner == 0L || ZNet.instance.GetPeer(owner) == null && owner != ZDOMan.GetSessionID())
-            {
-                z.SetOwner(ZDOMan.GetSessionID());
-                return true;
-            }
-            if (ask && (!_asked.TryGetValue(z.m_uid, out var last) || Time.time - last > 2f))
-            {
-                _asked[z.m_uid] = Time.time;
-                ZRoutedRpc.instance.InvokeRoutedRPC(owner, z.m_uid, "RPC_RequestOpen", 0L);
-                _nextIntake = Mathf.Min(_nextIntake, Time.time + 0.5f);
-            }
-            return false;
-        }
-        static void Publish(ZDO z) { try { ZDOMan.instance.ForceSendZDO(z.m_uid); } catch { } }
-        static string ItemName(ItemDrop.ItemData it)
-        {
-            if (it.m_dropPrefab != null) return it.m_dropPrefab.name;
-            var o = ObjectDB.instance; var p = o != null ? o.GetItemPrefab(it.m_shared.m_name) : null;
-            return p != null ? p.name : it.m_shared.m_name;
-        }
-        static bool SameData(ItemDrop.ItemData a, ItemDrop.ItemData b)
-        {
-            int ca = a.m_customData == null ? 0 : a.m_customData.Count, cb = b.m_customData == null ? 0 : b.m_customData.Count;
-            if (ca != cb) return false;
-            if (ca == 0) return true;
-            foreach (var kv in a.m_customData)
-                if (!b.m_customData.TryGetValue(kv.Key, out var v) || v != kv.Value) return false;
-            return true;
-        }
-        static int Put(Inventory inv, ItemDrop.ItemData src, int want)
-        {
-            int done = 0;
-            int max = Mathf.Max(1, src.m_shared.m_maxStackSize);
-            if (max > 1)
-            {
-                foreach (var slot in inv.GetAllItems())
-                {
-                    if (done >= want) break;
-                    if (slot.m_shared.m_name != src.m_shared.m_name || slot.m_quality != src.m_quality
-                        || slot.m_worldLevel != src.m_worldLevel || slot.m_variant != src.m_variant || !SameData(slot, src)) continue;
-                    int add = Mathf.Min(max - slot.m_stack, want - done);
-                    if (add <= 0) continue;
-                    slot.m_stack += add;
-                    done += add;
-                }
-            }
-            while (done < want)
-            {
-                var pos = _findEmpty(inv, true);
-                if (pos.x < 0) break;
-                var put = src.Clone();
-                put.m_stack = Mathf.Min(max, want - done);
-                put.m_gridPos = pos;
-                _invList(inv).Add(put);
-                done += put.m_stack;
-            }
-            return done;
-        }
-        static bool Holds(Inventory inv, ItemDrop.ItemData src)
-        {
-            foreach (var it in inv.GetAllItems()) if (it.m_shared.m_name == src.m_shared.m_name) return true;
-            return false;
-        }
-        static bool InPocket(Pocket p, Vector3 pos)
-        {
-            if (Layout.Contains(p.Center, p.RoomSize, pos, 2f)) return true;
-            foreach (var r in p.Rooms)
-                if (RoomLayout.Contains(r.Center, r.Size, r.Corridor, pos, 2f)) return true;
-            return false;
-        }
-        sealed class Dest { internal ZDO Z; internal bool Drawer; internal bool Plate; internal bool Target; internal string Item; internal int W, H; internal Inventory Inv; internal bool Changed; }
         static List<Dest> Destinations(Pocket p)
         {
             var list = new List<Dest>();
@@ -126,136 +79,6 @@ namespace TordaVik
             }
             return list;
         }
-        static void IntakeTick(float t)
-        {
-            if (!Cfg.IntakeOn.Value || t < _nextIntake) return;
-            _nextIntake = t + Cfg.IntakeInterval.Value;
-            foreach (var p in Pockets.Values)
-            {
-                if (p.Packed) continue;
-                var wagon = WagonFor(p);
-                if (wagon == null || !Intake.HasItems(wagon)) continue;
-                bool riding = false;
-                foreach (var lz in LoxFor(wagon.GetInt("lv_loxserial", 0))) if (Ridden(lz)) riding = true;
-                if (riding) continue;
-                int hash = Hash(wagon.GetByteArray(ZDOVars.s_items, null));
-                if (_stuck.TryGetValue(p.Pid, out var st) && st.Item1 == hash && t < st.Until) continue;
-                if (!Own(wagon, true)) continue;
-                try { if (Empty(p, wagon)) _stuck.Remove(p.Pid); else _stuck[p.Pid] = (hash, t + 60f); }
-                catch (Exception e) { Plugin.Warn("varcis intake of caravan " + p.Pid + ": " + e.Message); }
-            }
-        }
-        static int Hash(byte[] b)
-        {
-            if (b == null) return 0;
-            int h = unchecked((int)2166136261);
-            foreach (var x in b) h = unchecked((h ^ x) * 16777619);
-            return h;
-        }
-        static bool Empty(Pocket p, ZDO w)
-        {
-            var inv = Intake.LoadInv(w, 4, 2);
-            if (inv.NrOfItems() == 0) return true;
-            bool held = false;
-            var dests = Destinations(p);
-            var summary = new List<string>();
-            int total = 0;
-            bool any = false;
-            foreach (var src in new List<ItemDrop.ItemData>(inv.GetAllItems()))
-            {
-                if (Crate.Is(src)) continue;
-                string name = ItemName(src);
-                int want = src.m_stack, start = want;
-                bool blocked = false;
-                foreach (var d in dests)
-                {
-                    if (want <= 0) break;
-                    if (!d.Drawer && !d.Plate) continue;
-                    if (d.Item != name) continue;
-                    if (!d.Z.IsOwner() && !Own(d.Z, false)) { blocked = true; continue; }
-                    want -= IntakeMover.Deposit(d.Z, d.Plate, name, src, want);
-                }
-                if (want > 0 && !blocked)
-                {
-                    foreach (bool everything in new[] { false, true })
-                    {
-                        foreach (var d in dests)
-                        {
-                            if (want <= 0) break;
-                            if (d.Drawer || d.Plate || everything && !d.Target) continue;
-                            if (d.Inv == null) d.Inv = Intake.LoadInv(d.Z, d.W, d.H);
-                            if (!everything && !Holds(d.Inv, src)) continue;
-                            if (!Own(d.Z, true)) { blocked = true; continue; }
-                            int got = Put(d.Inv, src, want);
-                            if (got <= 0) continue;
-                            want -= got;
-                            d.Changed = true;
-                        }
-                        if (want <= 0 || blocked) break;
-                    }
-                }
-                if (blocked) held = true;
-                if (want == start) continue;
-                any = true;
-                total += start - want;
-                summary.Add((start - want) + " " + name);
-                if (want <= 0) inv.RemoveItem(src); else src.m_stack = want;
-            }
-            if (!any) return held;
-            foreach (var d in dests) if (d.Changed) { Intake.SaveInv(d.Z, d.Inv); Publish(d.Z); }
-            Intake.SaveInv(w, inv);
-            Publish(w);
-            LogBatch(p, total, summary, inv);
-            return true;
-        }
-        static void LogBatch(Pocket p, int total, List<string> summary, Inventory intake)
-        {
-            Plugin.Diag("varcis intake " + p.Pid + ": moved " + total + " item(s) into the varcis (" + string.Join(", ", summary.ToArray()) + ")" + (intake.NrOfItems() > 0 ? "; " + intake.NrOfItems() + " stack(s) stay in the intake" : ""));
-        }
-        internal static void RPC_IntakeTarget(long sender, ZDOID id)
-        {
-            void Say(string k) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_IntakeTargetResp", k); }
-            if (!Ready) return;
-            var z = ZDOMan.instance.GetZDO(id);
-            if (z == null) { Say("That chest isn't loaded on the server yet"); return; }
-            Pocket pocket = null;
-            foreach (var p in Pockets.Values) if (InPocket(p, z.GetPosition())) { pocket = p; break; }
-            if (pocket == null) { Say("Only a chest inside a Varcis can be the intake target"); return; }
-            bool on = !z.GetBool("lv_intake_target", false);
-            if (on) foreach (var d in Destinations(pocket)) if (d.Target && d.Z != z) d.Z.Set("lv_intake_target", false);
-            z.Set("lv_intake_target", on);
-            Publish(z);
-            Say(on ? "Intake target set" : "Intake target cleared");
-            Plugin.Diag("caravan " + pocket.Pid + ": intake target " + (on ? "set to " : "cleared on ") + id + " by " + PlayerName(sender));
-        }
-        internal static void DestroyNow(ZDO z)
-        {
-            if (z == null || !z.IsValid()) return;
-            if (!z.IsOwner()) z.SetOwner(ZDOMan.GetSessionID());
-            ZDOMan.instance.DestroyZDO(z);
-        }
-        static ZNetPeer Peer(long sender)
-        {
-            return ZNet.instance != null ? ZNet.instance.GetPeer(sender) : null;
-        }
-        static long PlayerId(long sender)
-        {
-            var p = Peer(sender);
-            if (p != null) return p.m_playerID;
-            return sender == ZDOMan.GetSessionID() && Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
-        }
-        static string PlayerName(long sender)
-        {
-            var p = Peer(sender);
-            if (p != null && !string.IsNullOrEmpty(p.m_playerName)) return p.m_playerName;
-            return sender == ZDOMan.GetSessionID() && Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "someone";
-        }
-        internal static int PlayersInside(Pocket p)
-        {
-            foreach (var r in p.Rooms) CountRoom(r);
-            Count(p);
-            return p.AllPlayers;
-        }
         static List<ZDO> LoxFor(int serial)
         {
             var list = new List<ZDO>();
@@ -263,14 +86,6 @@ namespace TordaVik
             CollectPrefab("LV_DraftLox", _scratch);
             foreach (var z in _scratch) if (z != null && z.IsValid() && z.GetInt("lv_loxserial", 0) == serial) list.Add(z);
             return list;
-        }
-        static bool Ridden(ZDO lox)
-        {
-            long rider = lox.GetLong(ZDOVars.s_user, 0L);
-            if (rider == 0) return false;
-            foreach (var z in ZNet.instance.GetAllCharacterZDOS())
-                if (z != null && z.m_uid.UserID == rider) return true;
-            return false;
         }
         static List<ZDO> LinkedTrailers(int pid)
         {
@@ -280,6 +95,378 @@ namespace TordaVik
             list.Sort((a, b) => a.GetInt("lv_train", 0).CompareTo(b.GetInt("lv_train", 0)));
             return list;
         }
+        static readonly List<ZDOID> _wagonIds = new List<ZDOID>();
+        static readonly List<ZDOID> _shellIds = new List<ZDOID>();
+        static readonly List<ZDO> _tmp = new List<ZDO>();
+        static readonly List<ZDO> _wagons = new List<ZDO>();
+        static readonly List<ZDO> _shells = new List<ZDO>();
+        static readonly List<ZDOID> _roomIds = new List<ZDOID>();
+        static readonly List<ZDOID> _trailerIds = new List<ZDOID>();
+        static readonly List<ZDO> _rooms = new List<ZDO>();
+        static readonly List<ZDO> _trailers = new List<ZDO>();
+        static readonly List<ZDO> _passengerTmp = new List<ZDO>();
+        static readonly List<Vector2s> _roomZones = new List<Vector2s>();
+        static readonly List<ZDO> _repairTmp = new List<ZDO>();
+        internal static List<FoundStation> FindStations(Pocket p)
+        {
+            var bases = new List<(ZDO Z, CraftingStation C)>();
+            var exts = new List<(ZDO Z, StationExtension E, string Name)>();
+            var seen = new HashSet<ZDOID>();
+            foreach (var zone in p.Zones)
+            {
+                ZoneObjects(zone, _repairTmp);
+                foreach (var z in _repairTmp)
+                {
+                    if (z == null || !z.IsValid() || !seen.Add(z.m_uid)) continue;
+                    var pos = z.GetPosition();
+                    if (!K.InPocketBand(pos) || !InPocket(p, pos)) continue;
+                    var prefab = ZNetScene.instance.GetPrefab(z.GetPrefab());
+                    if (prefab == null) continue;
+                    var c = prefab.GetComponent<CraftingStation>();
+                    if (c != null && c.m_canRepair) bases.Add((z, c));
+                    var e = prefab.GetComponent<StationExtension>();
+                    if (e != null && e.m_craftingStation != null)
+                    { var pc = prefab.GetComponent<Piece>(); exts.Add((z, e, pc != null ? pc.m_name : prefab.name)); }
+                }
+            }
+            var found = new List<FoundStation>();
+            foreach (var b in bases)
+            {
+                var f = new FoundStation { Name = b.C.m_name, Pos = b.Z.GetPosition() };
+                var seenExt = new List<string>();
+                foreach (var x in exts)
+                {
+                    if (x.E.m_craftingStation.m_name != b.C.m_name) continue;
+                    if (Vector3.Distance(x.Z.GetPosition(), f.Pos) >= x.E.m_maxStationDistance) continue;
+                    if (!x.E.m_stack && seenExt.Contains(x.Name)) continue;
+                    seenExt.Add(x.Name);
+                }
+                f.Level = 1 + seenExt.Count;
+                f.Extensions.AddRange(seenExt);
+                found.Add(f);
+            }
+            return found;
+        }
+        private static readonly AccessTools.FieldRef<Inventory, List<ItemDrop.ItemData>> _invList =
+            AccessTools.FieldRefAccess<Inventory, List<ItemDrop.ItemData>>("m_inventory");
+        private static readonly System.Func<Inventory, bool, Vector2i> _findEmpty =
+            AccessTools.MethodDelegate<System.Func<Inventory, bool, Vector2i>>(
+                AccessTools.Method(typeof(Inventory), "FindEmptySlot", new[] { typeof(bool) }));
+        // pocket -> (intake hash, retry time): an intake that didn't fit is retried rarely
+        private static readonly Dictionary<int, System.ValueTuple<int, float>> _stuck =
+            new Dictionary<int, System.ValueTuple<int, float>>();
+        private static float _nextIntake;
+
+        internal static readonly int LoxHash = "LV_DraftLox".GetStableHashCode();
+        private static bool Own(ZDO z, bool ask)
+        {
+            if (z.IsOwner()) { return true; }
+            long owner = z.GetOwner();
+            if (owner == 0L || (ZNet.instance.GetPeer(owner) == null && owner != ZDOMan.GetSessionID()))
+            {
+                z.SetOwner(ZDOMan.GetSessionID()); return true;
+            }
+            if (ask)
+            {
+                float last;
+                if (!_asked.TryGetValue(z.m_uid, out last) || Time.time - last > 2f)
+                {
+                    _asked[z.m_uid] = Time.time;
+                    ZRoutedRpc.instance.InvokeRoutedRPC(owner, z.m_uid, "RPC_RequestOpen", 0L);
+                    _nextIntake = Mathf.Min(_nextIntake, Time.time + 0.5f);
+                }
+            }
+            return false;
+        }
+
+        private static void Publish(ZDO z)
+        {
+            try { ZDOMan.instance.ForceSendZDO(z.m_uid); } catch { }
+        }
+
+        private static string ItemName(ItemDrop.ItemData it)
+        {
+            if (it.m_dropPrefab != null) { return it.m_dropPrefab.name; }
+            ObjectDB od = ObjectDB.instance;
+            GameObject p = od != null ? od.GetItemPrefab(it.m_shared.m_name) : null;
+            return p != null ? p.name : it.m_shared.m_name;
+        }
+
+        private static bool SameData(ItemDrop.ItemData a, ItemDrop.ItemData b)
+        {
+            int n = a.m_customData != null ? a.m_customData.Count : 0;
+            int o = b.m_customData != null ? b.m_customData.Count : 0;
+            if (n != o) { return false; }
+            if (n == 0) { return true; }
+            foreach (KeyValuePair<string, string> kv in a.m_customData)
+            {
+                string other;
+                if (!b.m_customData.TryGetValue(kv.Key, out other) || other != kv.Value) { return false; }
+            }
+            return true;
+        }
+
+        // Items do not know who put them in which container, so the department a
+        // container belongs to is decided by what it already holds.
+        private static int Put(Inventory inv, ItemDrop.ItemData src, int want)
+        {
+            int done = 0;
+            int cap = Mathf.Max(1, src.m_shared.m_maxStackSize);
+            if (cap > 1)
+            {
+                foreach (ItemDrop.ItemData it in inv.GetAllItems())
+                {
+                    if (done >= want) { break; }
+                    if (it.m_shared.m_name != src.m_shared.m_name || it.m_quality != src.m_quality
+                        || it.m_worldLevel != src.m_worldLevel || it.m_variant != src.m_variant
+                        || !SameData(it, src)) { continue; }
+                    int add = Mathf.Min(cap - it.m_stack, want - done);
+                    if (add > 0) { it.m_stack += add; done += add; }
+                }
+            }
+            while (done < want)
+            {
+                Vector2i e = _findEmpty(inv, true);
+                if (e.x < 0) { break; }
+                ItemDrop.ItemData c = src.Clone();
+                c.m_stack = Mathf.Min(cap, want - done);
+                c.m_gridPos = e;
+                _invList(inv).Add(c);
+                done += c.m_stack;
+            }
+            return done;
+        }
+
+        private static bool Holds(Inventory inv, ItemDrop.ItemData src)
+        {
+            foreach (ItemDrop.ItemData it in inv.GetAllItems())
+            {
+                if (it.m_shared.m_name == src.m_shared.m_name) { return true; }
+            }
+            return false;
+        }
+
+        // ---- receiving ------------------------------------------------------
+
+        // +2 m: a player who just stepped over the line still counts as inside
+        private static bool InPocket(Pocket p, Vector3 pos)
+        {
+            if (Layout.Contains(p.Center, p.RoomSize, pos, 2f)) { return true; }
+            foreach (Room r in p.Rooms)
+            {
+                if (RoomLayout.Contains(r.Center, r.Size, r.Corridor, pos, 2f)) { return true; }
+            }
+            return false;
+        }
+
+        private sealed class Dest
+        {
+            internal ZDO Z;
+            internal bool Drawer;   // an item drawer locked to one item
+            internal bool Plate;    // holds one fixed item
+            internal bool Target;   // the owner's own intake chest: receives anything
+            internal string Item;
+            internal int W;         // container size at the time this was read
+            internal int H;
+            internal Inventory Inv;
+            internal bool Changed;
+        }
+
+        // Every plain chest inside the pocket, and every drawer or plate locked
+        // to one item.
+        private static void IntakeTick(float t)
+        {
+            if (!Cfg.IntakeOn.Value || t < _nextIntake) { return; }
+            _nextIntake = t + Cfg.IntakeInterval.Value;
+
+            foreach (Pocket p in Pockets.Values)
+            {
+                if (p.Packed) { continue; }
+                ZDO w = WagonFor(p);
+                if (w == null || !Intake.HasItems(w)) { continue;   }
+                // nothing is moved while someone drives the caravan
+                bool driven = false;
+                foreach (ZDO lox in LoxFor(w.GetInt("lv_loxserial", 0)))
+                {
+                    if (Ridden(lox)) { driven = true; break; }
+                }
+                if (driven) { continue; }
+
+                int hash = Hash(w.GetByteArray(ZDOVars.s_items, null));
+                System.ValueTuple<int, float> stuck;
+                if (_stuck.TryGetValue(p.Pid, out stuck) && stuck.Item1 == hash && t < stuck.Item2) { continue; }
+                if (!Own(w, true)) { continue; }
+                try
+                {
+                    if (Empty(p, w)) { _stuck.Remove(p.Pid); }
+                    else { _stuck[p.Pid] = new System.ValueTuple<int, float>(hash, t + 60f); }
+                }
+                catch (System.Exception e) { Plugin.Warn("varcis intake of caravan " + p.Pid + ": " + e.Message); }
+            }
+        }
+
+        private static int Hash(byte[] b)
+        {
+            if (b == null) { return 0; }
+            int h = unchecked((int)2166136261);
+            foreach (byte x in b) { h = unchecked((h ^ x) * 16777619); }
+            return h;
+        }
+
+        // true: nothing is left behind because it wouldn't fit
+        private static bool Empty(Pocket p, ZDO w)
+        {
+            Inventory iv = Intake.LoadInv(w, 4, 2);
+            if (iv.NrOfItems() == 0) { return true; }
+            bool full = false;
+            List<Dest> dest = Destinations(p);
+            List<string> done = new List<string>();
+            int moved = 0;
+            bool any = false;
+
+            foreach (ItemDrop.ItemData src in new List<ItemDrop.ItemData>(iv.GetAllItems()))
+            {
+                if (Crate.Is(src)) { continue; }                    // never a crate inside the caravan
+                string name = ItemName(src);
+                int left = src.m_stack;
+                int start = left;
+                bool blocked = false;
+
+                // 1) locked sorting drawers and plates: exact item, wherever they are
+                foreach (Dest d in dest)
+                {
+                    if (left <= 0) { break; }
+                    if (!d.Drawer && !d.Plate) { continue; }
+                    if (d.Item != name) { continue; }
+                    if (!d.Z.IsOwner() && !Own(d.Z, false)) { blocked = true; continue; }
+                    left -= IntakeMover.Deposit(d.Z, d.Plate, name, src, left);
+                }
+
+                // 2) chests that already hold this item, then the intake target
+                if (left > 0 && !blocked)
+                {
+                foreach (int pass in new int[] { 0, 1 })
+                {
+                    foreach (Dest d in dest)
+                    {
+                        if (left <= 0) { break; }
+                        if (d.Drawer || d.Plate) { continue; }
+                        if (pass == 1 && !d.Target) { continue; }
+                        if (d.Inv == null) { d.Inv = Intake.LoadInv(d.Z, d.W, d.H); }
+                        if (pass == 0 && !Holds(d.Inv, src)) { continue; }
+                        if (!Own(d.Z, true)) { blocked = true; continue; }
+                        int put = Put(d.Inv, src, left);
+                        if (put > 0) { left -= put; d.Changed = true; }
+                    }
+                    if (left <= 0 || blocked) { break; }
+                }
+                }
+                if (blocked) { full = true; }
+                if (left == start) { continue; }
+                any = true;
+                moved += start - left;
+                done.Add((start - left) + " " + name);
+                if (left <= 0) { iv.RemoveItem(src); } else { src.m_stack = left; }
+            }
+
+            if (!any) { return full; }
+            foreach (Dest d in dest)
+            {
+                if (!d.Changed) { continue; }
+                Intake.SaveInv(d.Z, d.Inv);
+                Publish(d.Z);
+            }
+            Intake.SaveInv(w, iv);
+            Publish(w);
+            LogBatch(p, moved, done, iv);
+            return true;
+        }
+
+        private static void LogBatch(Pocket p, int total, List<string> summary, Inventory intake)
+        {
+            Plugin.Diag("varcis intake " + p.Pid + ": moved " + total + " item(s) into the varcis ("
+                + string.Join(", ", summary.ToArray()) + ")"
+                + (intake.NrOfItems() > 0 ? "; " + intake.NrOfItems() + " stack(s) stay in the intake" : ""));
+        }
+
+        // ---- the owner's own intake chest ------------------------------------
+
+        internal static void RPC_IntakeTarget(long sender, ZDOID id)
+        {
+            void Say(string m) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_IntakeTargetResp", m); }
+            if (!Ready) { return; }
+            ZDO z = ZDOMan.instance.GetZDO(id);
+            if (z == null) { Say("That chest isn't loaded on the server yet"); return; }
+
+            Pocket p = null;
+            foreach (Pocket c in Pockets.Values)
+            {
+                if (InPocket(c, z.GetPosition())) { p = c; break; }
+            }
+            if (p == null) { Say("Only a chest inside a Varcis can be the intake target"); return; }
+
+            bool on = !z.GetBool("lv_intake_target", false);
+            if (on)
+            {
+                foreach (Dest d in Destinations(p))
+                {
+                    if (d.Target && d.Z != z) { d.Z.Set("lv_intake_target", false); }
+                }
+            }
+            z.Set("lv_intake_target", on);
+            Publish(z);
+            Say(on ? "Intake target set" : "Intake target cleared");
+            Plugin.Diag("caravan " + p.Pid + ": intake target " + (on ? "set to " : "cleared on ") + id + " by " + PlayerName(sender));
+        }
+
+        // ---- dismantle ------------------------------------------------------
+
+        internal static void DestroyNow(ZDO z)
+        {
+            if (z == null || !z.IsValid()) { return; }
+            if (!z.IsOwner()) { z.SetOwner(ZDOMan.GetSessionID()); }
+            ZDOMan.instance.DestroyZDO(z);
+        }
+
+        // on a hosted world the sender can be the server's own player, who has no peer
+        private static ZNetPeer Peer(long sender)
+        {
+            return ZNet.instance != null ? ZNet.instance.GetPeer(sender) : null;
+        }
+        private static long PlayerId(long sender)
+        {
+            ZNetPeer p = Peer(sender);
+            if (p != null) { return p.m_playerID; }
+            return sender == ZDOMan.GetSessionID() && Player.m_localPlayer != null
+                ? Player.m_localPlayer.GetPlayerID() : 0L;
+        }
+        private static string PlayerName(long sender)
+        {
+            ZNetPeer p = Peer(sender);
+            if (p != null && !string.IsNullOrEmpty(p.m_playerName)) { return p.m_playerName; }
+            return sender == ZDOMan.GetSessionID() && Player.m_localPlayer != null
+                ? Player.m_localPlayer.GetPlayerName() : "someone";
+        }
+        internal static int PlayersInside(Pocket p)
+        {
+            foreach (Room r in p.Rooms) { CountRoom(r); }
+            Count(p);
+            return p.AllPlayers;
+        }
+
+        // the draft lox of a caravan carry the same lox serial as its varcis
+
+        private static bool Ridden(ZDO lox)
+        {
+            long user = lox.GetLong(ZDOVars.s_user, 0L);
+            if (user == 0L) { return false; }
+            foreach (ZDO c in ZNet.instance.GetAllCharacterZDOS())
+            {
+                if (c != null && c.m_uid.UserID == user) { return true; }
+            }
+            return false;
+        }
+
         internal static void RPC_PackReq(long sender, ZDOID leadId)
         {
             void No(string why)
@@ -363,50 +550,58 @@ namespace TordaVik
         internal static void RPC_UnpackReq(long sender, int pid, int serial, ZPackage poses)
         {
             void Resp(int code, string m) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_UnpackResp", code, m, pid, serial); }
-            if (!Ready) return;
-            if (!Pockets.TryGetValue(pid, out var p)) { Resp(2, "This crate's Varcis no longer exists."); return; }
-            if (!p.Packed || p.Shell.GetInt("lv_crate", 0) != serial)
-            { Resp(2, p.Packed ? "This crate was replaced by a newer one." : "This Varcis has already been set up somewhere else."); return; }
-            var pl = Payload.FromBase64(p.Shell.GetString("lv_packdata", "")) ?? FromRooms(p);
-            if (!ReadPoses(poses, pl.Cars.Count, out var lead, out var lox, out var cars))
-            { Resp(0, "Couldn't read where to set the Varcis up."); return; }
-            Deploy(p, pl, lead, lox, cars);
+            if (!Ready) { return; }
+            Pocket p;
+            if (!Pockets.TryGetValue(pid, out p)) { Resp(2, "This crate's caravan no longer exists."); return; }
+            if (!p.Packed || p.Shell.GetInt("lv_crate", 0) != serial) { Resp(2, p.Packed ? "This crate was replaced by a newer one." : "This caravan has already been set up somewhere else."); return; }
+            Payload data = Payload.FromBase64(p.Shell.GetString("lv_packdata", "")) ?? FromRooms(p);
+
+            if (!ReadPoses(poses, data.Cars.Count, out (Vector3, Quaternion) lead, out (Vector3, Quaternion) lox, out List<(Vector3, Quaternion)> cars))
+            { Resp(0, "Couldn't read where to set the caravan up."); return; }
+            Deploy(p, data, lead, lox, cars);
             p.Shell.Set("lv_packed", false);
             p.Shell.Set("lv_holder", "");
             _lastPacked = null;
-            Plugin.Info("caravan " + pid + " unpacked by " + PlayerName(sender) + " at " + K.V(lead.Item1) + " with " + pl.Cars.Count + " trailer(s)");
-            Resp(1, "The Varcis is set up again.");
+            Plugin.Info("caravan " + pid + " unpacked by " + PlayerName(sender) + " at " + K.V(lead.Item1)
+                + " with " + data.Cars.Count + " trailer(s)");
+            Resp(1, "The caravan is set up again.");
         }
-        static bool ReadPoses(ZPackage z, int count, out (Vector3, Quaternion) lead, out (Vector3, Quaternion) lox, out List<(Vector3, Quaternion)> cars)
+
+        private static bool ReadPoses(ZPackage z, int count, out (Vector3, Quaternion) lead, out (Vector3, Quaternion) lox, out List<(Vector3, Quaternion)> cars)
         {
-            lead = default; lox = default; cars = new List<(Vector3, Quaternion)>();
+            lead = default((Vector3, Quaternion)); lox = default((Vector3, Quaternion)); cars = new List<(Vector3, Quaternion)>();
             try
             {
                 lead = (z.ReadVector3(), z.ReadQuaternion());
                 lox = (z.ReadVector3(), z.ReadQuaternion());
                 int n = z.ReadInt();
-                for (int i = 0; i < n; i++) cars.Add((z.ReadVector3(), z.ReadQuaternion()));
+                for (int i = 0; i < n; i++) { cars.Add((z.ReadVector3(), z.ReadQuaternion())); }
+                // fewer poses than cars: the missing cars hang off the last one already placed
                 while (cars.Count < count)
                 {
-                    var from = cars.Count > 0 ? cars[cars.Count - 1] : lead;
-                    cars.Add((from.Item1 + from.Item2 * new Vector3(0f, 0f, Prefabs.TrailerRearZ - Prefabs.TrailerFrontZ + Cfg.TrailerGap.Value), from.Item2));
+                    (Vector3 hp, Quaternion hr) = cars.Count > 0 ? cars[cars.Count - 1] : lead;
+                    cars.Add((hp + hr * new Vector3(0f, 0f, Prefabs.TrailerRearZ - Prefabs.TrailerFrontZ + Cfg.TrailerGap.Value), hr));
                 }
                 return true;
             }
             catch { return false; }
         }
-        static Payload FromRooms(Pocket p)
+
+        // a crate without usable data: rebuild it from what the interior still has
+        private static Payload FromRooms(Pocket p)
         {
-            var pl = new Payload { Pid = p.Pid, Name = p.Shell.GetString("lv_wname", "") };
-            var rooms = new List<Room>(p.Rooms);
-            rooms.Sort((a, b) => a.RoomId.CompareTo(b.RoomId));
-            foreach (var r in rooms)
-                pl.Cars.Add(new Payload.Car { RoomId = r.RoomId, Name = r.Zdo.GetString("lv_wname", ""), Large = r.Large, Side = r.Side, RoomSize = r.Size, RoomPos = r.Center });
-            return pl;
+            Payload d = new Payload { Pid = p.Pid, Name = p.Shell.GetString("lv_wname", "") };
+            List<Room> rs = new List<Room>(p.Rooms); rs.Sort((a, b) => a.RoomId.CompareTo(b.RoomId));
+            foreach (Room r in rs)
+            {
+                d.Cars.Add(new Payload.Car { RoomId = r.RoomId, Name = r.Zdo.GetString("lv_wname", ""), Large = r.Large, Side = r.Side, RoomSize = r.Size, RoomPos = r.Center });
+            }
+            return d;
         }
-        static ZDO NewZdo(int prefab, Vector3 pos, Quaternion rot)
+
+        private static ZDO NewZdo(int prefab, Vector3 pos, Quaternion rot)
         {
-            var z = ZDOMan.instance.CreateNewZDO(pos, prefab);
+            ZDO z = ZDOMan.instance.CreateNewZDO(pos, prefab);
             z.SetPrefab(prefab);
             z.Persistent = true;
             z.Type = ZDO.ObjectType.Default;
@@ -415,6 +610,9 @@ namespace TordaVik
             z.SetOwner(ZDOMan.GetSessionID());
             return z;
         }
+
+        // the pocket shell keeps its id and data: the caravan comes back to the
+        // same rooms, with everything left in them
         static void Deploy(Pocket p, Payload pl, (Vector3 Pos, Quaternion Rot) lead, (Vector3 Pos, Quaternion Rot) lox, List<(Vector3 Pos, Quaternion Rot)> cars)
         {
             int serial = pl.LoxSerial != 0 ? pl.LoxSerial : UnityEngine.Random.Range(1, int.MaxValue);
@@ -480,10 +678,12 @@ namespace TordaVik
             SendFx(sp);
         }
 
-        static void SendFx(List<Vector3> spots)
+        private static void SendFx(List<Vector3> spots)
         {
-            var z = new ZPackage(); z.Write(spots.Count); foreach (var s in spots) z.Write(s);
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TordaVik_Fx", z);
+            ZPackage z = new ZPackage();
+            z.Write(spots.Count);
+            foreach (Vector3 v in spots) { z.Write(v); }
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TordaVik_Fx", new object[] { z });
         }
 
         internal static void RPC_RecoverReq(long sender, int pid, ZPackage poses)
@@ -518,169 +718,124 @@ namespace TordaVik
         internal static void RPC_ReplaceReq(long sender, int pid)
         {
             void Resp(int ok, string m, string data, int serial) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ReplaceResp", ok, m, data, serial, pid); }
-            if (!Ready) return;
-            if (!Pockets.TryGetValue(pid, out var p) || !p.Packed) { Resp(0, "That Varcis isn't packed any more", "", 0); return; }
-            if (p.Shell.GetLong("lv_packedby", 0L) != PlayerId(sender) && !IsAdmin(sender)) { Resp(0, "Only whoever packed it can replace its crate", "", 0); return; }
-            int crate = p.Shell.GetInt("lv_crate", 0) + 1;
-            p.Shell.Set("lv_crate", crate);
-            string who = PlayerName(sender);
-            p.Shell.Set("lv_holder", "in " + who + "'s inventory");
-            int cleared = RemoveGroundCrates(pid, crate);
+            if (!Ready) { return; }
+            Pocket p;
+            if (!Pockets.TryGetValue(pid, out p) || !p.Packed) { Resp(0, "That caravan isn't packed any more", "", 0); return; }
+            if (p.Shell.GetLong("lv_packedby", 0L) != PlayerId(sender) && !IsAdmin(sender))
+            { Resp(0, "Only whoever packed it can replace its crate", "", 0); return; }
+            int serial = p.Shell.GetInt("lv_crate", 0) + 1;
+            p.Shell.Set("lv_crate", serial);
+            string pname = PlayerName(sender);
+            p.Shell.Set("lv_holder", "in " + pname + "'s inventory");
+            int removed = RemoveGroundCrates(pid, serial);   // the old ones no longer hold anything
             _lastPacked = null;
-            Plugin.Info("caravan " + pid + ": replacement crate bought by " + who + " (crate " + crate + ")" + (cleared > 0 ? "; " + cleared + " old crate(s) lying in the world removed" : ""));
-            string data = p.Shell.GetString("lv_packdata", "");
-            if (string.IsNullOrEmpty(data)) data = FromRooms(p).ToBase64();
-            Resp(1, "Haldor hands you a crate with your Varcis in it.", data, crate);
+            Plugin.Info("caravan " + pid + ": replacement crate bought by " + pname + " (crate " + serial + ")"
+                + (removed > 0 ? "; " + removed + " old crate(s) lying in the world removed" : ""));
+            string s = p.Shell.GetString("lv_packdata", "");
+            if (string.IsNullOrEmpty(s)) { s = FromRooms(p).ToBase64(); }
+            Resp(1, "Haldor hands you a crate with your caravan in it.", s, serial);
         }
-        static bool ReadCrate(ZDO z, out int pid, out int serial)
+
+        // ---- crates still lying in the world --------------------------------
+        // (stale copies are recognised by their crate number)
+
+        private static bool ReadCrate(ZDO z, out int pid, out int serial)
         {
             pid = serial = 0;
             try
             {
-                if (_loadFromZdo == null)
-                    _loadFromZdo = AccessTools.Method(typeof(ItemDrop), "LoadFromZDO", new[] { typeof(ItemDrop.ItemData), typeof(ZDO), typeof(int) });
-                if (_loadFromZdo == null || Crate.Prefab == null) return false;
-                var dup = Crate.Prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-                dup.m_customData = new Dictionary<string, string>();
-                _loadFromZdo.Invoke(null, new object[] { dup, z, 0 });
-                pid = Crate.Pid(dup); serial = Crate.Serial(dup);
+                if (_loadFromZdo == null) { _loadFromZdo = AccessTools.Method(typeof(ItemDrop), "LoadFromZDO", new[] { typeof(ItemDrop.ItemData), typeof(ZDO), typeof(int) }); }
+                if (_loadFromZdo == null || Crate.Prefab == null) { return false; }
+                ItemDrop.ItemData it = Crate.Prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+                it.m_customData = new Dictionary<string, string>();
+                _loadFromZdo.Invoke(null, new object[] { it, z, 0 });
+                pid = Crate.Pid(it);
+                serial = Crate.Serial(it);
                 return pid > 0;
             }
             catch { return false; }
         }
-        static int RemoveGroundCrates(int pid, int keepSerial)
+        private static MethodInfo _loadFromZdo;
+
+        // copies below keepSerial; int.MaxValue removes them all (used by recover)
+        private static int RemoveGroundCrates(int pid, int keepSerial)
         {
-            int n = 0;
+            int removed = 0;
             CollectPrefab("LV_PackedCaravan", _scratch);
-            foreach (var z in _scratch)
+            foreach (ZDO z in _scratch)
             {
-                if (z == null || !z.IsValid()) continue;
-                if (!ReadCrate(z, out var zpid, out var s)) continue;
-                if (zpid != pid || s >= keepSerial) continue;
+                if (z == null || !z.IsValid()) { continue; }
+                int p, s;
+                if (!ReadCrate(z, out p, out s) || p != pid || s >= keepSerial) { continue; }
                 DestroyNow(z);
-                n++;
+                removed++;
             }
-            return n;
+            return removed;
         }
-        static void ScanCrates()
+
+        // where each packed caravan's current crate lies on the ground
+        private static readonly Dictionary<int, string> _groundCrates = new Dictionary<int, string>();
+        private static string _lastPacked = null;
+        private static float _nextPackedSend = 0f;
+        private static void ScanCrates()
         {
             _groundCrates.Clear();
-            if (Crate.Prefab == null) return;
+            if (Crate.Prefab == null) { return; }
             CollectPrefab("LV_PackedCaravan", _scratch);
-            foreach (var z in _scratch)
+            foreach (ZDO z in _scratch)
             {
-                if (z == null || !z.IsValid()) continue;
-                if (!ReadCrate(z, out var pid, out var serial)) continue;
-                if (!Pockets.TryGetValue(pid, out var p) || !p.Packed || p.Shell.GetInt("lv_crate", 0) != serial) continue;
-                var here = "on the ground at " + K.V(z.GetPosition());
-                _groundCrates[pid] = here;
-                if (p.Shell.GetString("lv_holder", "") != here) p.Shell.Set("lv_holder", here);
+                if (z == null || !z.IsValid()) { continue; }
+                int p, s;
+                if (!ReadCrate(z, out p, out s)) { continue; }
+                Pocket pk;
+                if (!Pockets.TryGetValue(p, out pk) || !pk.Packed || pk.Shell.GetInt("lv_crate", 0) != s) { continue; }   // stale copies go at recover time
+                Vector3 pos = z.GetPosition();
+                string lying = "on the ground at " + K.V(pos);
+                _groundCrates[p] = lying;
+                if (pk.Shell.GetString("lv_holder", "") != lying) { pk.Shell.Set("lv_holder", lying); }
             }
         }
+
+        // the crates a client still carries, as "pid:serial" pairs
         internal static void RPC_Holder(long sender, string pids)
         {
-            if (!Ready || string.IsNullOrEmpty(pids)) return;
-            string here = "in " + PlayerName(sender) + "'s inventory";
-            foreach (var part in pids.Split(','))
+            if (!Ready || string.IsNullOrEmpty(pids)) { return; }
+            string h = "in " + PlayerName(sender) + "'s inventory";
+            foreach (string part in pids.Split(','))
             {
-                var bits = part.Split(':');
-                if (bits.Length != 2 || !int.TryParse(bits[0], out var pid) || !int.TryParse(bits[1], out var serial)) continue;
-                if (!Pockets.TryGetValue(pid, out var p) || !p.Packed || p.Shell.GetInt("lv_crate", 0) != serial) continue;
-                if (p.Shell.GetString("lv_holder", "") != here) p.Shell.Set("lv_holder", here);
+                string[] kv = part.Split(':');
+                if (kv.Length != 2) { continue; }
+                int p, s;
+                if (!int.TryParse(kv[0], out p) || !int.TryParse(kv[1], out s)) { continue; }
+                Pocket pk;
+                if (Pockets.TryGetValue(p, out pk) && pk.Packed && pk.Shell.GetInt("lv_crate", 0) == s && pk.Shell.GetString("lv_holder", "") != h)
+                {
+                    pk.Shell.Set("lv_holder", h);
+                }
             }
         }
-        static void BroadcastPacked(bool periodic)
-        {
-            var sb = new System.Text.StringBuilder();
-            foreach (var p in Pockets.Values)
-            {
-                float x0 = p.Center.x - p.RoomSize - 1f, x1 = p.Center.x + p.RoomSize + 1f;
-                float z0 = p.Center.z - p.RoomSize * 0.5f - 1f, z1 = p.Center.z + p.RoomSize * 0.5f + 1f;
-                foreach (var r in p.Rooms)
-                {
-                    float h = r.Size * 0.5f + 1f;
-                    x0 = Mathf.Min(x0, r.Center.x - h - r.Corridor);
-                    x1 = Mathf.Max(x1, r.Center.x + h);
-                    z0 = Mathf.Min(z0, r.Center.z - h);
-                    z1 = Mathf.Max(z1, r.Center.z + h);
-                }
-                var w = p.Packed ? null : WagonFor(p);
-                var wp = w != null ? w.GetPosition() : Vector3.zero;
-                var name = (w != null ? w.GetString("lv_name", "") : p.Shell.GetString("lv_wname", "")) ?? "";
-                sb.Append(p.Pid).Append(',').Append(p.Packed ? 1 : 0).Append(',')
-                  .Append(p.Shell.GetInt("lv_crate", 0)).Append(',')
-                  .Append(p.Shell.GetLong("lv_packedby", 0L)).Append(',')
-                  .Append(x0.ToString("0", K.Inv)).Append(',').Append(x1.ToString("0", K.Inv)).Append(',')
-                  .Append(z0.ToString("0", K.Inv)).Append(',').Append(z1.ToString("0", K.Inv)).Append(',')
-                  .Append(w != null ? 1 : 0).Append(',')
-                  .Append((Mathf.Round(wp.x / 2f) * 2f).ToString("0", K.Inv)).Append(',')
-                  .Append((Mathf.Round(wp.z / 2f) * 2f).ToString("0", K.Inv)).Append(',')
-                  .Append(w != null ? w.GetLong(ZDOVars.s_creator, 0L) : 0L).Append(',')
-                  .Append(name.Replace(";", ",").Replace("\n", " ")).Append(';');
-            }
-            string data = sb.ToString();
-            if (data == _lastPacked && !(periodic && Time.time >= _nextPackedSend)) return;
-            _lastPacked = data; _nextPackedSend = Time.time + 60f;
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TordaVik_Caravans", data);
-        }
-        internal static void RPC_PackedListReq(long sender)
-        {
-            if (!Ready) return;
-            _lastPacked = null;
-            _nextScan = Mathf.Min(_nextScan, Time.time + 0.5f);
-        }
-        internal static void RPC_CaravanListReq(long sender)
-        {
-            if (!Ready) return;
-            if (!IsAdmin(sender)) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", "caravan_list: admins only."); return; }
-            var sb = new System.Text.StringBuilder();
-            sb.Append("caravan_list: ").Append(Pockets.Count).Append(" caravan(s)");
-            foreach (var p in Pockets.Values)
-            {
-                var w = WagonFor(p);
-                var name = w != null ? w.GetString("lv_name", "") : p.Shell.GetString("lv_wname", "");
-                if (string.IsNullOrEmpty(name)) name = "Varcis";
-                sb.Append("\n  #").Append(p.Pid).Append("  \"").Append(name).Append("\"  ");
-                if (w != null)
-                {
-                    int cars = LinkedTrailers(p.Pid).Count;
-                    sb.Append("PLACED at ").Append(K.V(w.GetPosition())).Append(", ").Append(cars).Append(" linked trailer(s)");
-                }
-                else if (p.Packed)
-                {
-                    string holder = p.Shell.GetString("lv_holder", "");
-                    sb.Append("PACKED by ").Append(p.Shell.GetString("lv_packedbyname", "?")).Append(", crate ").Append(p.Shell.GetInt("lv_crate", 0))
-                      .Append(", ").Append(string.IsNullOrEmpty(holder) ? "whereabouts unknown" : "last seen " + holder);
-                }
-                else sb.Append("ORPHANED (no varcis, not packed): caravan_recover ").Append(p.Pid).Append(" sets it up next to you");
-                sb.Append(", ").Append(p.Rooms.Count).Append(" trailer room(s), ").Append(p.Stuff).Append(" object(s) in the varcis's own rooms");
-            }
-            string msg = sb.ToString();
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", msg);
-        }
-        internal static readonly Dictionary<int, Pocket> Pockets = new Dictionary<int, Pocket>();
+        private static float _nextScan = 0f;
+        // the full rediscovery of every caravan object runs rarely
+        private static float _nextFullScan = 0f;
+        private static bool _scannedOnce = false;
+        private static bool _warnedNoSlot = false;
+        internal static readonly Dictionary<int, Pocket> Pockets = new Dictionary<int, Pocket>();      // pid -> pocket
+        // every zone of every pocket that is kept loaded
         internal static readonly HashSet<Vector2s> PocketZones = new HashSet<Vector2s>();
-        static readonly List<ZDOID> _wagonIds = new List<ZDOID>();
-        static readonly List<ZDOID> _shellIds = new List<ZDOID>();
-        static readonly List<ZDO> _tmp = new List<ZDO>();
-        static readonly List<ZDO> _wagons = new List<ZDO>();
-        static readonly List<ZDO> _shells = new List<ZDO>();
-        static readonly List<ZDOID> _roomIds = new List<ZDOID>();
-        static readonly List<ZDOID> _trailerIds = new List<ZDOID>();
-        static readonly List<ZDO> _rooms = new List<ZDO>();
-        static readonly List<ZDO> _trailers = new List<ZDO>();
-        static readonly HashSet<string> _warnedRooms = new HashSet<string>();
-        static readonly HashSet<int> _warnedOrphans = new HashSet<int>();
-        static readonly List<ZDO> _passengerTmp = new List<ZDO>();
+        private static readonly HashSet<string> _warnedRooms = new HashSet<string>();
+        private static readonly HashSet<int> _warnedOrphans = new HashSet<int>();
+        private static ZNet _boundNet;
         internal static bool Running { get { return _boundNet != null; } }
-        static ZNet _boundNet;
-        static float _nextScan;
-        static float _nextFullScan;
-        static bool _scannedOnce;
-        static bool _warnedNoSlot;
-        const float RepairInterval = 5f;
-        static float _nextRepair;
-        static bool Ready { get { return ZNet.instance != null && ZNet.instance.IsServer() && ZDOMan.instance != null && ZNetScene.instance != null && ZoneSystem.instance != null && WorldGenerator.instance != null; } }
+
+        private static bool Ready
+        {
+            get
+            {
+                return ZNet.instance != null && ZNet.instance.IsServer() && ZDOMan.instance != null
+                    && ZNetScene.instance != null && ZoneSystem.instance != null && WorldGenerator.instance != null;
+            }
+        }
+
         internal static void Tick()
         {
             ItemRescue.Tick();
@@ -705,100 +860,53 @@ namespace TordaVik
             if (_scannedOnce) { try { IntakeTick(t); } catch (Exception e) { Plugin.Error("varcis intake failed: " + e); _nextIntake = t + 30f; } }
             if (_scannedOnce) { try { RepairTick(t); } catch (Exception e) { Plugin.Error("repair trailer station check failed: " + e); _nextRepair = t + 30f; } }
         }
-        static void RepairTick(float t)
-        {
-            if (t < _nextRepair) return;
-            _nextRepair = t + RepairInterval;
-            var carrying = new HashSet<int>();
-            foreach (var z in _trailers)
-                if (z != null && z.IsValid() && z.GetPrefab() == Prefabs.RepairHash && z.GetBool("lv_linked", false))
-                { int bp = z.GetInt("lv_pid", 0); if (bp > 0) carrying.Add(bp); }
-            foreach (var bpid in carrying)
-            {
-                Pocket bp;
-                if (!Pockets.TryGetValue(bpid, out bp) || bp.Packed) continue;
-                string cur = StationsLine(FindStations(bp));
-                if (_repairSent.TryGetValue(bpid, out var prev) && prev == cur) continue;
-                _repairSent[bpid] = cur;
-                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TordaVik_RepairInfo", bpid, cur);
-                Plugin.Diag("caravan " + bpid + ": repair stations now [" + cur + "]");
-            }
-        }
-        internal static void RPC_RepairReq(long sender, int pid)
-        {
-            if (!Ready) return;
-            string val;
-            if (!_repairSent.TryGetValue(pid, out val))
-            {
-                Pocket bp;
-                if (!Pockets.TryGetValue(pid, out bp) || bp.Packed) return;
-                val = StationsLine(FindStations(bp));
-                _repairSent[pid] = val;
-            }
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_RepairInfo", pid, val);
-        }
-        internal static void RPC_RepairInfoReq(long sender, int pid)
-        {
-            if (!Ready) return;
-            string msg;
-            if (!IsAdmin(sender)) msg = "varcis_repairinfo: admins only.";
-            else if (!Pockets.TryGetValue(pid, out Pocket bp)) msg = "varcis_repairinfo: no Varcis with id " + pid + " (see varcis_list).";
-            else if (bp.Packed) msg = "varcis_repairinfo: Varcis " + pid + " is packed.";
-            else
-            {
-                var found = FindStations(bp);
-                msg = "varcis_repairinfo: Varcis " + pid + ": " + (found.Count == 0 ? "no repair stations inside."
-                    : found.Count + " repair station(s) inside; the trailer uses the best of each kind: " + StationsLine(found));
-                foreach (var f in found)
-                    msg += "\n  " + f.Name + " level " + f.Level + " at " + K.V(f.Pos) + (f.Extensions.Count > 0 ? ", extensions: " + string.Join(", ", f.Extensions) : ", no extensions");
-            }
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", msg);
-        }
-        static void Stop()
+        private static void Stop()
         {
             _boundNet = null;
             _scannedOnce = false;
-            _repairSent.Clear();
             Pockets.Clear();
             PocketZones.Clear();
             _warnedOrphans.Clear();
-            _wagonIds.Clear(); _shellIds.Clear(); _roomIds.Clear(); _trailerIds.Clear(); _warnedRooms.Clear();
+            _wagonIds.Clear(); _shellIds.Clear(); _roomIds.Clear(); _trailerIds.Clear();
+            _warnedRooms.Clear();
             KeepLoaded.Reset();
         }
-        static void CollectPrefab(string name, List<ZDO> into)
+
+        // ---- scanning ---------------------------------------------------------
+
+        // one complete query per prefab into a cleared list
+        private static void CollectPrefab(string name, List<ZDO> into)
         {
             into.Clear();
-            int index = 0, guard = 0;
-            do { if (ZDOMan.instance.GetAllZDOsWithPrefabIterative(name, into, ref index)) break; }
-            while (guard++ < 1000000);
+            int next = 0, guard = 0;
+            do
+            {
+                if (ZDOMan.instance.GetAllZDOsWithPrefabIterative(name, into, ref next)) { break; }
+                if (guard++ >= 1000000) { break; }
+            } while (true);
         }
+
+        // called by the wagon spawner when it builds one: pick its data up on
+        // the next scan cycle instead of waiting out the full interval
         internal static void RPC_WagonPlaced(long sender)
         {
-            if (!Running) return;
+            if (!Running) { return; }
             _nextFullScan = Mathf.Min(_nextFullScan, Time.time + 0.5f);
             _nextScan = Mathf.Min(_nextScan, Time.time + 0.5f);
         }
 
-        static void Resolve(List<ZDOID> ids, int prefab, List<ZDO> into, int alsoPrefab = 0)
+        // ids whose object is gone or changed prefab drop off the list
+        private static void Resolve(List<ZDOID> ids, int prefab, List<ZDO> into, int alsoPrefab = 0)
         {
             into.Clear();
             for (int i = ids.Count - 1; i >= 0; i--)
             {
-                var z = ZDOMan.instance.GetZDO(ids[i]);
+                ZDO z = ZDOMan.instance.GetZDO(ids[i]);
                 if (z == null || (z.GetPrefab() != prefab && (alsoPrefab == 0 || z.GetPrefab() != alsoPrefab))) { ids.RemoveAt(i); continue; }
                 into.Add(z);
             }
         }
-        static void ResolveTrailers()
-        {
-            _trailers.Clear();
-            for (int i = _trailerIds.Count - 1; i >= 0; i--)
-            {
-                var z = ZDOMan.instance.GetZDO(_trailerIds[i]);
-                if (z == null || !Prefabs.IsTrailerPrefab(z.GetPrefab())) { _trailerIds.RemoveAt(i); continue; }
-                _trailers.Add(z);
-            }
-        }
+
         static void Scan(bool full)
         {
             if (full)
@@ -924,46 +1032,132 @@ namespace TordaVik
             BroadcastPacked(full);
             _scannedOnce = true;
         }
-        static void FillZones(Pocket p)
+        private static void BroadcastPacked(bool periodic)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (Pocket p in Pockets.Values)
+            {
+                float minX = p.Center.x - p.RoomSize - 1f, maxX = p.Center.x + p.RoomSize + 1f;
+                float minZ = p.Center.z - p.RoomSize * 0.5f - 1f, maxZ = p.Center.z + p.RoomSize * 0.5f + 1f;
+                foreach (Room r in p.Rooms)
+                {
+                    float h = r.Size * 0.5f + 1f;
+                    minX = Mathf.Min(minX, r.Center.x - h - r.Corridor); maxX = Mathf.Max(maxX, r.Center.x + h);
+                    minZ = Mathf.Min(minZ, r.Center.z - h); maxZ = Mathf.Max(maxZ, r.Center.z + h);
+                }
+                // the wagon's position is rounded to even metres
+                ZDO wz = p.Packed ? null : WagonFor(p);
+                Vector3 wpos = wz != null ? wz.GetPosition() : Vector3.zero;
+                string wname = wz != null ? wz.GetString("lv_name", "") : p.Shell.GetString("lv_wname", "");
+                sb.Append(p.Pid).Append(',').Append(p.Packed ? 1 : 0).Append(',').Append(p.Shell.GetInt("lv_crate", 0)).Append(',')
+                  .Append(p.Shell.GetLong("lv_packedby", 0L)).Append(',')
+                  .Append(minX.ToString("0", K.Inv)).Append(',').Append(maxX.ToString("0", K.Inv)).Append(',')
+                  .Append(minZ.ToString("0", K.Inv)).Append(',').Append(maxZ.ToString("0", K.Inv)).Append(',')
+                  .Append(wz != null ? "1" : "0").Append(',')
+                  .Append((Mathf.Round(wpos.x / 2f) * 2f).ToString("0", K.Inv)).Append(',')
+                  .Append((Mathf.Round(wpos.z / 2f) * 2f).ToString("0", K.Inv)).Append(',')
+                  // the placed wagon's creator
+                  .Append(wz != null ? wz.GetLong(ZDOVars.s_creator, 0L) : 0L).Append(',')
+                  .Append((wname ?? "").Replace(";", ",").Replace("\n", " ")).Append(';');
+            }
+            string s = sb.ToString();
+            if (s == _lastPacked && !(periodic && Time.time >= _nextPackedSend)) { return; }
+            _lastPacked = s;
+            _nextPackedSend = Time.time + 60f;
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TordaVik_Caravans", s);
+        }
+
+        internal static void RPC_PackedListReq(long sender)
+        {
+            if (!Ready) { return; }
+            _lastPacked = null;        // answer even if nothing changed
+            _nextScan = Mathf.Min(_nextScan, Time.time + 0.5f);
+        }
+
+        internal static void RPC_CaravanListReq(long sender)
+        {
+            if (!Ready) { return; }
+            if (!IsAdmin(sender)) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", "caravan_list: admins only."); return; }
+            StringBuilder sb = new StringBuilder();
+            sb.Append("caravan_list: ").Append(Pockets.Count).Append(" caravan(s)");
+            foreach (Pocket p in Pockets.Values)
+            {
+                ZDO w = WagonFor(p);
+                bool available = w != null;
+                string name = available ? w.GetString("lv_name", "") : p.Shell.GetString("lv_wname", "");
+                if (string.IsNullOrEmpty(name)) { name = "Varcis"; }
+                sb.Append("\n  #").Append(p.Pid).Append("  \"").Append(name).Append('"').Append("  ");
+                if (available)
+                {
+                    int linked = LinkedTrailers(p.Pid).Count;
+                    sb.Append("PLACED at " + K.V(w.GetPosition()) + ", " + linked + " linked trailer(s)");
+                }
+                else if (p.Packed)
+                {
+                    string h = p.Shell.GetString("lv_holder", "");
+                    sb.Append("PACKED by " + p.Shell.GetString("lv_packedbyname", "?") + ", crate " + p.Shell.GetInt("lv_crate", 0)
+                        + ", " + (string.IsNullOrEmpty(h) ? "whereabouts unknown" : "last seen " + h));
+                }
+                else { sb.Append("ORPHANED (no varcis, not packed): caravan_recover " + p.Pid + " sets it up next to you"); }
+                sb.Append(", " + p.Rooms.Count + " trailer room(s), " + p.Stuff + " object(s) in the varcis's own rooms");
+            }
+            string msg = sb.ToString();
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", msg);
+        }
+
+        // ---- pocket zones ---------------------------------------------------
+
+        private static void FillZones(Pocket p)
         {
             p.Zones.Clear();
-            float halfAlongX = p.RoomSize + 0.5f + 3f;
-            float halfAlongZ = p.RoomSize * 0.5f + 0.5f + 3f;
-            var a = ZoneSystem.GetZone(p.Center + new Vector3(-halfAlongX, 0f, -halfAlongZ));
-            var b = ZoneSystem.GetZone(p.Center + new Vector3(halfAlongX, 0f, halfAlongZ));
-            for (int zx = a.x; zx <= b.x; zx++)
-                for (int zz = a.y; zz <= b.y; zz++)
-                    p.Zones.Add(new Vector2s(zx, zz));
+            float half = p.RoomSize + 0.5f + 3f;      // +3 m margin
+            float halfZ = p.RoomSize * 0.5f + 0.5f + 3f;
+            Vector2s a = ZoneSystem.GetZone(p.Center + new Vector3(-half, 0f, -halfZ));
+            Vector2s b = ZoneSystem.GetZone(p.Center + new Vector3(half, 0f, halfZ));
+            for (int x = a.x; x <= b.x; x++)
+            {
+                for (int y = a.y; y <= b.y; y++)
+                {
+                    p.Zones.Add(new Vector2s(x, y));
+                }
+            }
         }
+
         internal static void ZoneObjects(Vector2s zone, List<ZDO> into)
         {
             into.Clear();
+            // 0/0 = this zone only
             ZDOMan.instance.FindSectorObjects(zone, new SimulationDistance(0, 0, false), into, null);
         }
-        static void Count(Pocket p)
+
+        // ---- counting -------------------------------------------------------
+
+        private static void Count(Pocket p)
         {
             int stuff = 0, pieces = 0, players = 0;
-            foreach (var zone in p.Zones)
+            foreach (Vector2s z in p.Zones)
             {
-                ZoneObjects(zone, _tmp);
-                foreach (var z in _tmp)
+                ZoneObjects(z, _tmp);
+                foreach (ZDO obj in _tmp)
                 {
-                    if (z == null || !z.IsValid()) continue;
-                    if (!Layout.Contains(p.Center, p.RoomSize, z.GetPosition(), 2f)) continue;
-                    int prefab = z.GetPrefab();
-                    if (prefab == Prefabs.ShellHash) continue;
-                    if (prefab == Prefabs.PlayerHash) { players++; continue; }
-                    if (!z.Persistent) continue;
+                    if (obj == null || !obj.IsValid() || !Layout.Contains(p.Center, p.RoomSize, obj.GetPosition(), 2f)) { continue; }
+                    int pr = obj.GetPrefab();
+                    if (pr == Prefabs.ShellHash) { continue; }
+                    if (pr == Prefabs.PlayerHash) { players++; continue; }
+                    if (!obj.Persistent) { continue; }
                     stuff++;
-                    if (z.GetLong(ZDOVars.s_creator, 0L) != 0L) pieces++;
+                    if (obj.GetLong(ZDOVars.s_creator, 0L) != 0L) { pieces++; }
                 }
             }
             p.Stuff = stuff;
             p.Pieces = pieces;
             p.Players = players;
             p.AllPlayers = players;
-            foreach (var r in p.Rooms) p.AllPlayers += r.Players;
+            foreach (Room r in p.Rooms) { p.AllPlayers += r.Players; }
         }
+
+        // rooms are attached to their pockets, trailers to their rooms; rooms whose
+        // trailer is gone are removed once they are the last of their row and empty
         static void ScanRooms(bool full, Dictionary<int, Pocket> previous)
         {
             foreach (var z in _rooms)
@@ -1042,119 +1236,137 @@ namespace TordaVik
                 }
             }
         }
-        static void ApplyLayout(Pocket p)
+        private static void ApplyLayout(Pocket p)
         {
             p.Rooms.Sort((a, b) => a.Side != b.Side ? (a.Side ? 1 : -1) : a.Center.x.CompareTo(b.Center.x));
-            float edge = p.Center.x + p.RoomSize;
-            var chainParent = p.Shell;
-            Room prevRow = null;
-            foreach (var r in p.Rooms)
+            float prevEast = p.Center.x + p.RoomSize;
+            ZDO prevZdo = p.Shell;
+            Room prevEastRoom = null;      // the previous room of the large row
+            foreach (Room r in p.Rooms)
             {
                 if (r.Side)
                 {
-                    bool flush = prevRow != null && Mathf.Abs(r.West - prevRow.East) < 0.05f;
-                    SetInt(r.Zdo, "lv_west", flush ? 2 : 0);
-                    if (prevRow != null) SetInt(prevRow.Zdo, "lv_east", flush ? 1 : 0);
+                    bool abuts = prevEastRoom != null && Mathf.Abs(r.West - prevEastRoom.East) < 0.05f;
+                    SetInt(r.Zdo, "lv_west", abuts ? 2 : 0);
+                    if (prevEastRoom != null) { SetInt(prevEastRoom.Zdo, "lv_east", abuts ? 1 : 0); }
                     SetFloat(r.Zdo, "lv_corr", 0f);
-                    prevRow = r;
+                    prevEastRoom = r;
                     continue;
                 }
-                float gap = r.West - edge;
-                bool touching = Mathf.Abs(gap) < 0.05f;
-                SetInt(chainParent, "lv_east", touching ? 1 : 2);
-                float corridor = touching ? 0f : Mathf.Max(0f, gap - 0.5f);
+                float gap = r.West - prevEast;
+                bool abuts2 = Mathf.Abs(gap) < 0.05f;
+                SetInt(prevZdo, "lv_east", abuts2 ? 1 : 2);
+                float corridor = abuts2 ? 0f : Mathf.Max(0f, gap - 0.5f);   // own wall once there's daylight between
                 if (gap < -0.05f && _warnedRooms.Add("overlap" + p.Pid + ":" + r.RoomId))
-                    Plugin.Warn("caravan " + p.Pid + ": room " + r.RoomId + " overlaps the room before it by " + (-gap).ToString("0.0") + " m");
+                { Plugin.Warn("caravan " + p.Pid + ": room " + r.RoomId + " overlaps the room before it by " + (-gap).ToString("0.0") + " m"); }
                 SetFloat(r.Zdo, "lv_corr", corridor);
                 r.Corridor = corridor;
-                edge = r.East;
-                chainParent = r.Zdo;
+                prevEast = r.East;
+                prevZdo = r.Zdo;
             }
-            SetInt(chainParent, "lv_east", 0);
-            if (prevRow != null) SetInt(prevRow.Zdo, "lv_east", 0);
-
-            var north = new Dictionary<ZDO, float>();
-            float shellNorthZ = p.Center.z + p.RoomSize * 0.5f + 0.5f;
-            foreach (var s in p.Rooms)
+            SetInt(prevZdo, "lv_east", 0);
+            if (prevEastRoom != null) { SetInt(prevEastRoom.Zdo, "lv_east", 0); }
+            // ---- north/south: large rooms only, one doorway per standard cell
+            Dictionary<ZDO, float> northLinked = new Dictionary<ZDO, float>();   // standard cell -> door x offset
+            float northFace = p.Center.z + p.RoomSize * 0.5f + 0.5f;             // standard rows are centred
+            foreach (Room r in p.Rooms)
             {
-                if (!s.Side) continue;
-                float south = s.Center.z - s.Size * 0.5f - 0.5f;
-                float half = s.Size * 0.5f - p.RoomSize * 0.1f;
-                ZDO best = null;
-                float bestX = 0f, bestD = float.MaxValue, cellCx = 0f;
-                void Try(ZDO z, float cellX, float cellFace, float cx)
+                if (!r.Side) { continue; }
+                float southFace = r.Center.z - r.Size * 0.5f - 0.5f;
+                float half = r.Size * 0.5f - p.RoomSize * 0.1f;        // keep the doorway off the corners
+                ZDO best = null; float bestX = 0f, bestD = float.MaxValue, cellCx = 0f;
+                System.Action<ZDO, float, float, float> tryCell = (z, cellX, cellFace, cx) =>
                 {
-                    if (Mathf.Abs(cellFace - south) > 0.05f || Mathf.Abs(cellX - s.Center.x) > half) return;
-                    if (north.ContainsKey(z) && Mathf.Abs(north[z] - (cellX - cx)) > 0.01f) return;
-                    float d = Mathf.Abs(cellX - s.Center.x);
-                    if (d < bestD) { bestD = d; best = z; bestX = cellX; cellCx = cx; }
-                }
-                Try(p.Shell, p.Center.x - p.RoomSize * 0.5f, shellNorthZ, p.Center.x);
-                Try(p.Shell, p.Center.x + p.RoomSize * 0.5f, shellNorthZ, p.Center.x);
-                foreach (var r in p.Rooms)
+                    if (Mathf.Abs(cellFace - southFace) > 0.05f) { return; }
+                    if (Mathf.Abs(cellX - r.Center.x) > half) { return; }
+                    // a cell already linked only accepts a doorway at the same offset
+                    if (northLinked.ContainsKey(z) && Mathf.Abs(northLinked[z] - (cellX - cx)) > 0.01f) { return; }
+                    float hw = Mathf.Abs(cellX - r.Center.x);
+                    if (hw < bestD) { bestD = hw; best = z; bestX = cellX; cellCx = cx; }
+                };
+                // the varcis's own two cells count too
+                tryCell(p.Shell, p.Center.x - p.RoomSize * 0.5f, northFace, p.Center.x);
+                tryCell(p.Shell, p.Center.x + p.RoomSize * 0.5f, northFace, p.Center.x);
+                foreach (Room q in p.Rooms)
                 {
-                    if (r.Side || north.ContainsKey(r.Zdo)) continue;
-                    Try(r.Zdo, r.Center.x, r.Center.z + r.Size * 0.5f + 0.5f, r.Center.x);
+                    if (!q.Side && !northLinked.ContainsKey(q.Zdo)) { tryCell(q.Zdo, q.Center.x, q.Center.z + q.Size * 0.5f + 0.5f, q.Center.x); }
                 }
-                if (best != null && !north.ContainsKey(best))
-                { north[best] = bestX - cellCx; SetInt(s.Zdo, "lv_south", 2); SetFloat(s.Zdo, "lv_southx", bestX - s.Center.x); }
-                else SetInt(s.Zdo, "lv_south", 0);
+                if (best != null && !northLinked.ContainsKey(best))
+                {
+                    northLinked[best] = bestX - cellCx;
+                    SetInt(r.Zdo, "lv_south", 2);
+                    SetFloat(r.Zdo, "lv_southx", bestX - r.Center.x);
+                }
+                else { SetInt(r.Zdo, "lv_south", 0); }
             }
-            foreach (var z in new[] { p.Shell })
+            // the varcis and the standard rooms open north where a large room links
+            foreach (ZDO z in new ZDO[] { p.Shell })
             {
-                if (north.TryGetValue(z, out float x)) { SetInt(z, "lv_north", 2); SetFloat(z, "lv_northx", x); }
-                else SetInt(z, "lv_north", 0);
+                float ox;
+                if (northLinked.TryGetValue(z, out ox)) { SetInt(z, "lv_north", 2); SetFloat(z, "lv_northx", ox); }
+                else { SetInt(z, "lv_north", 0); }
             }
-            foreach (var r in p.Rooms)
+            foreach (Room r in p.Rooms)
             {
-                if (r.Side) continue;
-                if (north.TryGetValue(r.Zdo, out float x)) { SetInt(r.Zdo, "lv_north", 2); SetFloat(r.Zdo, "lv_northx", x); }
-                else SetInt(r.Zdo, "lv_north", 0);
+                if (r.Side) { continue; }
+                float ox;
+                if (northLinked.TryGetValue(r.Zdo, out ox)) { SetInt(r.Zdo, "lv_north", 2); SetFloat(r.Zdo, "lv_northx", ox); }
+                else { SetInt(r.Zdo, "lv_north", 0); }
             }
         }
-        static void SetFloat(ZDO z, string key, float v) { if (Mathf.Abs(z.GetFloat(key, 0f) - v) > 0.01f) z.Set(key, v); }
-        static void SetInt(ZDO z, string key, int v) { if (z.GetInt(key, 0) != v) z.Set(key, v); }
-        static void RoomZones(Room r, List<Vector2s> into)
+
+        private static void SetFloat(ZDO z, string key, float v)
+        {
+            if (Mathf.Abs(z.GetFloat(key, 0f) - v) > 0.01f) { z.Set(key, v); }
+        }
+        private static void SetInt(ZDO z, string key, int v)
+        {
+            if (z.GetInt(key, 0) != v) { z.Set(key, v); }
+        }
+
+        // a room's zones, with the same margin as a pocket's own zones
+        private static void RoomZones(Room r, List<Vector2s> into)
         {
             float half = r.Size * 0.5f + 0.5f + 3f;
-            var a = ZoneSystem.GetZone(r.Center + new Vector3(-half - r.Corridor, 0f, -half));
-            var b = ZoneSystem.GetZone(r.Center + new Vector3(half, 0f, half));
-            for (int zx = a.x; zx <= b.x; zx++)
-                for (int zz = a.y; zz <= b.y; zz++)
+            float halfZ = r.Size * 0.5f + 0.5f + 3f;
+            Vector2s a = ZoneSystem.GetZone(r.Center + new Vector3(-half - r.Corridor, 0f, -halfZ));
+            Vector2s b = ZoneSystem.GetZone(r.Center + new Vector3(half, 0f, halfZ));
+            for (int x = a.x; x <= b.x; x++)
+            {
+                for (int y = a.y; y <= b.y; y++)
                 {
-                    var z = new Vector2s(zx, zz);
-                    if (!into.Contains(z)) into.Add(z);
+                    Vector2s z = new Vector2s(x, y);
+                    if (!into.Contains(z)) { into.Add(z); }
                 }
+            }
         }
-        static readonly List<Vector2s> _roomZones = new List<Vector2s>();
-        static void CountRoom(Room r)
+
+        private static void CountRoom(Room r)
         {
             int stuff = 0, pieces = 0, players = 0;
             _roomZones.Clear();
             RoomZones(r, _roomZones);
-            foreach (var zone in _roomZones)
+            foreach (Vector2s z in _roomZones)
             {
-                ZoneObjects(zone, _tmp);
-                foreach (var z in _tmp)
+                ZoneObjects(z, _tmp);
+                foreach (ZDO obj in _tmp)
                 {
-                    if (z == null || !z.IsValid()) continue;
-                    if (!RoomLayout.Contains(r.Center, r.Size, r.Corridor, z.GetPosition(), 0.5f)) continue;
-                    int prefab = z.GetPrefab();
-                    if (prefab == Prefabs.RoomHash || prefab == Prefabs.ShellHash) continue;
-                    if (prefab == Prefabs.PlayerHash) { players++; continue; }
-                    if (!z.Persistent) continue;
+                    if (obj == null || !obj.IsValid() || !RoomLayout.Contains(r.Center, r.Size, r.Corridor, obj.GetPosition(), 0.5f)) { continue; }
+                    int pr = obj.GetPrefab();
+                    if (pr == Prefabs.RoomHash || pr == Prefabs.ShellHash) { continue; }
+                    if (pr == Prefabs.PlayerHash) { players++; continue; }
+                    if (!obj.Persistent) { continue; }
                     stuff++;
-                    if (z.GetLong(ZDOVars.s_creator, 0L) != 0L) pieces++;
+                    if (obj.GetLong(ZDOVars.s_creator, 0L) != 0L) { pieces++; }
                 }
             }
-            r.Stuff = stuff;
-            r.Pieces = pieces;
-            r.Players = players;
+            r.Stuff = stuff; r.Pieces = pieces; r.Players = players;
         }
-        static Room CreateRoom(Pocket p, int id, Vector3 center, int size, bool large, bool side, ZDO trailer)
+
+        private static Room CreateRoom(Pocket p, int id, Vector3 center, int size, bool large, bool side, ZDO trailer)
         {
-            int b = RoomLayout.EvenSize(size);
-            var z = ZDOMan.instance.CreateNewZDO(center, Prefabs.RoomHash);
+            int s = RoomLayout.EvenSize(size);
+            ZDO z = ZDOMan.instance.CreateNewZDO(center, Prefabs.RoomHash);
             z.SetPrefab(Prefabs.RoomHash);
             z.Persistent = true;
             z.Type = ZDO.ObjectType.Solid;
@@ -1163,20 +1375,26 @@ namespace TordaVik
             z.SetOwner(ZDOMan.GetSessionID());
             z.Set("lv_pid", p.Pid);
             z.Set("lv_room", id);
-            z.Set("lv_rs", (float)b);
+            z.Set("lv_rs", (float)s);
             z.Set("lv_wh", (float)Cfg.RoomHeight.Value);
-            z.Set("lv_dw", (float)Mathf.Min(Cfg.DoorwayWidth.Value, b - 2));
+            z.Set("lv_dw", (float)Mathf.Min(Cfg.DoorwayWidth.Value, s - 2));
             z.Set("lv_large", large);
             z.Set("lv_side", side);
             z.Set("lv_wname", trailer != null ? trailer.GetString("lv_name", "") : "");
             _rooms.Add(z); _roomIds.Add(z.m_uid);
-            return new Room { Zdo = z, RoomId = id, Center = center, Size = b, Large = large, Side = side, Trailer = trailer };
+            return new Room { Zdo = z, RoomId = id, Center = center, Size = s, Large = large, Side = side, Trailer = trailer };
         }
-        static void LinkResp(long to, ZDOID trailer, bool ok, string msg)
+
+        // ---- link RPC -------------------------------------------------------
+
+        private static void LinkResp(long to, ZDOID trailer, bool ok, string msg)
         {
-            if (!ok) Plugin.Diag("trailer link refused: " + msg);
+            if (!ok) { Plugin.Diag("trailer link refused: " + msg); }
             ZRoutedRpc.instance.InvokeRoutedRPC(to, "TordaVik_LinkResp", trailer, ok ? 1 : 0, msg);
         }
+
+        // a room trailer gets an empty room left by an earlier trailer, or a new
+        // one at the end of its row
         internal static void RPC_LinkReq(long sender, ZDOID trailerId, int pid, int large)
         {
             if (!Ready) return;
@@ -1288,290 +1506,352 @@ namespace TordaVik
             Plugin.Info("caravan " + pid + ": " + (repair ? "repair" : "passenger") + " trailer " + t.m_uid + " linked as car " + (highestTrain + 1));
             LinkResp(sender, t.m_uid, true, "Linked to '" + wname + "'. " + (repair ? "It repairs with the stations inside." : "Use it to take a seat."));
         }
-        static readonly Dictionary<int, string> _repairSent = new Dictionary<int, string>();
-        static readonly List<ZDO> _repairTmp = new List<ZDO>();
         internal static Room RoomAt(Vector3 pos, out Pocket pocket)
         {
             pocket = null;
-            foreach (var p in Pockets.Values)
-                foreach (var r in p.Rooms)
-                    if (RoomLayout.Contains(r.Center, r.Size, r.Corridor, pos, 0f))
-                    { pocket = p; return r; }
+            foreach (Pocket p in Pockets.Values)
+            {
+                foreach (Room r in p.Rooms)
+                {
+                    if (RoomLayout.Contains(r.Center, r.Size, r.Corridor, pos, 0f)) { pocket = p; return r; }
+                }
+            }
             return null;
         }
-        static int NextPid()
+
+        private static int NextPid()
         {
             int max = 0;
-            foreach (var z in _shells) max = Math.Max(max, z.GetInt("lv_pid", 0));
-            foreach (var z in _wagons) max = Math.Max(max, z.GetInt("lv_pid", 0));
+            foreach (ZDO s in _shells) { max = Mathf.Max(max, s.GetInt("lv_pid", 0)); }
+            foreach (ZDO w in _wagons) { max = Mathf.Max(max, w.GetInt("lv_pid", 0)); }
             return max + 1;
         }
-        static void CreatePocketFor(ZDO wagon)
+
+        private static void CreatePocketFor(ZDO wagon)
         {
-            if (!ZoneSystem.instance.LocationsGenerated) return;
-            if (!FindSlot(out var chosen)) { if (!_warnedNoSlot) Plugin.Error("no open-ocean slot found for a new pocket (try a different 'Search start' in the config)"); _warnedNoSlot = true; return; }
+            // wait for the world's locations to exist, or the search zones overlap them
+            if (!ZoneSystem.instance.LocationsGenerated) { return; }
+            Vector2s zone;
+            if (!FindSlot(out zone))
+            {
+                if (!_warnedNoSlot) { Plugin.Error("no open-ocean slot found for a new pocket (try a different 'Search start' in the config)"); }
+                _warnedNoSlot = true;
+                return;
+            }
             int pid = NextPid();
-            var worldPos = ZoneSystem.GetZonePos(chosen);
-            worldPos.y = 2000f;
-            var p = CreateShell(pid, worldPos, wagon);
-            Pockets[pid] = p; _shells.Add(p.Shell); _shellIds.Add(p.Shell.m_uid);
-            Plugin.Info("pocket " + pid + " created for wagon " + wagon.m_uid + " at " + K.V(worldPos) + " (zone " + chosen.x + "," + chosen.y + ", rooms " + p.RoomSize + " m)");
+            Vector3 center = ZoneSystem.GetZonePos(zone);
+            center.y = 2000f;
+            Pocket p = CreateShell(pid, center, wagon);
+            Pockets[pid] = p;
+            _shells.Add(p.Shell);
+            _shellIds.Add(p.Shell.m_uid);
+            Plugin.Info("pocket " + pid + " created for wagon " + wagon.m_uid + " at " + K.V(center) + " (zone " + zone.x + "," + zone.y + ", rooms " + p.RoomSize + " m)");
         }
-        static Pocket CreateShell(int pid, Vector3 center, ZDO wagon)
+
+        private static Pocket CreateShell(int pid, Vector3 center, ZDO wagon)
         {
-            int b = Layout.EvenRoomSize(Cfg.RoomSize.Value);
-            int h = Cfg.RoomHeight.Value;
-            int dw = Mathf.Min(Cfg.DoorwayWidth.Value, b - 2);
-            var z = ZDOMan.instance.CreateNewZDO(center, Prefabs.ShellHash);
-            z.SetPrefab(Prefabs.ShellHash);
-            z.Persistent = true;
-            z.Type = ZDO.ObjectType.Solid;
-            z.Distant = false;
-            z.SetRotation(Quaternion.identity);
-            z.SetOwner(ZDOMan.GetSessionID());
-            z.Set("lv_pid", pid);
-            z.Set("lv_rs", (float)b);
-            z.Set("lv_wh", (float)h);
-            z.Set("lv_dw", (float)dw);
-            z.Set("lv_wagon", wagon.m_uid);
-            z.Set("lv_wname", wagon.GetString("lv_name", ""));
-            z.Set("lv_wpos", wagon.GetPosition());
+            int size = Layout.EvenRoomSize(Cfg.RoomSize.Value);
+            int height = Cfg.RoomHeight.Value;
+            int door = Mathf.Min(Cfg.DoorwayWidth.Value, size - 2);
+            ZDO s = ZDOMan.instance.CreateNewZDO(center, Prefabs.ShellHash);
+            s.SetPrefab(Prefabs.ShellHash);
+            s.Persistent = true;
+            s.Type = ZDO.ObjectType.Solid;
+            s.Distant = false;
+            s.SetRotation(Quaternion.identity);
+            s.SetOwner(ZDOMan.GetSessionID());
+            s.Set("lv_pid", pid);
+            s.Set("lv_rs", (float)size);
+            s.Set("lv_wh", (float)height);
+            s.Set("lv_dw", (float)door);
+            s.Set("lv_wagon", wagon.m_uid);
+            s.Set("lv_wname", wagon.GetString("lv_name", ""));
+            s.Set("lv_wpos", wagon.GetPosition());
             wagon.Set("lv_pid", pid);
             wagon.Set("lv_ppos", center);
-            wagon.Set("lv_arrive", center + Layout.ArriveLocal(b));
+            wagon.Set("lv_arrive", center + Layout.ArriveLocal(size));
             wagon.Set("lv_stuff", 0);
             wagon.Set("lv_pieces", 0);
-            var p = new Pocket { Pid = pid, Shell = z, Center = center, RoomSize = b, WagonId = wagon.m_uid, WagonZdo = wagon };
+            Pocket p = new Pocket { Pid = pid, Shell = s, Center = center, RoomSize = size, WagonId = wagon.m_uid, WagonZdo = wagon };
             FillZones(p);
             return p;
         }
-        static bool FindSlot(out Vector2s found)
-        {
-            var used = new List<Vector2s>();
-            foreach (var z in _shells) used.Add(ZoneSystem.GetZone(z.GetPosition()));
-            foreach (var z in _wagons) if (z.GetVec3("lv_ppos", out var loc)) used.Add(ZoneSystem.GetZone(loc));
 
-            int spacing = Cfg.PocketSpacingZones.Value;
-            int oceanRadius = Cfg.OceanCheckRadiusZones.Value;
-            var start = ZoneSystem.GetZone(new Vector3(Cfg.SearchStartX.Value, 0f, Cfg.SearchStartZ.Value));
-            float maxRing = 9200f;
+        // an open-ocean zone with no location, clear of every known pocket,
+        // searched in growing rings around the configured start
+        private static bool FindSlot(out Vector2s found)
+        {
+            List<Vector2s> taken = new List<Vector2s>();
+            // rooms never take a slot: they sit inside their caravan's own pocket area
+            foreach (ZDO s in _shells) { taken.Add(ZoneSystem.GetZone(s.GetPosition())); }
+            foreach (ZDO w in _wagons)
+            {
+                Vector3 p;
+                if (w.GetVec3("lv_ppos", out p)) { taken.Add(ZoneSystem.GetZone(p)); }
+            }
+
+            Vector2s start = ZoneSystem.GetZone(new Vector3(Cfg.SearchStartX.Value, 0f, Cfg.SearchStartZ.Value));
+            int pitch = Cfg.PocketSpacingZones.Value;
+            int radius = Cfg.OceanCheckRadiusZones.Value;
+            float band = 9200f;
             for (int ring = 0; ring <= 160; ring++)
+            {
                 for (int dx = -ring; dx <= ring; dx++)
-                    for (int dz = -ring; dz <= ring; dz++)
+                {
+                    for (int dy = -ring; dy <= ring; dy++)
                     {
-                        if (Math.Max(Math.Abs(dx), Math.Abs(dz)) != ring) continue;
-                        var c = new Vector2s(start.x + dx, start.y + dz);
-                        var worldPos = ZoneSystem.GetZonePos(c);
-                        if (new Vector2(worldPos.x, worldPos.z).magnitude > maxRing) continue;
-                        bool crowded = false;
-                        foreach (var u in used) if (Math.Max(Math.Abs(u.x - c.x), Math.Abs(u.y - c.y)) < spacing) { crowded = true; break; }
-                        if (crowded) continue;
-                        if (!OpenOcean(c, oceanRadius)) continue;
-                        found = c;
+                        if (System.Math.Max(System.Math.Abs(dx), System.Math.Abs(dy)) != ring) { continue; }
+                        Vector2s cand = new Vector2s(start.x + dx, start.y + dy);
+                        Vector3 cp = ZoneSystem.GetZonePos(cand);
+                        if (new Vector2(cp.x, cp.z).magnitude > band) { continue; }
+                        bool free = true;
+                        foreach (Vector2s z in taken)
+                        {
+                            if (System.Math.Max(System.Math.Abs(z.x - cand.x), System.Math.Abs(z.y - cand.y)) < pitch) { free = false; break; }
+                        }
+                        if (!free) { continue; }
+                        if (!OpenOcean(cand, radius)) { continue; }
+                        found = cand;
                         return true;
                     }
-            found = default;
+                }
+            }
+            found = default(Vector2s);
             return false;
         }
-        static bool OpenOcean(Vector2s zone, int radius)
-        {
-            var wg = WorldGenerator.instance;
-            float maxGround = ZoneSystem.instance.m_waterLevel - Cfg.OceanDepthMargin.Value;
 
-            if (!DeepOceanAt(wg, ZoneSystem.GetZonePos(zone), maxGround)) return false;
+        private static bool OpenOcean(Vector2s zone, int radius)
+        {
+            WorldGenerator wg = WorldGenerator.instance;
+            float maxGround = ZoneSystem.instance.m_waterLevel - Cfg.OceanDepthMargin.Value;
+            if (!DeepOceanAt(wg, ZoneSystem.GetZonePos(zone), maxGround)) { return false; }
             for (int dx = -radius; dx <= radius; dx++)
-                for (int dz = -radius; dz <= radius; dz++)
+            {
+                for (int dy = -radius; dy <= radius; dy++)
                 {
-                    var c = new Vector2s(zone.x + dx, zone.y + dz);
-                    if (ZoneSystem.instance.m_locationInstances.ContainsKey(c)) return false;
-                    var pos = ZoneSystem.GetZonePos(c);
-                    if (!DeepOceanAt(wg, pos, maxGround)) return false;
-                    for (int i = 0; i < 4; i++)
+                    Vector2s c = new Vector2s(zone.x + dx, zone.y + dy);
+                    if (ZoneSystem.instance.m_locationInstances.ContainsKey(c)) { return false; }
+                    Vector3 p = ZoneSystem.GetZonePos(c);
+                    if (!DeepOceanAt(wg, p, maxGround)) { return false; }
+                    // a shoal off the zone centre must not qualify either
+                    for (int q = 0; q < 4; q++)
                     {
-                        var off = new Vector3((i & 1) == 0 ? -30f : 30f, 0f, (i & 2) == 0 ? -30f : 30f);
-                        if (!DeepOceanAt(wg, pos + off, maxGround)) return false;
+                        Vector3 o = new Vector3((q & 1) == 0 ? -30f : 30f, 0f, (q & 2) == 0 ? -30f : 30f);
+                        if (!DeepOceanAt(wg, p + o, maxGround)) { return false; }
                     }
                 }
+            }
             return true;
         }
-        static bool DeepOceanAt(WorldGenerator wg, Vector3 p, float maxGround)
+
+        private static bool DeepOceanAt(WorldGenerator wg, Vector3 p, float maxGround)
         {
-            if (wg.GetBiome(p.x, p.z) != Heightmap.Biome.Ocean) return false;
+            // ocean biome with the ground well below the water
+            if (wg.GetBiome(p.x, p.z, 0.02f, false) != Heightmap.Biome.Ocean) { return false; }
             return wg.GetHeight(p.x, p.z) < maxGround;
         }
+
+        // the pocket that contains the position (2 m margin), otherwise the
+        // nearest one for a position inside the pocket band
         internal static Pocket FindPocketAt(Vector3 pos)
         {
             Pocket best = null;
-            float bestDist = 90000f;
-            foreach (var p in Pockets.Values)
+            float bestD = 90000f;
+            foreach (Pocket p in Pockets.Values)
             {
-                if (Layout.Contains(p.Center, p.RoomSize, pos, 2f)) return p;
+                if (Layout.Contains(p.Center, p.RoomSize, pos, 2f)) { return p; }
                 float d = (new Vector2(p.Center.x, p.Center.z) - new Vector2(pos.x, pos.z)).sqrMagnitude;
-                if (K.InPocketBand(pos) && d < bestDist) { bestDist = d; best = p; }
+                if (K.InPocketBand(pos) && d < bestD) { bestD = d; best = p; }
             }
             return best;
         }
-        static bool IsAdmin(long sender)
+
+        // ---- exit RPC --------------------------------------------------------
+
+        private static bool IsAdmin(long sender)
         {
-            if (sender == ZDOMan.GetSessionID()) return true;
-            var peer = ZNet.instance.GetPeer(sender);
-            if (peer == null || peer.m_socket == null) return false;
+            if (sender == ZDOMan.GetSessionID()) { return true; }   // server's own world
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            if (peer == null || peer.m_socket == null) { return false; }
             return ZNet.instance.IsAdmin(peer.m_socket.GetHostName());
         }
+
         internal static void RPC_ExitReq(long sender, Vector3 pos)
         {
-            if (!Ready || !ZNet.instance.IsServer()) return;
-            int result = 0;
-            var at = Vector3.zero;
-            var rot = Quaternion.identity;
-            var room = RoomAt(pos, out var pocket);
-            var t = room != null ? room.Trailer : null;
-            if (t != null && t.IsValid() && t.GetPrefab() == Prefabs.TrailerHash)
+            if (!Ready || !ZNet.instance.IsServer()) { return; }
+            int status = 0;
+            Vector3 exitPos = Vector3.zero;
+            Quaternion exitRot = Quaternion.identity;
+
+            // a room names its own trailer: stepping out leaves through that
+            // trailer, wherever it has driven to
+            Pocket owner;
+            Room room = RoomAt(pos, out owner);
+            ZDO rt = room != null ? room.Trailer : null;
+            if (rt != null && rt.IsValid() && rt.GetPrefab() == Prefabs.TrailerHash)
             {
-                ExitPoint(t, out at, out rot);
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ExitResp", 1, at, rot);
+                ExitPoint(rt, out exitPos, out exitRot);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ExitResp", 1, exitPos, exitRot);
                 return;
             }
-            var p = room != null ? pocket : FindPocketAt(pos);
-            if (p != null)
+
+            Pocket home = room != null ? owner : FindPocketAt(pos);
+            if (home != null)
             {
-                var w = WagonFor(p);
-                if (w != null) { result = 1; ExitPoint(w, out at, out rot); }
-                else { result = 2; }
+                ZDO wagon = WagonFor(home);
+                if (wagon != null) { status = 1; ExitPoint(wagon, out exitPos, out exitRot); }
+                else { status = 2; }
             }
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ExitResp", result, at, rot);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ExitResp", status, exitPos, exitRot);
         }
+
+        // the pocket keeps a cache of its wagon, but the real association is the
+        // wagon's own lv_pid
         internal static ZDO WagonFor(Pocket p)
         {
             if (p.WagonZdo != null && p.WagonZdo.IsValid() && p.WagonZdo.GetPrefab() == Prefabs.WagonHash && p.WagonZdo.GetInt("lv_pid", 0) == p.Pid)
+            {
                 return p.WagonZdo;
-            foreach (var z in _wagons)
-                if (z != null && z.IsValid() && z.GetPrefab() == Prefabs.WagonHash && z.GetInt("lv_pid", 0) == p.Pid) return z;
+            }
+            foreach (ZDO z in _wagons)
+            {
+                if (z != null && z.IsValid() && z.GetPrefab() == Prefabs.WagonHash && z.GetInt("lv_pid", 0) == p.Pid)
+                {
+                    return z;
+                }
+            }
             return null;
         }
+
         internal static void ExitPoint(ZDO wagon, out Vector3 pos, out Quaternion rot)
         {
-            var wpos = wagon.GetPosition();
-            var wrot = wagon.GetRotation();
-            var ext = Prefabs.WagonHalfExtents;
-            var ctr = Prefabs.WagonCenterLocal;
-            Vector3 local = ext.x <= ext.z
-                ? new Vector3(ctr.x + ext.x + 1.5f, 0f, ctr.z)
-                : new Vector3(ctr.x, 0f, ctr.z + ext.z + 1.5f);
-            pos = wpos + wrot * local + Vector3.up * 1.5f;
-            var toCart = wpos - pos; toCart.y = 0f;
-            rot = toCart.sqrMagnitude > 0.01f ? Quaternion.LookRotation(toCart.normalized) : wrot;
+            Vector3 wp = wagon.GetPosition();
+            Quaternion wr = wagon.GetRotation();
+
+            // step out 1.5 m past the wagon's narrower side, facing the wagon
+            Vector3 e = Prefabs.WagonHalfExtents;
+            Vector3 c = Prefabs.WagonCenterLocal;
+            Vector3 local = e.x <= e.z
+                ? new Vector3(c.x + e.x + 1.5f, 0f, c.z)
+                : new Vector3(c.x, 0f, c.z + e.z + 1.5f);
+            pos = wp + wr * local + Vector3.up * 1.5f;
+            Vector3 d = wp - pos;
+            d.y = 0f;
+            rot = d.sqrMagnitude > 0.01f ? Quaternion.LookRotation(d.normalized) : wr;
         }
+
         internal static void RPC_ListReq(long sender)
         {
-            if (!Ready) return;
+            if (!Ready) { return; }
             if (!IsAdmin(sender)) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", "varcis_list: admins only."); return; }
-            var sb = new System.Text.StringBuilder();
+            StringBuilder sb = new StringBuilder();
             sb.Append("varcis_list: ").Append(Pockets.Count).Append(" pocket(s)");
-            if (Systems.KeepLoaded) sb.Append(", kept loaded: ").Append(KeepLoaded.Summary());
-            foreach (var p in Pockets.Values)
+            if (Systems.KeepLoaded) { sb.Append(", kept loaded: ").Append(KeepLoaded.Summary()); }
+            foreach (Pocket p in Pockets.Values)
             {
-                var w = WagonFor(p);
-                bool wagonExists = w != null;
-                var name = wagonExists ? w.GetString("lv_name", "") : p.Shell.GetString("lv_wname", "");
-                if (string.IsNullOrEmpty(name)) name = "Varcis";
-                var wpos = wagonExists ? w.GetPosition() : p.Shell.GetVec3("lv_wpos", Vector3.zero);
-                sb.Append("\n  #").Append(p.Pid)
-                  .Append("  \"").Append(name).Append("\"")
-                  .Append("  wagon ").Append(K.V(wpos)).Append(wagonExists ? "" : " (GONE)")
+                ZDO w = WagonFor(p);
+                bool avail = w != null;
+                string nm = avail ? w.GetString("lv_name", "") : p.Shell.GetString("lv_wname", "");
+                if (string.IsNullOrEmpty(nm)) { nm = "Varcis"; }
+                Vector3 wp = avail ? w.GetPosition() : p.Shell.GetVec3("lv_wpos", Vector3.zero);
+                sb.Append("\n  #").Append(p.Pid).Append("  \"").Append(nm).Append('"')
+                  .Append("  wagon ").Append(K.V(wp)).Append(avail ? "" : " (GONE)")
                   .Append("  pocket ").Append(K.V(p.Center))
-                  .Append("  pieces ").Append(p.Pieces)
-                  .Append("  objects ").Append(p.Stuff)
-                  .Append("  players ").Append(p.Players)
-                  .Append("  wagon exists: ").Append(wagonExists ? "yes" : "no");
-                foreach (var r in p.Rooms)
+                  .Append("  pieces ").Append(p.Pieces).Append("  objects ").Append(p.Stuff).Append("  players ").Append(p.Players)
+                  .Append("  wagon exists: ").Append(avail ? "yes" : "no");
+                foreach (Room r in p.Rooms)
                 {
                     string rn = r.Trailer != null ? r.Trailer.GetString("lv_name", "") : "";
-                    if (r.Trailer != null && string.IsNullOrEmpty(rn)) rn = "Varcis Trailer";
+                    if (r.Trailer != null && string.IsNullOrEmpty(rn)) { rn = "Varcis Trailer"; }
                     sb.Append("\n      room ").Append(r.RoomId).Append(r.Large ? " (Large " : " (Standard ").Append(r.Size).Append(" m)")
                       .Append(r.Trailer != null ? "  trailer \"" + rn + "\" " + K.V(r.Trailer.GetPosition()) + (r.Trailer.GetBool("lv_linked", false) ? " linked" : " not linked") : "  NO TRAILER")
                       .Append("  pieces ").Append(r.Pieces).Append("  objects ").Append(r.Stuff).Append("  players ").Append(r.Players)
                       .Append(r.Corridor > 0.01f ? "  corridor " + r.Corridor.ToString("0") + " m" : "");
                 }
             }
-            string msg = sb.ToString();
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", msg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", sb.ToString());
         }
+
         internal static void RPC_GotoReq(long sender, int pid)
         {
+            if (!Ready) { return; }
+            int status = 0;
+            Vector3 pos = Vector3.zero;
+            Pocket p;
+            if (IsAdmin(sender) && Pockets.TryGetValue(pid, out p)) { status = 1; pos = p.Center + Layout.ArriveLocal(p.RoomSize); }
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_GotoResp", status, pos);
+        }
+
+        static readonly Dictionary<int, string> _repairSent = new Dictionary<int, string>();
+        const float RepairInterval = 5f;
+
+        static float _nextRepair;
+
+        static void RepairTick(float t)
+        {
+            if (t < _nextRepair) return;
+            _nextRepair = t + RepairInterval;
+            var carrying = new HashSet<int>();
+            foreach (var z in _trailers)
+                if (z != null && z.IsValid() && z.GetPrefab() == Prefabs.RepairHash && z.GetBool("lv_linked", false))
+                { int bp = z.GetInt("lv_pid", 0); if (bp > 0) carrying.Add(bp); }
+            foreach (var bpid in carrying)
+            {
+                Pocket bp;
+                if (!Pockets.TryGetValue(bpid, out bp) || bp.Packed) continue;
+                string cur = StationsLine(FindStations(bp));
+                if (_repairSent.TryGetValue(bpid, out var prev) && prev == cur) continue;
+                _repairSent[bpid] = cur;
+                ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TordaVik_RepairInfo", bpid, cur);
+                Plugin.Diag("caravan " + bpid + ": repair stations now [" + cur + "]");
+            }
+        }
+
+        internal static void RPC_RepairReq(long sender, int pid)
+        {
             if (!Ready) return;
-            int result = 0;
-            var at = Vector3.zero;
-            if (IsAdmin(sender) && Pockets.TryGetValue(pid, out var p))
-            { result = 1; at = p.Center + Layout.ArriveLocal(p.RoomSize); }
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_GotoResp", result, at);
+            string val;
+            if (!_repairSent.TryGetValue(pid, out val))
+            {
+                Pocket bp;
+                if (!Pockets.TryGetValue(pid, out bp) || bp.Packed) return;
+                val = StationsLine(FindStations(bp));
+                _repairSent[pid] = val;
+            }
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_RepairInfo", pid, val);
         }
-        internal sealed class Pocket
+
+        internal static void RPC_RepairInfoReq(long sender, int pid)
         {
-            internal int Pid;
-            internal ZDO Shell;
-            internal Vector3 Center;
-            internal float RoomSize;
-            internal bool Packed { get { return Shell != null && Shell.GetBool("lv_packed", false); } }
-            internal ZDOID WagonId;
-            internal ZDO WagonZdo;
-            internal int Stuff, Pieces, Players, OrphanEmptyScans, AllPlayers;
-            internal readonly List<Vector2s> Zones = new List<Vector2s>();
-            internal readonly List<Room> Rooms = new List<Room>();
+            if (!Ready) return;
+            string msg;
+            if (!IsAdmin(sender)) msg = "varcis_repairinfo: admins only.";
+            else if (!Pockets.TryGetValue(pid, out Pocket bp)) msg = "varcis_repairinfo: no Varcis with id " + pid + " (see varcis_list).";
+            else if (bp.Packed) msg = "varcis_repairinfo: Varcis " + pid + " is packed.";
+            else
+            {
+                var found = FindStations(bp);
+                msg = "varcis_repairinfo: Varcis " + pid + ": " + (found.Count == 0 ? "no repair stations inside."
+                    : found.Count + " repair station(s) inside; the trailer uses the best of each kind: " + StationsLine(found));
+                foreach (var f in found)
+                    msg += "\n  " + f.Name + " level " + f.Level + " at " + K.V(f.Pos) + (f.Extensions.Count > 0 ? ", extensions: " + string.Join(", ", f.Extensions) : ", no extensions");
+            }
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", msg);
         }
-        internal sealed class Room
+
+        static void ResolveTrailers()
         {
-            internal ZDO Zdo;
-            internal int RoomId;
-            internal Vector3 Center;
-            internal float Size, Corridor;
-            internal bool Large, Side;
-            internal ZDO Trailer;
-            internal int Stuff, Pieces, Players, OrphanEmptyScans;
-            internal float West { get { return Center.x - Size * 0.5f - 0.5f; } }
-            internal float East { get { return Center.x + Size * 0.5f; } }
+            _trailers.Clear();
+            for (int i = _trailerIds.Count - 1; i >= 0; i--)
+            {
+                var z = ZDOMan.instance.GetZDO(_trailerIds[i]);
+                if (z == null || !Prefabs.IsTrailerPrefab(z.GetPrefab())) { _trailerIds.RemoveAt(i); continue; }
+                _trailers.Add(z);
+            }
         }
+
         internal sealed class FoundStation { internal int Level; internal string Name = ""; internal Vector3 Pos; internal readonly List<string> Extensions = new List<string>(); }
-        internal static List<FoundStation> FindStations(Pocket p)
-        {
-            var bases = new List<(ZDO Z, CraftingStation C)>();
-            var exts = new List<(ZDO Z, StationExtension E, string Name)>();
-            var seen = new HashSet<ZDOID>();
-            foreach (var zone in p.Zones)
-            {
-                ZoneObjects(zone, _repairTmp);
-                foreach (var z in _repairTmp)
-                {
-                    if (z == null || !z.IsValid() || !seen.Add(z.m_uid)) continue;
-                    var pos = z.GetPosition();
-                    if (!K.InPocketBand(pos) || !InPocket(p, pos)) continue;
-                    var prefab = ZNetScene.instance.GetPrefab(z.GetPrefab());
-                    if (prefab == null) continue;
-                    var c = prefab.GetComponent<CraftingStation>();
-                    if (c != null && c.m_canRepair) bases.Add((z, c));
-                    var e = prefab.GetComponent<StationExtension>();
-                    if (e != null && e.m_craftingStation != null)
-                    { var pc = prefab.GetComponent<Piece>(); exts.Add((z, e, pc != null ? pc.m_name : prefab.name)); }
-                }
-            }
-            var found = new List<FoundStation>();
-            foreach (var b in bases)
-            {
-                var f = new FoundStation { Name = b.C.m_name, Pos = b.Z.GetPosition() };
-                var seenExt = new List<string>();
-                foreach (var x in exts)
-                {
-                    if (x.E.m_craftingStation.m_name != b.C.m_name) continue;
-                    if (Vector3.Distance(x.Z.GetPosition(), f.Pos) >= x.E.m_maxStationDistance) continue;
-                    if (!x.E.m_stack && seenExt.Contains(x.Name)) continue;
-                    seenExt.Add(x.Name);
-                }
-                f.Level = 1 + seenExt.Count;
-                f.Extensions.AddRange(seenExt);
-                found.Add(f);
-            }
-            return found;
-        }
+
         internal static string StationsLine(List<FoundStation> found)
         {
             var best = new SortedDictionary<string, int>(StringComparer.Ordinal);

@@ -23,6 +23,7 @@ internal static class Prefabs
     internal const string TrailerName = "LV_CaravanTrailer";
     internal const string RoomName = "LV_CaravanRoom";
     internal const string PassengerName = "LV_PassengerTrailer";
+    internal const string RepairName = "LV_RepairTrailer";
     /// <summary>
     /// GetStableHashCode gives the same value on every run and machine, unlike string.GetHashCode,
     /// which is what lets these hashes be compared with stored prefab hashes.
@@ -32,14 +33,24 @@ internal static class Prefabs
     internal static readonly int SoilHash = SoilName.GetStableHashCode();
     internal static readonly int TrailerHash = TrailerName.GetStableHashCode();
     internal static readonly int PassengerHash = PassengerName.GetStableHashCode();
+    internal static readonly int RepairHash = RepairName.GetStableHashCode();
     internal static readonly int RoomHash = RoomName.GetStableHashCode();
     internal static readonly int PlayerHash = "Player".GetStableHashCode();
 
     /// <summary>True for either trailer flavour: the plain trailer and the passenger trailer.</summary>
     internal static bool IsTrailerPrefab(int hash) => hash == TrailerHash || hash == PassengerHash;
 
+    /// <summary>Passenger and repair trailers have no room of their own.</summary>
+    internal static bool IsRoomlessPrefab(int hash) => hash == PassengerHash || hash == RepairHash;
+    internal static TrailerKind KindOf(int hash) => hash == PassengerHash ? TrailerKind.Passenger : hash == RepairHash ? TrailerKind.Repair : TrailerKind.Room;
+    internal static int HashOf(TrailerKind kind) => kind == TrailerKind.Passenger ? PassengerHash : kind == TrailerKind.Repair ? RepairHash : TrailerHash;
+    /// <summary>The scene the prefabs live in: the running one, else the one they were built in.</summary>
+    internal static ZNetScene Scene => ZNetScene.instance ?? _building;
+
     /// <summary>The passenger trailer: the trailer with benches.</summary>
     internal static GameObject Passenger;
+    /// <summary>The repair trailer: the trailer with a workshop.</summary>
+    internal static GameObject Repair;
     /// <summary>
     /// Set only around the passenger build in RegisterPrefabs. BuildWagon and FinishWagon have no
     /// parameter for it, so this flag alone decides the passenger name, description, benches and

@@ -9,10 +9,14 @@
  */
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using UnityEngine;
 
 namespace TordaVik
 {
+    // What a trailer carries. A goods trailer is the one with a room, so Room and Goods are one kind.
+    internal enum TrailerKind { Room, Goods = Room, Passenger, Repair }
+
     /// <summary>
     /// A trailer that couples to the back of a varcis wagon's train. Goods trailers open a room of their own (standard or large),
     /// passenger trailers offer seats and repair trailers a workshop; the last two are roomless. Trailers can be linked, unlinked and renamed,
@@ -487,6 +491,301 @@ namespace TordaVik
             if (text.Length > 40) text = text.Substring(0, 40);
             _view.ClaimOwnership();  // the renamer needn't own the replicated ZDO; without this the name only shows on their own client, reading as lost on reload
             z.Set("lv_name", text);
+        }
+    }
+
+    /// Each caravan's trailer train: the car behind the varcis
+    /// retraces its path, each one further back retraces the one in
+    /// front. Only the car's owner moves it.
+    internal static class CaravanTrain
+    {
+        /// The remembered path of each caravan, by its id.
+        static readonly Dictionary<int, Trail> _trails = new Dictionary<int, Trail>();
+        static readonly List<VarcisTrailer> _cars = new List<VarcisTrailer>(); // linked trailers, for this caravan (reused each call)
+        static readonly StringBuilder _sb = new StringBuilder(64); // car-order signature (reused)
+
+        /// Forgets a caravan's remembered path, so the next tick starts
+        /// a fresh one through the cars' current places.
+        internal static void Forget(int pid) => _trails.Remove(pid);
+
+        /// Each caravan's last head position, to measure how far it moved per tick.
+        static readonly Dictionary<int, Vector3> _lastHead = new Dictionary<int, Vector3>();
+
+        static Vector3 FlatDir(Vector3 v)
+        {
+            v.y = 0f;
+            // A vector with no ground component falls back to world forward.
+            return v.sqrMagnitude > 1e-6f ? v.normalized : Vector3.forward;
+        }
+
+        sealed class Trail
+        {
+            internal Vector3 Head;
+            internal readonly List<Vector3> Pts = new List<Vector3>();
+            internal string Sig = ""; // car order the trail was made for
+
+            static Vector3 Flat(Vector3 v) { v.y = 0f; return v; }
+
+            /// <summary>
+            /// Pts[0] is the newest point and Head is the live head position. Points the head has
+            /// backed past, or that duplicate their neighbour, are dropped first, so reversing a
+            /// little shortens the path instead of folding it.
+            /// </summary>
+            internal void Advance(Vector3 head)
+            {
+                var move = Flat(head - Head);
+                Head = head;
+                if (Pts.Count == 0) { Pts.Add(head); return; }
+                while (Pts.Count >= 2)
+                {
+                    var toward = Flat(Pts[0] - Pts[1]);
+                    if (toward.sqrMagnitude < 0.0001f) { Pts.RemoveAt(0); continue; }
+                    if (Vector3.Dot(Flat(head - Pts[0]), toward) < 0f) Pts.RemoveAt(0);
+                    else break;
+                }
+                var still = Flat(head - Pts[0]);
+                // A new point is added only when the head moves forward along the path and is at
+                // least 0.3 m from the newest point. Below that, small moves only update Head,
+                // which keeps points from piling up.
+                if (move.sqrMagnitude > 1e-8f
+                    && (Pts.Count < 2 || Vector3.Dot(move, Flat(Pts[0] - Pts[1])) > 0f)
+                    && still.magnitude >= 0.3f)
+                {
+                    // Before the new point goes in, the old newest point is eased 30% toward the
+                    // midpoint of its neighbours, which softens sharp corners.
+                    if (Pts.Count >= 2) Pts[0] = Vector3.Lerp(Pts[0], (head + Pts[1]) * 0.5f, 0.3f);
+                    Pts.Insert(0, head);
+                }
+            }
+
+            /// The point on the way that is s metres behind the head.
+            internal Vector3 At(float s)
+            {
+                float walked = 0f;
+                var at = Head;
+                var last = Vector3.zero;
+                foreach (var p in Pts)
+                {
+                    var seg = Flat(p - at);
+                    float m = seg.magnitude;
+                    if (m < 0.0001f) continue;
+                    if (walked + m >= s)
+                    {
+                        return Vector3.Lerp(at, p, (s - walked) / m);
+                    }
+                    walked += m;
+                    last = seg / m;
+                    at = p;
+                }
+                return at + last * (s - walked);
+            }
+
+            Vector3 Node(int i) => i == 0 ? Head : Pts[i - 1];
+
+            /// Walks on from seg and returns where the path first reaches
+            /// ground distance d from origin; past the end of the path it
+            /// continues straight along the last direction.
+            internal Vector3 Find(Vector3 origin, float d, ref int seg)
+            {
+                int last = Pts.Count; // Node(last) is the oldest point of the path
+                Vector3 dir = Vector3.zero;
+                Vector3 o = Flat(origin);
+                // seg is shared by every trailer in one Follow call, so each search resumes where
+                // the last one stopped. That is valid only because each origin lies further back
+                // along the path than the previous one.
+                while (seg < last)
+                {
+                    var a = Node(seg);
+                    var b = Node(seg + 1);
+                    var ab = Flat(b - a);
+                    float len = ab.magnitude;
+                    if (len >= 0.0001f) // Advance can pile up duplicate points: skip them
+                    {
+                        dir = ab / len;
+                        if ((Flat(b) - o).magnitude >= d)
+                        {
+                            var f = Flat(a) - o;
+                            float aa = Vector3.Dot(ab, ab);
+                            float bb = 2f * Vector3.Dot(f, ab);
+                            float cc = Vector3.Dot(f, f) - d * d;
+                            // Solves |f + u·ab| = d on the ground plane for the far root, where
+                            // the segment leaves the circle of radius d around origin. Clamp01
+                            // keeps rounding from landing just off the segment. For example, with
+                            // a on origin and b 4 m straight back, d = 3 gives u = 0.75.
+                            float u = Mathf.Clamp01((-bb + Mathf.Sqrt(Mathf.Max(0f, bb * bb - 4f * aa * cc))) / (2f * aa));
+                            return Vector3.Lerp(a, b, u);
+                        }
+                    }
+                    seg++;
+                }
+                // Off the end of the path: continue straight from the last point.
+                var tail = Node(last);
+                // Every segment was zero-length, so no heading is known; the point falls back to
+                // world back from origin.
+                if (dir == Vector3.zero) return origin - Vector3.forward * d;
+                var f0 = Flat(tail) - o;
+                float bb0 = 2f * Vector3.Dot(f0, dir);
+                float cc0 = Vector3.Dot(f0, f0) - d * d;
+                // Same circle equation with dir of unit length (aa = 1), so the divisor is 2. u0
+                // is how far past the oldest point to extend.
+                float u0 = (-bb0 + Mathf.Sqrt(Mathf.Max(0f, bb0 * bb0 - 4f * cc0))) / 2f;
+                return tail + dir * u0;
+            }
+
+            /// <summary>
+            /// Keeps points until the walked length first exceeds keep, plus one more point. The
+            /// path then always reaches at least keep metres behind the head, so Find does not run
+            /// off the end early.
+            /// </summary>
+            internal void Trim(float keep)
+            {
+                float walked = 0f;
+                var at = Head;
+                for (int i = 0; i < Pts.Count; i++)
+                {
+                    walked += Flat(Pts[i] - at).magnitude;
+                    at = Pts[i];
+                    // With fewer than three points nothing is cut.
+                    if (walked <= keep || i + 2 >= Pts.Count) continue;
+                    Pts.RemoveRange(i + 2, Pts.Count - i - 2);
+                    return;
+                }
+            }
+        }
+
+        internal static void Follow(VarcisWagon lead, bool reversing)
+        {
+            // A line of trailers behind one varcis; each is moved by its owner.
+            var zdo = lead.ZdoPublic;
+            var pid = zdo != null ? zdo.GetInt("lv_pid", 0) : 0;
+            if (pid <= 0) return;
+            VarcisTrailer.LinkedTo(pid, _cars);
+            if (_cars.Count == 0) { _trails.Remove(pid); return; }
+
+            var geo = WagonDrive.WheelGeo.Current;
+            var head = lead.transform.TransformPoint(new Vector3(0f, 0f, geo.RearZ));
+
+            // Ground distance the head moved since this caravan's last tick.
+            float per;
+            if (_lastHead.TryGetValue(pid, out var prevH))
+                per = Vector3.Distance(new Vector3(head.x, 0f, head.z), new Vector3(prevH.x, 0f, prevH.z));
+            else per = 0f;
+            _lastHead[pid] = head;
+
+            // While reversing, no path is recorded, and forward driving then starts a fresh trail.
+            if (reversing)
+            {
+                // No trail: push each car straight back, straightening it faster the faster it goes.
+                _trails.Remove(pid);
+                var gap = Cfg.TrailerGap.Value;
+                var frontUp = geo.FrontZ - Prefabs.TrailerFrontZ; // negative
+                var caseLen = geo.RearZ - geo.FrontZ;
+                var at = lead.transform.TransformPoint(new Vector3(0f, 0f, Prefabs.WagonRearZ));
+                var fwd = FlatDir(lead.transform.forward);
+                // per / 6 clamped: a 3 m tick blends each car halfway toward the heading ahead of
+                // it, and 6 m or more snaps it straight.
+                float straightX = Mathf.Clamp01(per / 6f);
+                foreach (var c in _cars)
+                {
+                    var cg = FlatDir(c.Rotation * Vector3.forward);
+                    cg = FlatDir(Vector3.Lerp(cg, fwd, straightX));
+                    var cf = at + cg * (gap + frontUp);
+                    var cr = cf + cg * caseLen;
+                    if (c.View != null && c.View.IsOwner()) Pose(c, cf, cr, geo, false);
+                    // at moves to this car's rear coupling, which the next car hangs from.
+                    at = cr + cg * (Prefabs.TrailerRearZ - geo.RearZ);
+                    fwd = cg;
+                }
+                return;
+            }
+
+            // A change in car order starts a fresh trail through the cars' current places.
+            _sb.Clear();
+            foreach (var c in _cars) _sb.Append(c.Zdo.m_uid).Append(';');
+            var sig = _sb.ToString();
+            Trail trail;
+            // The signature is the uid list in train order. Any link, unlink or reorder rebuilds
+            // the trail, seeded with the head and each car's front and rear wheel points, so cars
+            // start from where they stand instead of jumping.
+            if (!_trails.TryGetValue(pid, out trail) || trail.Sig != sig)
+            {
+                trail = new Trail { Sig = sig };
+                trail.Pts.Add(head);
+                foreach (var c in _cars)
+                {
+                    trail.Pts.Add(c.transform.TransformPoint(new Vector3(0f, 0f, geo.FrontZ)));
+                    trail.Pts.Add(c.transform.TransformPoint(new Vector3(0f, 0f, geo.RearZ)));
+                }
+                trail.Head = head;
+                _trails[pid] = trail;
+                Plugin.Diag("caravan " + pid + ": " + _cars.Count + " trailer(s) following '" + lead.WagonName + "'");
+            }
+            trail.Advance(head);
+
+            float clen = geo.RearZ - geo.FrontZ;
+            float gap2 = Cfg.TrailerGap.Value;
+            // Wagon's back axle to its rear coupling.
+            float rearGap = Prefabs.WagonRearZ - geo.RearZ;
+            float frontUp2 = geo.FrontZ - Prefabs.TrailerFrontZ; // negative
+            float placed = 0f;
+
+            // Walk a cursor through the polyline instead of restarting it
+            // at the head for every trailer.
+            int seg = 0;
+            var go = head;
+            foreach (var c in _cars)
+            {
+                // The front axle sits rearGap + gap2 + frontUp2 of ground distance behind the
+                // previous unit's rear axle. For example, rearGap 1.5, gap 1 and frontUp -0.5 put
+                // it 2 m back. The rear axle is then clen further back.
+                var f = trail.Find(go, rearGap + gap2 + frontUp2, ref seg);
+                var r = trail.Find(f, clen, ref seg);
+                // Only the owner moves a car. The others still advance the cursor so the following
+                // cars line up.
+                if (c.View != null && c.View.IsOwner()) Pose(c, f, r, geo, false);
+
+                // The next car hangs from this trailer's rear.
+                placed += rearGap + gap2 + frontUp2 + clen;
+                go = r;
+                rearGap = Prefabs.TrailerRearZ - geo.RearZ; // same behind every trailer
+            }
+            // The 20 m past the last car keeps enough path for the rear searches.
+            trail.Trim(placed + 20f);
+        }
+
+        static void Pose(VarcisTrailer c, Vector3 front, Vector3 rear, WagonDrive.WheelGeo g, bool now)
+        {
+            // Heads the trailer from its rear wheels toward its front wheels.
+            var seg = front - rear;
+            seg.y = 0f;
+            // With the wheels under 0.1 m apart, the heading is undefined, so the car is left as
+            // it is.
+            if (seg.sqrMagnitude < 0.01f) return;
+            // Local z grows toward the rear (RearZ is beyond FrontZ, as the reversing branch
+            // builds rear = front + heading · case length), so forward has to point from the front
+            // wheels to the rear wheels.
+            var rot = Quaternion.LookRotation(-seg.normalized, Vector3.up);
+            // Places the body so its local RearZ lands on the rear wheel point. The height is kept
+            // for SettleAt to adjust.
+            var at = rear - rot * new Vector3(0f, 0f, g.RearZ);
+            at.y = c.transform.position.y;
+            // Settles it onto the ground.
+            WagonDrive.SettleAt(c.transform, ref at, rot, out var resting);
+            c.MoveTo(at, resting, now);
+        }
+
+        /// Puts a freshly hitched trailer straight behind its neighbour,
+        /// spaced by the current wheel layout.
+        internal static void PlaceBehind(Transform prev, bool prevIsLead, VarcisTrailer car)
+        {
+            var geo = WagonDrive.WheelGeo.Current;
+            float rearGap = prevIsLead ? Prefabs.WagonRearZ : Prefabs.TrailerRearZ;
+            var dir = prev.forward;
+            dir.y = 0f;
+            if (dir.sqrMagnitude < 0.01f) dir = Vector3.forward;
+            dir.Normalize();
+            var front = prev.position + dir * (rearGap + Cfg.TrailerGap.Value + (geo.FrontZ - Prefabs.TrailerFrontZ));
+            Pose(car, front, front + dir * (geo.RearZ - geo.FrontZ), geo, true);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace TordaVik.Patches
                 delegate (Terminal.ConsoleEventArgs args) { VarcisClient.RequestList(); });
 
             new Terminal.ConsoleCommand("varcis_exit", "TordaVik: emergency return from a varcis interior",
-                delegate (Terminal.ConsoleEventArgs args) { VarcisClient.RequestExit(forced: true); });
+                delegate (Terminal.ConsoleEventArgs args) { VarcisClient.RequestExit(fromCommand: true); });
 
             new Terminal.ConsoleCommand("varcis_wagondebug", "TordaVik: varcis_wagondebug [shader] — why the nearest wagon does or doesn't draw; optionally try another shader live",
                 delegate (Terminal.ConsoleEventArgs args) { WagonDebug.Run(args.Args); });
