@@ -206,7 +206,21 @@ public class GameCamera : MonoBehaviour
     void Awake() { instance = this; }
     void LateUpdate() => UpdateCamera(Time.deltaTime);
     void UpdateCamera(float dt) { }
-    bool RayTestPoint(Vector3 point, Vector3 offset, out Vector3 hit) { hit = point; return false; }
+    /// <summary>How far the camera may back off from the point before something is in the way.</summary>
+    bool RayTestPoint(Vector3 point, Vector3 offset, Vector3 dir, float maxDist, out float distance)
+    {
+        distance = maxDist;
+        if (!Physics.SphereCast(point + offset, 0.2f, dir, out var hit, maxDist, -1)) return false;
+        distance = hit.distance;
+        return true;
+    }
+    bool RayTestPoint(Vector3 point, Vector3 dir, float maxDist, out Vector3 hitPoint)
+    {
+        hitPoint = point + dir * maxDist;
+        if (!Physics.Raycast(point, dir, out var hit, maxDist, -1)) return false;
+        hitPoint = hit.point;
+        return true;
+    }
 }
 
 public class Minimap : MonoBehaviour

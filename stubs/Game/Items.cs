@@ -33,6 +33,9 @@ public class ItemDrop : MonoBehaviour
         public float GetMaxDurability() => m_shared.m_maxDurability;
     }
     public ItemData m_itemData = new ItemData();
+    static List<ItemDrop> s_instances = new List<ItemDrop>();
+    void Awake() => s_instances.Add(this);
+    void OnDestroy() => s_instances.Remove(this);
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         var go = item.m_dropPrefab != null ? Object.Instantiate(item.m_dropPrefab, position, rotation) : new GameObject(item.m_shared.m_name);
@@ -208,12 +211,15 @@ public class Pickable : MonoBehaviour, Interactable, Hoverable
     public GameObject m_itemPrefab;
     public int m_amount = 1;
     public bool Picked;
+    public ZDOID PickedBy;
     void Awake() { }
     public bool Interact(Humanoid character, bool repeat, bool alt) { if (Picked) return false; GetComponent<ZNetView>()?.InvokeRPC("RPC_Pick", 0); RPC_Pick(0, 0); return true; }
     void RPC_Pick(long sender, int bonus)
     {
         if (Picked) return;
         Picked = true;
+        // Who picked it: the local player, which a dedicated server doesn't have.
+        PickedBy = Player.m_localPlayer.GetZDOID();
         if (m_itemPrefab != null) ItemDrop.DropItem(m_itemPrefab.GetComponent<ItemDrop>().m_itemData, m_amount, transform.position + Vector3.up * 0.2f, Quaternion.identity);
     }
     public string GetHoverText() => m_itemPrefab != null ? m_itemPrefab.name : name;

@@ -308,9 +308,9 @@ public class ZNetScene : MonoBehaviour
         }
         finally { m_loading = false; }
     }
-    public void OnZDODestroyed(ZDO z)
+    public void OnZDODestroyed(ZDO zdo)
     {
-        if (m_instances.TryGetValue(z, out var nv)) { m_instances.Remove(z); if (nv) Object.Destroy(nv.gameObject); }
+        if (m_instances.TryGetValue(zdo, out var nv)) { m_instances.Remove(zdo); if (nv) Object.Destroy(nv.gameObject); }
     }
     /// <summary>Drops the objects whose ZDO left the active area; what is kept is the mod's affair.</summary>
     public void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)

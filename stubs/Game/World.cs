@@ -110,6 +110,9 @@ public class ZoneSystem : MonoBehaviour
     void Awake() { instance = this; }
     public static Vector2s GetZone(Vector3 p) => new Vector2s(Mathf.FloorToInt((p.x + ZoneSize / 2) / ZoneSize), Mathf.FloorToInt((p.z + ZoneSize / 2) / ZoneSize));
     public static Vector3 GetZonePos(Vector2s z) => new Vector3(z.x * ZoneSize, 0f, z.y * ZoneSize);
+    /// <summary>Zones kept loaded this frame beside the player's own.</summary>
+    public readonly HashSet<Vector2s> Poked = new HashSet<Vector2s>();
+    public bool PokeLocalZone(Vector2s zone) => Poked.Add(zone);
     public bool IsZoneLoaded(Vector2s z) => true;
     public bool IsZoneReadyForType(Vector2s z, ZDO.ObjectType type) => true;
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return true; }

@@ -149,10 +149,10 @@ namespace UnityEngine
         public static RaycastHit[] RaycastAll(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCastAll(o, 0f, d, max, mask, q);
         public static int RaycastNonAlloc(Vector3 o, Vector3 d, RaycastHit[] results, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Copy(RaycastAll(o, d, max, mask, q), results);
         public static int SphereCastNonAlloc(Vector3 o, float r, Vector3 d, RaycastHit[] results, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Copy(SphereCastAll(o, r, d, max, mask, q), results);
-        public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => First(RaycastAll(o, d, max, mask, q), out hit);
+        public static bool Raycast(Vector3 o, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1) => First(RaycastAll(o, d, max, mask), out hit);
         public static bool Raycast(Vector3 o, Vector3 d, float max = float.PositiveInfinity, int mask = -1) => RaycastAll(o, d, max, mask).Length > 0;
         public static bool Raycast(Ray ray, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1) => Raycast(ray.origin, ray.direction, out hit, max, mask);
-        public static bool SphereCast(Vector3 o, float r, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => First(SphereCastAll(o, r, d, max, mask, q), out hit);
+        public static bool SphereCast(Vector3 o, float r, Vector3 d, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1) => First(SphereCastAll(o, r, d, max, mask, QueryTriggerInteraction.UseGlobal), out hit);
         static int Copy(RaycastHit[] hits, RaycastHit[] results) { int n = Math.Min(hits.Length, results.Length); Array.Copy(hits, results, n); return n; }
         static bool First(RaycastHit[] hits, out RaycastHit hit) { hit = hits.Length > 0 ? hits[0] : default; return hits.Length > 0; }
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { lock (Ignored) if (ignore) Ignored.Add((a, b)); else Ignored.Remove((a, b)); }

@@ -1,0 +1,128 @@
+// The host of the start and the tests: does what the game and BepInEx do for the mod — makes
+// the stand-in world (one process as server and client, one local player, the game's prefabs the
+// mod builds from), adds Plugin so Awake and Start run, runs frames and takes typed lines.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using Jotunn.Managers;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace TordaVik.Example
+{
+    public sealed class Host
+    {
+        public readonly Plugin Plugin;
+        public readonly Player Player;
+        public readonly Terminal Terminal;
+        readonly GameObject _game;
+
+        public Host()
+        {
+            Runtime.Reset();
+            BaseUnityPlugin.ConfigDirectory = Directory.CreateTempSubdirectory("TordaVik").FullName;
+            // BepInEx loads the plug-in before the game's scene wakes up.
+            Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            new ZDOMan(1L);
+            new ZRoutedRpc();
+            WorldGenerator.instance = new WorldGenerator();
+            // The game's main object wakes once its lists are filled, as a loaded scene does.
+            _game = new GameObject("_GameMain");
+            _game.SetActive(false);
+            _game.AddComponent<ZNet>();
+            _game.AddComponent<ZoneSystem>();
+            _game.AddComponent<EnvMan>();
+            var odb = _game.AddComponent<ObjectDB>();
+            var zs = _game.AddComponent<ZNetScene>();
+            Terminal = _game.AddComponent<Terminal>();
+            _game.AddComponent<Game>();
+            Templates(zs, odb);
+            _game.SetActive(true);
+            Terminal.InitTerminal();
+            Player = ZNetScene.instance.CreateObject(ZDOMan.instance.CreateNewZDO(new Vector3(0, 32, 0), "Player".GetStableHashCode())).GetComponent<Player>();
+            Runtime.Frame();
+        }
+
+        /// <summary>The game's own prefabs that the mod builds from, as plain boxes of their size.</summary>
+        static void Templates(ZNetScene zs, ObjectDB odb)
+        {
+            var holder = new GameObject("prefabs");
+            holder.SetActive(false);
+            GameObject Make(string name, Vector3 size, params Type[] parts)
+            {
+                var go = new GameObject(name, parts);
+                go.transform.SetParent(holder.transform, false);
+                if (size != Vector3.zero)
+                {
+                    var visual = new GameObject("visual");
+                    visual.transform.SetParent(go.transform, false);
+                    visual.transform.localPosition = new Vector3(0, size.y / 2, 0);
+                    var mesh = new Mesh { name = name, vertices = new[] { -size / 2, size / 2 } };
+                    mesh.RecalculateBounds();
+                    visual.AddComponent<MeshFilter>().sharedMesh = mesh;
+                    visual.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+                    visual.AddComponent<BoxCollider>().size = size;
+                }
+                zs.m_prefabs.Add(go);
+                return go;
+            }
+            GameObject Item(string name, int stack)
+            {
+                var go = Make(name, Vector3.zero, typeof(ZNetView), typeof(ItemDrop));
+                var shared = go.GetComponent<ItemDrop>().m_itemData.m_shared;
+                shared.m_name = "$item_" + name.ToLowerInvariant(); shared.m_maxStackSize = stack;
+                go.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = go;
+                odb.m_items.Add(go);
+                return go;
+            }
+            foreach (var name in new[] { "Wood", "Stone", "Resin", "LeatherScraps", "DeerHide" }) Item(name, 50);
+            Item("Coins", 999);
+            var hammer = Item("Hammer", 1);
+            hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
+            Make("trader_wagon_destructable", new Vector3(3, 3, 6), typeof(ZNetView), typeof(Piece), typeof(WearNTear));
+            Make("Cart", new Vector3(2, 1.5f, 3), typeof(ZNetView), typeof(Piece), typeof(Vagon));
+            foreach (var (name, size) in new[] { ("stone_floor_2x2", new Vector3(2, 0.5f, 2)), ("stone_wall_4x2", new Vector3(4, 2, 0.5f)),
+                ("wood_door", new Vector3(1.5f, 2, 0.2f)), ("wood_floor", new Vector3(2, 0.2f, 2)), ("cultivate", Vector3.zero),
+                ("piece_chest_wood", new Vector3(1.5f, 1, 1)), ("sign", new Vector3(1, 0.6f, 0.1f)) })
+                Make(name, size, typeof(ZNetView), typeof(Piece), typeof(WearNTear));
+            zs.GetPrefab("piece_chest_wood").AddComponent<Container>();
+            zs.GetPrefab("sign").AddComponent<Sign>();
+            var lox = Make("Lox", new Vector3(2, 2.5f, 4), typeof(ZNetView), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
+            lox.GetComponent<Tameable>().m_saddle = new GameObject("saddle", typeof(Sadle)).GetComponent<Sadle>();
+            lox.GetComponent<Tameable>().m_saddle.transform.SetParent(lox.transform, false);
+            Make("Haldor", new Vector3(1, 2, 1), typeof(Trader));
+            Make("Player", Vector3.zero, typeof(ZNetView), typeof(Player));
+        }
+
+        /// <summary>Runs one typed line; false on quit.</summary>
+        public bool Run(string line)
+        {
+            var a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0) return true;
+            switch (a[0])
+            {
+                case "quit": return false;
+                case "frames": Frames(a.Length > 1 ? int.Parse(a[1]) : 1); break;
+                case "set": Set(string.Join(" ", a.Skip(1).Take(a.Length - 2)), a[^1]); break;
+                case "sync": SynchronizationManager.RaiseSynchronized(true, null); break;
+                default:
+                    if (!Terminal.TryRunCommand(line)) System.Console.WriteLine("unknown: " + a[0]);
+                    break;
+            }
+            return true;
+        }
+
+        public void Frames(int n) { for (int i = 0; i < n; i++) Runtime.Frame(); }
+
+        /// <summary>Changes a setting by its key, in whatever section it stands.</summary>
+        public void Set(string key, string value)
+        {
+            Plugin.Config.Entries.First(e => e.Key == key).SetSerializedValue(value);
+        }
+
+        /// <summary>The game closes: the plug-in's OnDestroy runs.</summary>
+        public void Quit() => Object.DestroyImmediate(Plugin.gameObject);
+    }
+}
