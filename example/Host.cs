@@ -2,7 +2,6 @@
 // the stand-in world (one process as server and client, one local player, the game's prefabs the
 // mod builds from), adds Plugin so Awake and Start run, runs frames and takes typed lines.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -17,7 +16,6 @@ namespace TordaVik.Example
         public readonly Plugin Plugin;
         public readonly Player Player;
         public readonly Terminal Terminal;
-        readonly GameObject _game;
 
         public Host()
         {
@@ -29,17 +27,17 @@ namespace TordaVik.Example
             new ZRoutedRpc();
             WorldGenerator.instance = new WorldGenerator();
             // The game's main object wakes once its lists are filled, as a loaded scene does.
-            _game = new GameObject("_GameMain");
-            _game.SetActive(false);
-            _game.AddComponent<ZNet>();
-            _game.AddComponent<ZoneSystem>();
-            _game.AddComponent<EnvMan>();
-            var odb = _game.AddComponent<ObjectDB>();
-            var zs = _game.AddComponent<ZNetScene>();
-            Terminal = _game.AddComponent<Terminal>();
-            _game.AddComponent<Game>();
+            var game = new GameObject("_GameMain");
+            game.SetActive(false);
+            game.AddComponent<ZNet>();
+            game.AddComponent<ZoneSystem>();
+            game.AddComponent<EnvMan>();
+            var odb = game.AddComponent<ObjectDB>();
+            var zs = game.AddComponent<ZNetScene>();
+            Terminal = game.AddComponent<Terminal>();
+            game.AddComponent<Game>();
             Templates(zs, odb);
-            _game.SetActive(true);
+            game.SetActive(true);
             Terminal.InitTerminal();
             Player = ZNetScene.instance.CreateObject(ZDOMan.instance.CreateNewZDO(new Vector3(0, 32, 0), "Player".GetStableHashCode())).GetComponent<Player>();
             Runtime.Frame();

@@ -45,7 +45,7 @@ internal static class Prefabs
     internal static TrailerKind KindOf(int hash) => hash == PassengerHash ? TrailerKind.Passenger : hash == RepairHash ? TrailerKind.Repair : TrailerKind.Room;
     internal static int HashOf(TrailerKind kind) => kind == TrailerKind.Passenger ? PassengerHash : kind == TrailerKind.Repair ? RepairHash : TrailerHash;
     /// <summary>The scene the prefabs live in: the running one, else the one they were built in.</summary>
-    internal static ZNetScene Scene => ZNetScene.instance ?? _building;
+    internal static ZNetScene Scene => ZNetScene.instance != null ? ZNetScene.instance : _building;
 
     /// <summary>The passenger trailer: the trailer with benches.</summary>
     internal static GameObject Passenger;
@@ -184,7 +184,7 @@ internal static class Prefabs
     {
         // While RegisterPrefabs is running, the scene being built in is used when
         // ZNetScene.instance is still null.
-        var zs = ZNetScene.instance != null ? ZNetScene.instance : _building;
+        var zs = Scene;
         if (zs == null)
             return null;
         return Find(zs, name);
