@@ -2,6 +2,7 @@
 // the stand-in world (one process as server and client, one local player, the game's prefabs the
 // mod builds from), adds Plugin so Awake and Start run, runs frames and takes typed lines.
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -50,8 +51,11 @@ namespace TordaVik.Example
             holder.SetActive(false);
             GameObject Make(string name, Vector3 size, params Type[] parts)
             {
-                var go = new GameObject(name, parts);
+                // Parts are added under the inactive holder, so no template wakes as a live object.
+                var go = new GameObject(name);
                 go.transform.SetParent(holder.transform, false);
+                foreach (var part in parts) go.AddComponent(part);
+                if (go.GetComponent<ZNetView>() is ZNetView view) view.m_persistent = true;
                 if (size != Vector3.zero)
                 {
                     var visual = new GameObject("visual");
@@ -78,13 +82,13 @@ namespace TordaVik.Example
             foreach (var name in new[] { "Wood", "Stone", "Resin", "LeatherScraps", "DeerHide" }) Item(name, 50);
             Item("Coins", 999);
             var hammer = Item("Hammer", 1);
-            hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
+            var table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
             Make("trader_wagon_destructable", new Vector3(3, 3, 6), typeof(ZNetView), typeof(Piece), typeof(WearNTear));
             Make("Cart", new Vector3(2, 1.5f, 3), typeof(ZNetView), typeof(Piece), typeof(Vagon));
             foreach (var (name, size) in new[] { ("stone_floor_2x2", new Vector3(2, 0.5f, 2)), ("stone_wall_4x2", new Vector3(4, 2, 0.5f)),
                 ("wood_door", new Vector3(1.5f, 2, 0.2f)), ("wood_floor", new Vector3(2, 0.2f, 2)), ("cultivate", Vector3.zero),
                 ("piece_chest_wood", new Vector3(1.5f, 1, 1)), ("sign", new Vector3(1, 0.6f, 0.1f)) })
-                Make(name, size, typeof(ZNetView), typeof(Piece), typeof(WearNTear));
+                table.m_pieces.Add(Make(name, size, typeof(ZNetView), typeof(Piece), typeof(WearNTear)));
             zs.GetPrefab("piece_chest_wood").AddComponent<Container>();
             zs.GetPrefab("sign").AddComponent<Sign>();
             var lox = Make("Lox", new Vector3(2, 2.5f, 4), typeof(ZNetView), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
@@ -105,11 +109,69 @@ namespace TordaVik.Example
                 case "frames": Frames(a.Length > 1 ? int.Parse(a[1]) : 1); break;
                 case "set": Set(string.Join(" ", a.Skip(1).Take(a.Length - 2)), a[^1]); break;
                 case "sync": SynchronizationManager.RaiseSynchronized(true, null); break;
+                case "walk": Player.transform.position = At(a, 1); break;
+                case "where": Say("at " + Player.transform.position); break;
+                case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); break;
+                case "place": Place(a[1], At(a, 2)); break;
+                case "use": Use(a[1], a.Contains("alt")); break;
+                case "hover": Say(Nearest<Hoverable>(a[1])?.GetHoverText() ?? "nothing here called " + a[1]); break;
+                case "text": TextInput.instance.Pending?.SetText(string.Join(" ", a.Skip(1))); break;
+                case "remove": Remove(a[1]); break;
                 default:
                     if (!Terminal.TryRunCommand(line)) System.Console.WriteLine("unknown: " + a[0]);
                     break;
             }
             return true;
+        }
+
+        static void Say(string text) => System.Console.WriteLine(text);
+        static Vector3 At(string[] a, int i) => new Vector3(float.Parse(a[i], CultureInfo.InvariantCulture), float.Parse(a[i + 1], CultureInfo.InvariantCulture), float.Parse(a[i + 2], CultureInfo.InvariantCulture));
+
+        /// <summary>The nearest live object called by this (prefab) name that has the part.</summary>
+        public T Nearest<T>(string name) where T : class => Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
+            .Where(b => b is T && Utils.GetPrefabName(b.gameObject) == name)
+            .OrderBy(b => Vector3.Distance(b.transform.position, Player.transform.position)).FirstOrDefault() as T;
+
+        public void Give(string item, int count)
+        {
+            var data = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.Clone();
+            data.m_stack = count;
+            Player.GetInventory().AddItem(data);
+        }
+
+        /// <summary>Builds a piece of the hammer's table where the player looks, as a click in build mode does.</summary>
+        public void Place(string name, Vector3 point)
+        {
+            var table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            Player.Selected = table.m_pieces.FirstOrDefault(p => p.name == name)?.GetComponent<Piece>();
+            if (Player.Selected == null) { Say("the hammer has no " + name); return; }
+            Player.PlaceMode = true;
+            Player.LookPoint = point;
+            Player.Placed = null;
+            Player.UpdatePlacement(true, Time.deltaTime);
+            // The hammer is put away: build mode ends and the ghost goes.
+            Player.PlaceMode = false;
+            Player.Selected = null;
+            Player.UpdatePlacementGhost(false);
+            Say(Player.Placed != null ? "placed " + name + " at " + point : "can't place " + name + " there");
+        }
+
+        /// <summary>Presses use (alt: with the alternative key held) on the nearest object of that name.</summary>
+        public void Use(string name, bool alt)
+        {
+            var target = Nearest<Interactable>(name);
+            if (target == null) Say("nothing here called " + name);
+            else target.Interact(Player, false, alt);
+        }
+
+        /// <summary>Takes a piece down with the hammer, when the game allows it.</summary>
+        public void Remove(string name)
+        {
+            var piece = Nearest<Piece>(name);
+            if (piece == null) { Say("nothing here called " + name); return; }
+            if (!Player.CheckCanRemovePiece(piece)) { Say("can't remove " + name); return; }
+            ZNetScene.instance.Destroy(piece.gameObject);
+            Say("removed " + name);
         }
 
         public void Frames(int n) { for (int i = 0; i < n; i++) Runtime.Frame(); }

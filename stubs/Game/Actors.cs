@@ -100,14 +100,15 @@ public class Player : Humanoid
     public bool CheckCanRemovePiece(Piece piece) => piece.m_canBeRemoved;
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport) { transform.position = pos; transform.rotation = rot; return true; }
     public GameObject m_placementGhost;
-    public int m_placementStatus;
+    public enum PlacementStatus { Valid, Invalid }
+    public PlacementStatus m_placementStatus;
     /// <summary>Moves the ghost of the selected piece to where the player looks (the point the host set).</summary>
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
         if (Selected == null) { if (m_placementGhost) Object.Destroy(m_placementGhost); m_placementGhost = null; return; }
-        if (m_placementGhost == null || m_placementGhost.name != Selected.name) { if (m_placementGhost) Object.Destroy(m_placementGhost); m_placementGhost = Object.Instantiate(Selected.gameObject); m_placementGhost.name = Selected.name; }
+        if (m_placementGhost == null || m_placementGhost.name != Selected.name) { if (m_placementGhost) Object.Destroy(m_placementGhost); ZNetView.m_forceDisableInit = true; m_placementGhost = Object.Instantiate(Selected.gameObject); ZNetView.m_forceDisableInit = false; m_placementGhost.name = Selected.name; }
         m_placementGhost.transform.position = LookPoint;
-        m_placementStatus = 0;
+        m_placementStatus = PlacementStatus.Valid;
     }
     public Vector3 LookPoint;
     /// <summary>What the build ray hits: the host's look point, on the ground.</summary>
@@ -119,9 +120,10 @@ public class Player : Humanoid
     /// <summary>Places the selected piece where the ghost is, when the status allows it.</summary>
     public bool TryPlacePiece(Piece piece)
     {
-        if (m_placementStatus != 0 || m_placementGhost == null) return false;
+        if (m_placementStatus != PlacementStatus.Valid || m_placementGhost == null) return false;
         if (!HaveRequirements(piece, RequirementMode.CanBuild)) return false;
         var go = Object.Instantiate(piece.gameObject, m_placementGhost.transform.position, m_placementGhost.transform.rotation);
+        go.GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, PlayerID);
         if (!NoCost && piece.m_resources != null) ConsumeResources(piece.m_resources, 0);
         Placed = go;
         return true;
@@ -228,7 +230,7 @@ public class Minimap : MonoBehaviour
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1 }
     public class PinData { public string m_name; public PinType m_type; public Vector3 m_pos; public Sprite m_icon; public bool m_save; }
     public static Minimap instance;
-    public readonly List<PinData> m_pins = new List<PinData>();
+    public readonly List<PinData> m_pins = new List<PinData>(), m_playerPins = new List<PinData>();
     void Awake() { instance = this; }
     void Update() { UpdatePlayerPins(Time.deltaTime); UpdatePins(); }
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, Splatform.PlatformUserID author)

@@ -251,6 +251,8 @@ public class ZRoutedRpc
 public class ZNetView : MonoBehaviour
 {
     public static long Everybody => 0L;
+    /// <summary>Set while a placement ghost is made: its view gets no ZDO.</summary>
+    public static bool m_forceDisableInit;
     public bool m_persistent, m_distant;
     public ZDO.ObjectType m_type;
     internal ZDO m_zdo;
@@ -264,7 +266,7 @@ public class ZNetView : MonoBehaviour
     public void InvokeRPC(string method, params object[] args) => InvokeRPC(Everybody, method, args);
     void Awake()
     {
-        if (m_zdo == null && ZDOMan.instance != null && ZNetScene.instance != null && !ZNetScene.instance.m_loading)
+        if (m_zdo == null && !m_forceDisableInit && ZDOMan.instance != null && ZNetScene.instance != null && !ZNetScene.instance.m_loading)
         {
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
             m_zdo.SetRotation(transform.rotation); m_zdo.Persistent = m_persistent; m_zdo.Type = m_type; m_zdo.Created = true;

@@ -127,10 +127,15 @@ public struct LocationInstance { public Vector3 m_position; }
 public class WorldGenerator
 {
     public static WorldGenerator instance;
-    public float GroundHeight = 32f;
+    /// <summary>An island of flat land: the areas' biomes inside IslandRadius, deep ocean beyond it.</summary>
+    public float GroundHeight = 32f, OceanFloor = -60f, IslandRadius = 1500f;
     public readonly List<(Vector3 center, float radius, Heightmap.Biome biome)> Areas = new List<(Vector3, float, Heightmap.Biome)>();
-    public float GetHeight(float x, float z) => GroundHeight;
-    public Heightmap.Biome GetBiome(Vector3 p) { foreach (var a in Areas) if ((a.center - p).magnitude <= a.radius) return a.biome; return Heightmap.Biome.Meadows; }
+    public float GetHeight(float x, float z) => GetBiome(x, z) == Heightmap.Biome.Ocean ? OceanFloor : GroundHeight;
+    public Heightmap.Biome GetBiome(Vector3 p)
+    {
+        foreach (var a in Areas) if ((a.center - p).magnitude <= a.radius) return a.biome;
+        return new Vector2(p.x, p.z).magnitude > IslandRadius ? Heightmap.Biome.Ocean : Heightmap.Biome.Meadows;
+    }
     public Heightmap.Biome GetBiome(float x, float z, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => GetBiome(new Vector3(x, 0, z));
 }
 
