@@ -91,11 +91,11 @@ namespace TordaVik.Example
                 table.m_pieces.Add(Make(name, size, typeof(ZNetView), typeof(Piece), typeof(WearNTear)));
             zs.GetPrefab("piece_chest_wood").AddComponent<Container>();
             zs.GetPrefab("sign").AddComponent<Sign>();
-            var lox = Make("Lox", new Vector3(2, 2.5f, 4), typeof(ZNetView), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
+            var lox = Make("Lox", new Vector3(2, 2.5f, 4), typeof(ZNetView), typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
             lox.GetComponent<Tameable>().m_saddle = new GameObject("saddle", typeof(Sadle)).GetComponent<Sadle>();
             lox.GetComponent<Tameable>().m_saddle.transform.SetParent(lox.transform, false);
             Make("Haldor", new Vector3(1, 2, 1), typeof(Trader));
-            Make("Player", Vector3.zero, typeof(ZNetView), typeof(Player));
+            Make("Player", Vector3.zero, typeof(ZNetView), typeof(ZSyncTransform), typeof(Player));
         }
 
         /// <summary>Runs one typed line; false on quit.</summary>
@@ -113,7 +113,7 @@ namespace TordaVik.Example
                 case "where": Say("at " + Player.transform.position); break;
                 case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); break;
                 case "place": Place(a[1], At(a, 2)); break;
-                case "use": Use(a[1], a.Contains("alt")); break;
+                case "use": Use(a[1], a.Contains("alt"), a.Contains("crouch")); break;
                 case "hover": Say(Nearest<Hoverable>(a[1])?.GetHoverText() ?? "nothing here called " + a[1]); break;
                 case "text": TextInput.instance.Pending?.SetText(string.Join(" ", a.Skip(1))); break;
                 case "remove": Remove(a[1]); break;
@@ -156,12 +156,14 @@ namespace TordaVik.Example
             Say(Player.Placed != null ? "placed " + name + " at " + point : "can't place " + name + " there");
         }
 
-        /// <summary>Presses use (alt: with the alternative key held) on the nearest object of that name.</summary>
-        public void Use(string name, bool alt)
+        /// <summary>Presses use (alt: with the alternative key held; crouch: while crouching) on the nearest object of that name.</summary>
+        public void Use(string name, bool alt, bool crouch = false)
         {
             var target = Nearest<Interactable>(name);
-            if (target == null) Say("nothing here called " + name);
-            else target.Interact(Player, false, alt);
+            if (target == null) { Say("nothing here called " + name); return; }
+            if (crouch) ZInput.Held.Add("Crouch");
+            try { target.Interact(Player, false, alt); }
+            finally { ZInput.Held.Remove("Crouch"); }
         }
 
         /// <summary>Takes a piece down with the hammer, when the game allows it.</summary>

@@ -266,7 +266,9 @@ public class ZNetView : MonoBehaviour
     public void InvokeRPC(string method, params object[] args) => InvokeRPC(Everybody, method, args);
     void Awake()
     {
-        if (m_zdo == null && !m_forceDisableInit && ZDOMan.instance != null && ZNetScene.instance != null && !ZNetScene.instance.m_loading)
+        // An object made for a ZDO takes it over at once, so the other parts' Awake see it.
+        if (m_zdo == null && ZNetScene.instance?.m_initZDO is ZDO init) { m_zdo = init; ZNetScene.instance.m_initZDO = null; }
+        else if (m_zdo == null && !m_forceDisableInit && ZDOMan.instance != null && ZNetScene.instance != null)
         {
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
             m_zdo.SetRotation(transform.rotation); m_zdo.Persistent = m_persistent; m_zdo.Type = m_type; m_zdo.Created = true;
@@ -282,7 +284,7 @@ public class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     internal readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
-    internal bool m_loading;
+    internal ZDO m_initZDO;
     void Awake() { instance = this; }
     public GameObject GetPrefab(string name) => m_prefabs.FirstOrDefault(p => p != null && p.name == name);
     public GameObject GetPrefab(int hash) => m_prefabs.FirstOrDefault(p => p != null && p.name.GetStableHashCode() == hash);
@@ -299,7 +301,7 @@ public class ZNetScene : MonoBehaviour
     {
         var prefab = GetPrefab(z.GetPrefab());
         if (prefab == null) return null;
-        m_loading = true;
+        m_initZDO = z;
         try
         {
             var go = Object.Instantiate(prefab, z.GetPosition(), z.GetRotation());
@@ -308,17 +310,31 @@ public class ZNetScene : MonoBehaviour
             z.Created = true;
             return go;
         }
-        finally { m_loading = false; }
+        finally { m_initZDO = null; }
     }
     public void OnZDODestroyed(ZDO zdo)
     {
         if (m_instances.TryGetValue(zdo, out var nv)) { m_instances.Remove(zdo); if (nv) Object.Destroy(nv.gameObject); }
     }
-    /// <summary>Drops the objects whose ZDO left the active area; what is kept is the mod's affair.</summary>
+    /// <summary>Each frame the objects of the ZDOs in the local player's active area are made, and
+    /// those of the others dropped.</summary>
+    void Update()
+    {
+        if (Player.m_localPlayer == null || ZDOMan.instance == null) return;
+        var here = ZoneSystem.GetZone(Player.m_localPlayer.transform.position);
+        // The local player's own object always stays, wherever its ZDO last was.
+        var near = ZDOMan.instance.All.Where(z => InActiveArea(z.GetSector(), here) || z == Player.m_localPlayer.m_nview?.GetZDO()).ToList();
+        foreach (var z in near) if (!z.Created) CreateObject(z);
+        RemoveObjects(near, new List<ZDO>());
+    }
+    /// <summary>Marks the ZDOs in the area with this frame's mark and drops the objects of every
+    /// ZDO without it; whatever else carries the mark (the mod's doing) is kept.</summary>
     public void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
+        byte mark = (byte)(Time.frameCount & 0xFF);
+        foreach (var z in currentNearObjects.Concat(currentDistantObjects)) z.TempRemoveEarmark = mark;
         foreach (var kv in m_instances.ToList())
-            if (!currentNearObjects.Contains(kv.Key) && !currentDistantObjects.Contains(kv.Key)) { m_instances.Remove(kv.Key); if (kv.Value) Object.Destroy(kv.Value.gameObject); kv.Key.Created = false; }
+            if (kv.Key.TempRemoveEarmark != mark) { m_instances.Remove(kv.Key); if (kv.Value) Object.Destroy(kv.Value.gameObject); kv.Key.Created = false; }
     }
     public static bool InActiveArea(Vector2s zone, Vector2s refZone) => Math.Abs(zone.x - refZone.x) <= ZoneSystem.ActiveArea && Math.Abs(zone.y - refZone.y) <= ZoneSystem.ActiveArea;
     public static bool InActiveArea(Vector3 pos, Vector3 refPos) => InActiveArea(ZoneSystem.GetZone(pos), ZoneSystem.GetZone(refPos));
@@ -333,4 +349,15 @@ public class ZSyncAnimation : MonoBehaviour
     public float GetFloat(int hash) => _floats.TryGetValue(hash, out var v) ? v : 0f;
 }
 
-public class ZSyncTransform : MonoBehaviour { public bool m_syncPosition = true, m_syncRotation = true, m_syncBodyVelocity, m_characterParentSync; }
+public class ZSyncTransform : MonoBehaviour
+{
+    public bool m_syncPosition = true, m_syncRotation = true, m_syncBodyVelocity, m_characterParentSync;
+    /// <summary>The owner writes where the object stands into its ZDO, as the game sends it to the others.</summary>
+    void LateUpdate()
+    {
+        var view = GetComponent<ZNetView>();
+        if (view == null || !view.IsOwner()) return;
+        if (m_syncPosition) view.GetZDO().SetPosition(transform.position);
+        if (m_syncRotation) view.GetZDO().SetRotation(transform.rotation);
+    }
+}

@@ -10,17 +10,18 @@ using Xunit;
 
 public class WagonTests
 {
-    /// <summary>A host whose player has built a wagon at (5, 32, 5) and waited for its pocket.</summary>
-    internal static Host WithWagon()
+    /// <summary>A host whose player has built a wagon at (5, 32, 5), waited for its pocket and then typed the lines.</summary>
+    internal static Host WithWagon(params string[] lines)
     {
         ManualLogSource.Lines.Clear();
         var host = new Host();
-        foreach (var line in new[] { "give Wood 20", "give Stone 10", "give LeatherScraps 6", "give DeerHide 4", "give Resin 4", "place LV_VarcisWagon 5 32 5", "frames 60" })
+        foreach (var line in new[] { "give Wood 300", "give Stone 100", "give LeatherScraps 60", "give DeerHide 40", "give Resin 40", "place LV_VarcisWagon 5 32 5", "frames 60" }.Concat(lines))
             host.Run(line);
         return host;
     }
 
-    static ZDO Wagon => VarcisWagon.All.Single().ZdoPublic;
+    internal static ZDO[] Wagons => ZDOMan.instance.All.Where(z => z.GetPrefab() == Prefabs.WagonHash).ToArray();
+    static ZDO Wagon => Wagons.Single();
 
     [Fact]
     public void PlacedWagonGetsAPocketItsDoorTakesThePlayerInAndTheExitBackOut()
@@ -78,14 +79,15 @@ public class WagonTests
         host.Run("use LV_VarcisWagon");
         var inside = host.Player.transform.position;
         host.Place("LV_VarcisWagon", inside);
-        Assert.Single(VarcisWagon.All);
+        Assert.Single(Wagons);
         host.Place("wood_floor", inside + new Vector3(4, -0.6f, 0));
         host.Run("frames 200");
         host.Run("varcis_exit");
+        host.Run("frames 1");
 
         host.Run("remove LV_VarcisWagon");
         Assert.Contains(host.Player.Messages, m => m.StartsWith("Can't deconstruct: this varcis's interior isn't empty (1 object(s), 1 built piece(s))"));
-        Assert.Single(VarcisWagon.All);
+        Assert.Single(Wagons);
         host.Quit();
     }
 }
