@@ -36,6 +36,7 @@ namespace TordaVik.Example
             var odb = game.AddComponent<ObjectDB>();
             var zs = game.AddComponent<ZNetScene>();
             Terminal = game.AddComponent<Terminal>();
+            game.AddComponent<StoreGui>();
             game.AddComponent<Game>();
             Templates(zs, odb);
             game.SetActive(true);
@@ -88,7 +89,11 @@ namespace TordaVik.Example
             foreach (var (name, size) in new[] { ("stone_floor_2x2", new Vector3(2, 0.5f, 2)), ("stone_wall_4x2", new Vector3(4, 2, 0.5f)),
                 ("wood_door", new Vector3(1.5f, 2, 0.2f)), ("wood_floor", new Vector3(2, 0.2f, 2)), ("cultivate", Vector3.zero),
                 ("piece_chest_wood", new Vector3(1.5f, 1, 1)), ("sign", new Vector3(1, 0.6f, 0.1f)) })
-                table.m_pieces.Add(Make(name, size, typeof(ZNetView), typeof(Piece), typeof(WearNTear)));
+            {
+                var piece = Make(name, size, typeof(ZNetView), typeof(Piece), typeof(WearNTear));
+                piece.GetComponent<Piece>().m_name = name.Replace('_', ' ');
+                table.m_pieces.Add(piece);
+            }
             zs.GetPrefab("piece_chest_wood").AddComponent<Container>();
             zs.GetPrefab("sign").AddComponent<Sign>();
             var lox = Make("Lox", new Vector3(2, 2.5f, 4), typeof(ZNetView), typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
@@ -117,6 +122,11 @@ namespace TordaVik.Example
                 case "hover": Say(Nearest<Hoverable>(a[1])?.GetHoverText() ?? "nothing here called " + a[1]); break;
                 case "text": TextInput.instance.Pending?.SetText(string.Join(" ", a.Skip(1))); break;
                 case "remove": Remove(a[1]); break;
+                case "drop": Drop(a[1], At(a, 2)); break;
+                case "items": Say(string.Join(", ", Player.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " " + i.m_stack))); break;
+                case "useitem": UseItem(a[1]); break;
+                case "teleport": Say(Player.TeleportTo(At(a, 1), Player.transform.rotation, true) ? "at " + Player.transform.position : "still at " + Player.transform.position); break;
+                case "buy": Buy(a[1]); break;
                 default:
                     if (!Terminal.TryRunCommand(line)) System.Console.WriteLine("unknown: " + a[0]);
                     break;
@@ -174,6 +184,38 @@ namespace TordaVik.Example
             if (!Player.CheckCanRemovePiece(piece)) { Say("can't remove " + name); return; }
             ZNetScene.instance.Destroy(piece.gameObject);
             Say("removed " + name);
+        }
+
+        ItemDrop.ItemData Carried(string name)
+        {
+            var item = Player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == name);
+            if (item == null) Say("no " + name + " in the inventory");
+            return item;
+        }
+
+        /// <summary>Uses the first inventory item of that prefab name, as a click in the inventory does.</summary>
+        public void UseItem(string name)
+        {
+            if (Carried(name) is { } item) Player.UseItem(Player.GetInventory(), item, true);
+        }
+
+        /// <summary>Drops one of that item from the inventory at a point.</summary>
+        public void Drop(string name, Vector3 at)
+        {
+            if (Carried(name) is not { } item) return;
+            ItemDrop.DropItem(item, 1, at, Quaternion.identity);
+            if (--item.m_stack <= 0) Player.GetInventory().RemoveItem(item);
+        }
+
+        /// <summary>Buys an item from Haldor's stock at the trader's window.</summary>
+        public void Buy(string name)
+        {
+            var trader = ZNetScene.instance.GetPrefab("Haldor").GetComponent<Trader>();
+            var trade = trader.m_items.FirstOrDefault(t => t.m_prefab.name == name);
+            if (trade == null) { Say("Haldor sells no " + name); return; }
+            StoreGui.instance.m_trader = trader;
+            StoreGui.instance.Select(trade);
+            StoreGui.instance.Buy();
         }
 
         public void Frames(int n) { for (int i = 0; i < n; i++) Runtime.Frame(); }

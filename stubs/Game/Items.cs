@@ -42,7 +42,15 @@ public class ItemDrop : MonoBehaviour
         var d = go.GetComponent<ItemDrop>() ?? go.AddComponent<ItemDrop>();
         d.m_itemData = item.Clone(); d.m_itemData.m_stack = amount;
         go.transform.position = position;
+        var z = go.GetComponent<ZNetView>()?.GetZDO();
+        if (z != null) { z.Set("stack", amount); z.Set("dataCount", item.m_customData.Count); int n = 0; foreach (var kv in item.m_customData) { z.Set("data" + n, kv.Key); z.Set("data_" + n++, kv.Value); } }
         return d;
+    }
+    /// <summary>Reads back what DropItem saved on the dropped item's ZDO.</summary>
+    public static void LoadFromZDO(ItemData item, ZDO z, int unused)
+    {
+        item.m_stack = z.GetInt("stack", item.m_stack);
+        for (int n = 0; n < z.GetInt("dataCount"); n++) item.m_customData[z.GetString("data" + n)] = z.GetString("data_" + n);
     }
 }
 
@@ -293,11 +301,14 @@ public class StoreGui : MonoBehaviour
     public Trader m_trader;
     void Awake() { instance = this; }
     public void Select(Trader.TradeItem item) => m_selectedItem = item;
-    /// <summary>Puts the selected trade item into the local player's inventory.</summary>
+    /// <summary>Puts the selected trade item into the local player's inventory for its price in coins.</summary>
     void BuySelectedItem()
     {
         var p = Player.m_localPlayer;
         if (m_selectedItem == null || p == null) return;
+        string coins = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        if (p.GetInventory().CountItems(coins) < m_selectedItem.m_price) { p.Message(MessageHud.MessageType.Center, "$msg_notenoughcoins"); return; }
+        p.GetInventory().RemoveItem(coins, m_selectedItem.m_price);
         var item = m_selectedItem.m_prefab.m_itemData.Clone();
         item.m_dropPrefab = m_selectedItem.m_prefab.gameObject; item.m_stack = m_selectedItem.m_stack;
         p.GetInventory().AddItem(item);

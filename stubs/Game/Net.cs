@@ -221,7 +221,9 @@ public class ZRoutedRpc
     readonly Dictionary<ZDOID, Dictionary<string, Action<long, object[]>>> _objects = new Dictionary<ZDOID, Dictionary<string, Action<long, object[]>>>();
     public ZRoutedRpc() { instance = this; }
 
-    void Add(string name, Delegate d) => _handlers[name] = (s, a) => d.DynamicInvoke(new object[] { s }.Concat(a).ToArray());
+    /// <summary>As the game's routed calls do, a handler reads the values it takes; more sent are ignored.</summary>
+    static Action<long, object[]> Call(Delegate d) => (s, a) => d.DynamicInvoke(new object[] { s }.Concat(a).Take(d.Method.GetParameters().Length).ToArray());
+    void Add(string name, Delegate d) => _handlers[name] = Call(d);
     public void Register(string name, Action<long> f) => Add(name, f);
     public void Register<A>(string name, Action<long, A> f) => Add(name, f);
     public void Register<A, B>(string name, Action<long, A, B> f) => Add(name, f);
@@ -231,7 +233,7 @@ public class ZRoutedRpc
     internal void RegisterObject(ZDOID id, string name, Delegate d)
     {
         if (!_objects.TryGetValue(id, out var map)) _objects[id] = map = new Dictionary<string, Action<long, object[]>>();
-        map[name] = (s, a) => d.DynamicInvoke(new object[] { s }.Concat(a).ToArray());
+        map[name] = Call(d);
     }
 
     /// <summary>Delivers the call in this process (server and client are one), with the local
