@@ -21,6 +21,8 @@ namespace TordaVik.Example
         public Host()
         {
             Runtime.Reset();
+            Heightmap.Cultivated.Clear();
+            TerrainOp.Done.Clear();
             BaseUnityPlugin.ConfigDirectory = Directory.CreateTempSubdirectory("TordaVik").FullName;
             // BepInEx loads the plug-in before the game's scene wakes up.
             Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
@@ -87,12 +89,32 @@ namespace TordaVik.Example
             Make("trader_wagon_destructable", new Vector3(3, 3, 6), typeof(ZNetView), typeof(Piece), typeof(WearNTear));
             Make("Cart", new Vector3(2, 1.5f, 3), typeof(ZNetView), typeof(Piece), typeof(Vagon));
             foreach (var (name, size) in new[] { ("stone_floor_2x2", new Vector3(2, 0.5f, 2)), ("stone_wall_4x2", new Vector3(4, 2, 0.5f)),
-                ("wood_door", new Vector3(1.5f, 2, 0.2f)), ("wood_floor", new Vector3(2, 0.2f, 2)), ("cultivate", Vector3.zero),
+                ("wood_door", new Vector3(1.5f, 2, 0.2f)), ("wood_floor", new Vector3(2, 0.2f, 2)),
                 ("piece_chest_wood", new Vector3(1.5f, 1, 1)), ("sign", new Vector3(1, 0.6f, 0.1f)) })
             {
                 var piece = Make(name, size, typeof(ZNetView), typeof(Piece), typeof(WearNTear));
                 piece.GetComponent<Piece>().m_name = name.Replace('_', ' ');
+                piece.transform.Find("visual").gameObject.layer = LayerMask.NameToLayer("piece");
                 table.m_pieces.Add(piece);
+            }
+            // The cultivator tills the ground and plants seeds, which grow into crops, and saplings, which grow into trees.
+            var cultivator = Item("Cultivator", 1);
+            var seeds = cultivator.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = cultivator.AddComponent<PieceTable>();
+            seeds.m_pieces.Add(Make("cultivate", Vector3.zero, typeof(Piece), typeof(TerrainOp)));
+            foreach (var (seed, grown, crop) in new[] { ("sapling_carrot", "Pickable_Carrot", "Carrot"), ("sapling_turnip", "Pickable_Turnip", "Turnip"), ("Beech_Sapling", "Beech1", null) })
+            {
+                var plant = Make(seed, new Vector3(0.4f, 0.4f, 0.4f), typeof(ZNetView), typeof(Piece), typeof(Plant));
+                // A sapling's collider sits on its root, where the grow-space test looks for the plant.
+                Object.DestroyImmediate(plant.GetComponentInChildren<BoxCollider>());
+                plant.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.4f);
+                plant.layer = LayerMask.NameToLayer("piece_nonsolid");
+                plant.GetComponent<Piece>().m_cultivatedGroundOnly = plant.GetComponent<Plant>().m_needCultivatedGround = crop != null;
+                plant.GetComponent<Plant>().m_biome = Heightmap.Biome.Meadows | Heightmap.Biome.Plains;
+                plant.GetComponent<Plant>().m_growRadius = 0.5f;
+                plant.GetComponent<Plant>().m_destroyIfCantGrow = true;
+                plant.GetComponent<Plant>().m_grownPrefabs = new[] { crop != null ? Make(grown, new Vector3(0.5f, 0.6f, 0.5f), typeof(ZNetView), typeof(Pickable)) : Make(grown, new Vector3(1, 8, 1), typeof(ZNetView), typeof(TreeBase)) };
+                if (crop != null) zs.GetPrefab(grown).GetComponent<Pickable>().m_itemPrefab = Item(crop, 50);
+                seeds.m_pieces.Add(plant);
             }
             zs.GetPrefab("piece_chest_wood").AddComponent<Container>();
             zs.GetPrefab("sign").AddComponent<Sign>();
@@ -115,7 +137,7 @@ namespace TordaVik.Example
                 case "set": Set(string.Join(" ", a.Skip(1).Take(a.Length - 2)), a[^1]); break;
                 case "sync": SynchronizationManager.RaiseSynchronized(true, null); break;
                 case "walk": Player.transform.position = At(a, 1); break;
-                case "where": Say("at " + Player.transform.position); break;
+                case "where": Say(a.Length == 1 ? "at " + Player.transform.position : Nearest<MonoBehaviour>(a[1]) is { } thing ? a[1] + " at " + thing.transform.position : "nothing here called " + a[1]); break;
                 case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); break;
                 case "place": Place(a[1], At(a, 2)); break;
                 case "use": Use(a[1], a.Contains("alt"), a.Contains("crouch")); break;
@@ -127,6 +149,7 @@ namespace TordaVik.Example
                 case "useitem": UseItem(a[1]); break;
                 case "teleport": Say(Player.TeleportTo(At(a, 1), Player.transform.rotation, true) ? "at " + Player.transform.position : "still at " + Player.transform.position); break;
                 case "buy": Buy(a[1]); break;
+                case "cover": Cover(a.Length > 1 ? a[1] : null); break;
                 default:
                     if (!Terminal.TryRunCommand(line)) System.Console.WriteLine("unknown: " + a[0]);
                     break;
@@ -152,9 +175,9 @@ namespace TordaVik.Example
         /// <summary>Builds a piece of the hammer's table where the player looks, as a click in build mode does.</summary>
         public void Place(string name, Vector3 point)
         {
-            var table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-            Player.Selected = table.m_pieces.FirstOrDefault(p => p.name == name)?.GetComponent<Piece>();
-            if (Player.Selected == null) { Say("the hammer has no " + name); return; }
+            var tables = new[] { "Hammer", "Cultivator" }.Select(tool => ObjectDB.instance.GetItemPrefab(tool).GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces);
+            Player.Selected = tables.SelectMany(t => t.m_pieces).FirstOrDefault(p => p.name == name)?.GetComponent<Piece>();
+            if (Player.Selected == null) { Say("neither the hammer nor the cultivator has " + name); return; }
             Player.PlaceMode = true;
             Player.LookPoint = point;
             Player.Placed = null;
@@ -163,7 +186,7 @@ namespace TordaVik.Example
             Player.PlaceMode = false;
             Player.Selected = null;
             Player.UpdatePlacementGhost(false);
-            Say(Player.Placed != null ? "placed " + name + " at " + point : "can't place " + name + " there");
+            Say(Player.Placed is not null ? "placed " + name + " at " + point : "can't place " + name + " there");
         }
 
         /// <summary>Presses use (alt: with the alternative key held; crouch: while crouching) on the nearest object of that name.</summary>
@@ -216,6 +239,14 @@ namespace TordaVik.Example
             StoreGui.instance.m_trader = trader;
             StoreGui.instance.Select(trade);
             StoreGui.instance.Buy();
+        }
+
+        /// <summary>The shelter, roof and weather where the player stands, or whether a piece has a roof against rain wear.</summary>
+        public void Cover(string piece)
+        {
+            if (piece != null) { Say(Nearest<WearNTear>(piece) is { } wear ? piece + (wear.HaveRoof() ? " has a roof" : " has no roof") : "nothing here called " + piece); return; }
+            global::Cover.GetCoverForPoint(Player.transform.position, out float cover, out bool roof);
+            Say("cover " + (cover * 100).ToString("0") + " %, " + (roof ? "under a roof" : "no roof") + ", weather " + (EnvMan.instance.Forced == "" ? "the world's" : EnvMan.instance.Forced));
         }
 
         public void Frames(int n) { for (int i = 0; i < n; i++) Runtime.Frame(); }

@@ -327,7 +327,7 @@ namespace TordaVik
             }
             else Plugin.Info("server-owned crop picking fix: off by config");
             Soil = new PatchSet("soil tile")
-                .Add(typeof(Player), "UpdatePlacementGhost", null, typeof(Patches.SoilPatches), null, "PlacementPostfix")
+                .Add(typeof(Player), "UpdatePlacementGhost", null, typeof(Patches.SoilPatches), "PlacementPrefix", "PlacementPostfix", null, "PlacementFinalizer")
                 .Add(typeof(Player), "PieceRayTest", null, typeof(Patches.SoilPatches))
                 .Add(typeof(Plant), "UpdateHealth", new[] { typeof(double) }, typeof(Patches.SoilPatches), "UpdateHealthPrefix", null, null, "UpdateHealthFinalizer")
                 .Add(typeof(Heightmap), "GetBiome", new[] { typeof(Vector3), typeof(float), typeof(bool) }, typeof(Patches.SoilPatches), null, "GetBiomePostfix")
@@ -342,6 +342,7 @@ namespace TordaVik
                 .Apply();
             Type CW = typeof(CropWatch);
             CropWatch_ = new PatchSet("crop watch (log crops that disappear inside a Varcis)")
+                .Add(typeof(ZNetScene), "Destroy", new[] { typeof(GameObject) }, CW, "DestroyPrefix")
                 .Add(typeof(ZNetScene), "OnZDODestroyed", new[] { typeof(ZDO) }, CW, "RemoteDestroyPrefix")
                 .Add(typeof(Plant), "Grow", null, CW, null, "GrowPostfix")
                 .Add(typeof(Pickable), "Awake", null, CW, null, "PickableAwakePostfix")

@@ -100,21 +100,25 @@ public class Player : Humanoid
     public bool CheckCanRemovePiece(Piece piece) => piece.m_canBeRemoved;
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport) { transform.position = pos; transform.rotation = rot; return true; }
     public GameObject m_placementGhost;
-    public enum PlacementStatus { Valid, Invalid }
+    public enum PlacementStatus { Valid, Invalid, WrongBiome = 8, NeedCultivated, NeedDirt }
     public PlacementStatus m_placementStatus;
-    /// <summary>Moves the ghost of the selected piece to where the player looks (the point the host set).</summary>
+    /// <summary>Moves the ghost of the selected piece to where the build ray hits and says whether the ground there suits it.</summary>
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
         if (Selected == null) { if (m_placementGhost) Object.Destroy(m_placementGhost); m_placementGhost = null; return; }
         if (m_placementGhost == null || m_placementGhost.name != Selected.name) { if (m_placementGhost) Object.Destroy(m_placementGhost); ZNetView.m_forceDisableInit = true; m_placementGhost = Object.Instantiate(Selected.gameObject); ZNetView.m_forceDisableInit = false; m_placementGhost.name = Selected.name; }
-        m_placementGhost.transform.position = LookPoint;
-        m_placementStatus = PlacementStatus.Valid;
+        if (!PieceRayTest(out var point, out _, out _, out var ground, out _, false)) { m_placementGhost.SetActive(false); m_placementStatus = PlacementStatus.Invalid; return; }
+        m_placementGhost.SetActive(true);
+        m_placementGhost.transform.position = point;
+        var piece = m_placementGhost.GetComponent<Piece>();
+        m_placementStatus = piece.m_cultivatedGroundOnly && !ground.IsCultivated(point) ? PlacementStatus.NeedCultivated
+            : piece.m_onlyInBiome != Heightmap.Biome.None && (ground.GetBiome(point) & piece.m_onlyInBiome) == 0 ? PlacementStatus.WrongBiome : PlacementStatus.Valid;
     }
     public Vector3 LookPoint;
     /// <summary>What the build ray hits: the host's look point, on the ground.</summary>
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
     {
-        point = LookPoint; normal = Vector3.up; piece = null; heightmap = null; waterSurface = null;
+        point = LookPoint; normal = Vector3.up; piece = null; heightmap = Heightmap.FindHeightmap(point); waterSurface = null;
         return true;
     }
     /// <summary>Places the selected piece where the ghost is, when the status allows it.</summary>

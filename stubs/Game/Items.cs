@@ -182,34 +182,51 @@ public class Plant : MonoBehaviour
 {
     public enum Status { Healthy, NoSun, NotCultivated, WrongBiome, NoSpace, TooHot, TooCold }
     public string m_name = "";
-    public float m_growRadius = 1f, m_growRadiusVines;
+    public float m_growRadius = 1f, m_growRadiusVines, m_growTime = 10f;
     public bool m_needCultivatedGround = true, m_destroyIfCantGrow;
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     public GameObject[] m_grownPrefabs = new GameObject[0];
+    static int m_spaceMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid");
     Status m_status;
+    float m_planted = -1f, m_nextCheck;
     public Status GetStatus() => m_status;
-    /// <summary>Works out the status from the ground and the space around the plant.</summary>
+    /// <summary>Once a second: the health pass, and once the grow time is up, growth.</summary>
+    void Update()
+    {
+        var nv = GetComponent<ZNetView>();
+        if (nv == null || !nv.IsValid() || Time.time < m_nextCheck) return;
+        m_nextCheck = Time.time + 1f;
+        if (m_planted < 0f) m_planted = Time.time;
+        UpdateHealth(Time.time - m_planted);
+        if (Time.time - m_planted >= m_growTime) Grow();
+    }
+    /// <summary>Works out the status from the ground under the plant and the space around it.</summary>
     public void UpdateHealth(double timeSincePlanted)
     {
         var p = transform.position;
-        m_status = m_needCultivatedGround && !(Heightmap.Cultivated.Contains(new Vector2i(Mathf.FloorToInt(p.x), Mathf.FloorToInt(p.z)))) ? Status.NotCultivated
-            : (Heightmap.FindBiome(p) & m_biome) == 0 ? Status.WrongBiome
+        var ground = Heightmap.FindHeightmap(p);
+        m_status = m_needCultivatedGround && !ground.IsCultivated(p) ? Status.NotCultivated
+            : (ground.GetBiome(p) & m_biome) == 0 ? Status.WrongBiome
             : !HaveGrowSpace() ? Status.NoSpace : Status.Healthy;
     }
+    /// <summary>Nothing but the plant itself within its grow radius.</summary>
     bool HaveGrowSpace()
     {
         var hits = new Collider[8];
-        int n = Physics.OverlapSphereNonAlloc(transform.position, m_growRadius, hits);
-        for (int i = 0; i < n; i++) if (hits[i].GetComponentInParent<Plant>() is Plant o && o != this) return false;
+        int n = Physics.OverlapSphereNonAlloc(transform.position, m_growRadius, hits, m_spaceMask);
+        for (int i = 0; i < n; i++) if (!hits[i].transform.IsChildOf(transform)) return false;
         return true;
     }
-    /// <summary>Replaces the plant with its grown prefab.</summary>
+    /// <summary>Replaces the plant with its grown prefab; one that can't grow goes when m_destroyIfCantGrow says so.</summary>
     public GameObject Grow()
     {
-        if (m_status != Status.Healthy || m_grownPrefabs.Length == 0) return null;
+        if (m_status != Status.Healthy)
+        {
+            if (m_destroyIfCantGrow) ZNetScene.instance.Destroy(gameObject);
+            return null;
+        }
         var grown = Object.Instantiate(m_grownPrefabs[0], transform.position, transform.rotation);
-        var nv = GetComponent<ZNetView>();
-        if (nv != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject); else Object.Destroy(gameObject);
+        ZNetScene.instance.Destroy(gameObject);
         return grown;
     }
 }
@@ -218,17 +235,19 @@ public class Pickable : MonoBehaviour, Interactable, Hoverable
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
-    public bool Picked;
+    bool m_picked;
     public ZDOID PickedBy;
     void Awake() { }
-    public bool Interact(Humanoid character, bool repeat, bool alt) { if (Picked) return false; GetComponent<ZNetView>()?.InvokeRPC("RPC_Pick", 0); RPC_Pick(0, 0); return true; }
+    public bool Interact(Humanoid character, bool repeat, bool alt) { if (m_picked) return false; RPC_Pick(0, 0); return true; }
+    /// <summary>The crop drops its item and is gone.</summary>
     void RPC_Pick(long sender, int bonus)
     {
-        if (Picked) return;
-        Picked = true;
+        if (m_picked) return;
+        m_picked = true;
         // Who picked it: the local player, which a dedicated server doesn't have.
         PickedBy = Player.m_localPlayer.GetZDOID();
         if (m_itemPrefab != null) ItemDrop.DropItem(m_itemPrefab.GetComponent<ItemDrop>().m_itemData, m_amount, transform.position + Vector3.up * 0.2f, Quaternion.identity);
+        ZNetScene.instance.Destroy(gameObject);
     }
     public string GetHoverText() => m_itemPrefab != null ? m_itemPrefab.name : name;
     public string GetHoverName() => name;

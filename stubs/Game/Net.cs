@@ -121,11 +121,13 @@ public class ZDOMan
         return z;
     }
     public ZDO GetZDO(ZDOID id) => id.IsNone() ? null : _zdos.TryGetValue(id, out var z) ? z : null;
-    public void DestroyZDO(ZDO z)
+    /// <summary>Another part of the world destroys a ZDO: the scene drops its object.</summary>
+    public void DestroyZDO(ZDO z) { if (Forget(z)) ZNetScene.instance?.OnZDODestroyed(z); }
+    internal bool Forget(ZDO z)
     {
-        if (z == null || !_zdos.Remove(z.m_uid)) return;
+        if (z == null || !_zdos.Remove(z.m_uid)) return false;
         z.Valid = false;
-        ZNetScene.instance?.OnZDODestroyed(z);
+        return true;
     }
     public void ForceSendZDO(ZDOID id) { }
     public void FindSectorObjects(Vector2s sector, SimulationDistance dist, List<ZDO> into, List<ZDO> distant)
@@ -295,7 +297,7 @@ public class ZNetScene : MonoBehaviour
     public void Destroy(GameObject go)
     {
         var nv = go.GetComponent<ZNetView>();
-        if (nv != null && nv.GetZDO() != null) ZDOMan.instance.DestroyZDO(nv.GetZDO());
+        if (nv != null && nv.GetZDO() != null) { m_instances.Remove(nv.GetZDO()); ZDOMan.instance.Forget(nv.GetZDO()); }
         Object.Destroy(go);
     }
     /// <summary>Makes the object for a ZDO that has none yet.</summary>

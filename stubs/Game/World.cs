@@ -144,6 +144,9 @@ public class Heightmap : MonoBehaviour
     public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
     public static readonly HashSet<Vector2i> Cultivated = new HashSet<Vector2i>();
     public static Biome FindBiome(Vector3 p) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(p) : Biome.Meadows;
+    static Heightmap s_ground;
+    /// <summary>The ground under a point: one heightmap for the whole flat world.</summary>
+    public static Heightmap FindHeightmap(Vector3 point) => s_ground != null ? s_ground : s_ground = new GameObject("Heightmap").AddComponent<Heightmap>();
     public Biome GetBiome(Vector3 point, float oceanLevel = 30f, bool waterAlwaysOcean = false) => FindBiome(point);
     public bool IsCultivated(Vector3 worldPos) => Cultivated.Contains(new Vector2i(Mathf.FloorToInt(worldPos.x), Mathf.FloorToInt(worldPos.z)));
 }
@@ -176,12 +179,18 @@ public class StaticPhysics : MonoBehaviour
 public class TerrainOp : MonoBehaviour
 {
     public static readonly List<Vector3> Done = new List<Vector3>();
-    void Awake() { TerrainComp.DoOperation(transform.position); Object.Destroy(gameObject); }
+    // A placement ghost's copy does nothing.
+    void Awake() { if (ZNetView.m_forceDisableInit) return; TerrainComp.DoOperation(transform.position); Object.Destroy(gameObject); }
 }
 
+/// <summary>The stand-in's one terrain operation, the cultivator's: the ground within a metre turns cultivated.</summary>
 public class TerrainComp : MonoBehaviour
 {
-    public static void DoOperation(Vector3 pos) => TerrainOp.Done.Add(pos);
+    public static void DoOperation(Vector3 pos)
+    {
+        TerrainOp.Done.Add(pos);
+        for (int x = -1; x <= 1; x++) for (int z = -1; z <= 1; z++) Heightmap.Cultivated.Add(new Vector2i(Mathf.FloorToInt(pos.x) + x, Mathf.FloorToInt(pos.z) + z));
+    }
 }
 
 public class PrivateArea : MonoBehaviour
