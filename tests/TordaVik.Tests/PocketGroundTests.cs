@@ -22,6 +22,21 @@ public class PocketGroundTests
         Assert.Null(Named<Pickable>("Pickable_Carrot"));
         Assert.NotNull(Named<ItemDrop>("Carrot"));
         Assert.Contains(ManualLogSource.Lines, l => l.Contains("crop watch: removed pickable Pickable_Carrot"));
+        // A dedicated server has no local player, yet picks the crops it owns.
+        Player.m_localPlayer = null;
+        Named<Pickable>("Pickable_Turnip").Interact(host.Player, false, false);
+        Player.m_localPlayer = host.Player;
+        Assert.Null(Named<Pickable>("Pickable_Turnip"));
+        host.Quit();
+    }
+
+    [Fact]
+    public void TheBuildCursorOnTheSolidCeilingPlacesNothing()
+    {
+        var host = InsideWithSoil("place wood_floor -1350 2008 -1344");
+        Assert.Null(host.Player.Placed);
+        host.Run("place wood_floor -1350 2007 -1344");
+        Assert.NotNull(host.Player.Placed);
         host.Quit();
     }
 
