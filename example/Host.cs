@@ -116,7 +116,10 @@ namespace TordaVik.Example
                 if (crop != null) zs.GetPrefab(grown).GetComponent<Pickable>().m_itemPrefab = Item(crop, 50);
                 seeds.m_pieces.Add(plant);
             }
-            zs.GetPrefab("piece_chest_wood").AddComponent<Container>();
+            zs.GetPrefab("piece_chest_wood").AddComponent<Container>().m_privacy = Container.PrivacySetting.Public;
+            // Other mods' item drawer and pantry plate, which the intake fills first.
+            foreach (var (name, store) in new[] { ("piece_drawer", typeof(ItemDrawers.Game.DrawerComponent)), ("piece_pantry", typeof(TigerPlates.PantryCrate)) })
+                table.m_pieces.Add(Make(name, new Vector3(1, 1, 0.5f), typeof(ZNetView), typeof(Piece), store));
             zs.GetPrefab("sign").AddComponent<Sign>();
             var lox = Make("Lox", new Vector3(2, 2.5f, 4), typeof(ZNetView), typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
             lox.GetComponent<Tameable>().m_saddle = new GameObject("saddle", typeof(Sadle)).GetComponent<Sadle>();
@@ -149,6 +152,8 @@ namespace TordaVik.Example
                 case "useitem": UseItem(a[1]); break;
                 case "teleport": Say(Player.TeleportTo(At(a, 1), Player.transform.rotation, true) ? "at " + Player.transform.position : "still at " + Player.transform.position); break;
                 case "buy": Buy(a[1]); break;
+                case "put": Put(a[1], int.Parse(a[2]), a[3]); break;
+                case "contents": Contents(a[1]); break;
                 case "cover": Cover(a.Length > 1 ? a[1] : null); break;
                 default:
                     if (!Terminal.TryRunCommand(line)) System.Console.WriteLine("unknown: " + a[0]);
@@ -239,6 +244,28 @@ namespace TordaVik.Example
             StoreGui.instance.m_trader = trader;
             StoreGui.instance.Select(trade);
             StoreGui.instance.Buy();
+        }
+
+        /// <summary>Moves n of an item from the inventory into the nearest container, drawer or plate of that name.</summary>
+        public void Put(string item, int n, string into)
+        {
+            if (Carried(item) is not { } carried) return;
+            var store = Nearest<Stubs.LockedStore>(into);
+            var container = Nearest<Container>(into);
+            if (store == null && container == null) { Say("nothing here called " + into); return; }
+            int put = Math.Min(n, carried.m_stack);
+            if (store != null) put = store.Take(item, put);
+            else { var part = carried.Clone(); part.m_stack = put; if (!container.GetInventory().AddItem(part)) put = 0; }
+            if ((carried.m_stack -= put) <= 0) Player.GetInventory().RemoveItem(carried);
+            Say("put " + put + " " + item + " into " + into);
+        }
+
+        /// <summary>What the nearest container, drawer or plate of that name holds.</summary>
+        public void Contents(string name)
+        {
+            if (Nearest<Stubs.LockedStore>(name) is { } store) { Say(name + ": " + (store.Count > 0 ? store.Item + " " + store.Count : "empty")); return; }
+            var items = Nearest<Container>(name)?.GetInventory().GetAllItems();
+            Say(items == null ? "nothing here called " + name : name + ": " + (items.Count > 0 ? string.Join(", ", items.Select(i => i.m_dropPrefab.name + " " + i.m_stack)) : "empty"));
         }
 
         /// <summary>The shelter, roof and weather where the player stands, or whether a piece has a roof against rain wear.</summary>

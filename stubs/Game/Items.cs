@@ -269,8 +269,22 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     public EffectList m_openEffects = new EffectList(), m_closeEffects = new EffectList();
     Inventory m_inventory;
     public bool Opened;
+    byte[] m_saved = new byte[0];
     void Awake() { m_inventory = new Inventory(m_name, m_bkg, m_width, m_height); }
     public Inventory GetInventory() => m_inventory;
+    /// <summary>Keeps the inventory and its ZDO (the root object's, when overridden) alike: new data there is loaded, a change here is saved.</summary>
+    void Update()
+    {
+        var view = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponent<ZNetView>();
+        if (view == null || !view.IsValid()) return;
+        var stored = view.GetZDO().GetByteArray(ZDOVars.s_items) ?? new byte[0];
+        if (!stored.SequenceEqual(m_saved)) { m_inventory = new Inventory(m_name, m_bkg, m_width, m_height); if (stored.Length > 0) m_inventory.Load(new ZPackage(stored)); m_saved = stored; return; }
+        if (m_saved.Length == 0 && m_inventory.NrOfItems() == 0) return;
+        var pkg = new ZPackage();
+        m_inventory.Save(pkg);
+        var now = pkg.GetArray();
+        if (!now.SequenceEqual(m_saved)) { view.GetZDO().Set(ZDOVars.s_items, now); m_saved = now; }
+    }
     public string GetHoverText() => Localization.instance.Localize(m_name + (m_inventory != null && m_inventory.NrOfItems() == 0 ? " ( empty )" : "") + "\n[<color=yellow><b>$KEY_Use</b></color>] Open");
     public string GetHoverName() => m_name;
     public bool Interact(Humanoid character, bool hold, bool alt) { if (hold) return false; Opened = true; return true; }
