@@ -39,6 +39,7 @@ namespace TordaVik.Example
             var zs = game.AddComponent<ZNetScene>();
             Terminal = game.AddComponent<Terminal>();
             game.AddComponent<StoreGui>();
+            game.AddComponent<GameCamera>();
             game.AddComponent<Game>();
             Templates(zs, odb);
             game.SetActive(true);
@@ -86,7 +87,29 @@ namespace TordaVik.Example
             Item("Coins", 999);
             var hammer = Item("Hammer", 1);
             var table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
-            Make("trader_wagon_destructable", new Vector3(3, 3, 6), typeof(ZNetView), typeof(Piece), typeof(WearNTear));
+            // The trader's wagon model: a body on four wheels, the front ones at -z.
+            var model = Make("trader_wagon_destructable", new Vector3(3, 3, 6), typeof(ZNetView), typeof(Piece), typeof(WearNTear)).GetComponentInChildren<MeshFilter>();
+            model.transform.localPosition = Vector3.zero;
+            model.GetComponent<BoxCollider>().center = new Vector3(0, 1.5f, 0);
+            var points = new System.Collections.Generic.List<Vector3>();
+            var triangles = new System.Collections.Generic.List<int>();
+            foreach (var (center, size) in new[] { (new Vector3(0, 2, 0), new Vector3(3, 2, 6)), (new Vector3(-1.4f, 0.6f, -1.8f), new Vector3(0.2f, 1.2f, 1.2f)),
+                (new Vector3(1.4f, 0.6f, -1.8f), new Vector3(0.2f, 1.2f, 1.2f)), (new Vector3(-1.4f, 0.6f, 1.8f), new Vector3(0.2f, 1.2f, 1.2f)), (new Vector3(1.4f, 0.6f, 1.8f), new Vector3(0.2f, 1.2f, 1.2f)) })
+            {
+                int first = points.Count;
+                for (int corner = 0; corner < 8; corner++) points.Add(center + Vector3.Scale(size / 2, new Vector3((corner & 1) * 2 - 1, (corner >> 1 & 1) * 2 - 1, (corner >> 2) * 2 - 1)));
+                foreach (int corner in new[] { 0, 1, 3, 0, 3, 2, 4, 6, 7, 4, 7, 5, 0, 4, 5, 0, 5, 1, 2, 3, 7, 2, 7, 6, 0, 2, 6, 0, 6, 4, 1, 5, 7, 1, 7, 3 }) triangles.Add(first + corner);
+            }
+            model.sharedMesh.vertices = points.ToArray();
+            model.sharedMesh.triangles = triangles.ToArray();
+            model.sharedMesh.RecalculateBounds();
+            // Wild brush a lox can trample, a weak and a sturdy one.
+            foreach (var (name, health) in new[] { ("Bush01", 20f), ("Bush02_en", 200f) })
+            {
+                var brush = Make(name, new Vector3(1, 1.5f, 1), typeof(ZNetView), typeof(Destructible)).GetComponent<Destructible>();
+                brush.m_destructibleType = DestructibleType.Tree;
+                brush.m_health = health;
+            }
             Make("Cart", new Vector3(2, 1.5f, 3), typeof(ZNetView), typeof(Piece), typeof(Vagon));
             foreach (var (name, size) in new[] { ("stone_floor_2x2", new Vector3(2, 0.5f, 2)), ("stone_wall_4x2", new Vector3(4, 2, 0.5f)),
                 ("wood_door", new Vector3(1.5f, 2, 0.2f)), ("wood_floor", new Vector3(2, 0.2f, 2)),
@@ -124,6 +147,7 @@ namespace TordaVik.Example
             var lox = Make("Lox", new Vector3(2, 2.5f, 4), typeof(ZNetView), typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
             lox.GetComponent<Tameable>().m_saddle = new GameObject("saddle", typeof(Sadle)).GetComponent<Sadle>();
             lox.GetComponent<Tameable>().m_saddle.transform.SetParent(lox.transform, false);
+            lox.GetComponent<Tameable>().m_saddle.m_character = lox.GetComponent<Character>();
             Make("Haldor", new Vector3(1, 2, 1), typeof(Trader));
             Make("Player", Vector3.zero, typeof(ZNetView), typeof(ZSyncTransform), typeof(Player));
         }
@@ -140,7 +164,7 @@ namespace TordaVik.Example
                 case "set": Set(string.Join(" ", a.Skip(1).Take(a.Length - 2)), a[^1]); break;
                 case "sync": SynchronizationManager.RaiseSynchronized(true, null); break;
                 case "walk": Player.transform.position = At(a, 1); break;
-                case "where": Say(a.Length == 1 ? "at " + Player.transform.position : Nearest<MonoBehaviour>(a[1]) is { } thing ? a[1] + " at " + thing.transform.position : "nothing here called " + a[1]); break;
+                case "where": Say(a.Length == 1 ? "at " + Player.transform.position : Nearest<MonoBehaviour>(a[1]) is { } thing ? a[1] + " at " + thing.transform.position + ", facing " + thing.transform.eulerAngles.y.ToString("0", CultureInfo.InvariantCulture) + "°" : "nothing here called " + a[1]); break;
                 case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); break;
                 case "place": Place(a[1], At(a, 2)); break;
                 case "use": Use(a[1], a.Contains("alt"), a.Contains("crouch")); break;
@@ -152,6 +176,10 @@ namespace TordaVik.Example
                 case "useitem": UseItem(a[1]); break;
                 case "teleport": Say(Player.TeleportTo(At(a, 1), Player.transform.rotation, true) ? "at " + Player.transform.position : "still at " + Player.transform.position); break;
                 case "buy": Buy(a[1]); break;
+                case "hold": ZInput.Held.Add(a[1]); Frames(int.Parse(a[2])); ZInput.Held.Remove(a[1]); break;
+                case "dismount": Player.StopDoodadControl(); break;
+                case "spawn": ZNetScene.instance.CreateObject(ZDOMan.instance.CreateNewZDO(At(a, 2), a[1].GetStableHashCode())); break;
+                case "camera": Say("camera " + GameCamera.instance.m_distance.ToString("0.0", CultureInfo.InvariantCulture) + " m"); break;
                 case "put": Put(a[1], int.Parse(a[2]), a[3]); break;
                 case "contents": Contents(a[1]); break;
                 case "cover": Cover(a.Length > 1 ? a[1] : null); break;

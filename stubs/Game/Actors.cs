@@ -23,7 +23,7 @@ public class Character : MonoBehaviour
     public bool m_canSwim = true;
     public float m_speed = 4f, m_walkSpeed = 2f, m_runSpeed = 7f, m_turnSpeed = 300f, m_runTurnSpeed = 300f;
     public float Health = 100f;
-    protected Vector3 m_moveDir, m_lookDir;
+    protected Vector3 m_moveDir, m_lookDir, m_currentVel;
     protected bool m_run;
     public ZNetView m_nview;
     protected virtual void Awake() { m_nview = GetComponent<ZNetView>(); lock (s_characters) s_characters.Add(this); }
@@ -34,7 +34,14 @@ public class Character : MonoBehaviour
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) => m_lookDir = dir;
     public void SetRun(bool run) => m_run = run;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
-    public Vector3 GetVelocity() => GetComponent<Rigidbody>() is Rigidbody rb && rb ? rb.linearVelocity : Vector3.zero;
+    public Vector3 GetVelocity() => GetComponent<Rigidbody>() is Rigidbody rb && rb ? rb.linearVelocity : m_currentVel;
+    /// <summary>Turns toward the look direction at its turn speed and walks along the move direction at its speed.</summary>
+    protected virtual void FixedUpdate()
+    {
+        if (m_lookDir.sqrMagnitude > 0.01f) transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(m_lookDir), m_turnSpeed * Time.deltaTime);
+        m_currentVel = m_moveDir * (m_run ? m_runSpeed : m_speed);
+        transform.position += m_currentVel * Time.deltaTime;
+    }
     public float GetRadius() => 0.5f;
     public float GetHeight() => 1.8f;
     public bool InInterior() => transform.position.y > 3000f;
@@ -72,6 +79,8 @@ public class Player : Humanoid
     public Piece Selected;
     public IDoodadController Doodad;
     public IDoodadController GetDoodadController() => Doodad;
+    /// <summary>Gets off whatever the player controls.</summary>
+    public void StopDoodadControl() { if (Doodad is Sadle saddle) saddle.User = 0; Doodad = null; }
     public readonly List<string> Messages = new List<string>();
     public readonly Dictionary<Skills.SkillType, float> Skill = new Dictionary<Skills.SkillType, float>();
     protected override void Awake() { base.Awake(); lock (s_players) s_players.Add(this); if (m_localPlayer == null) m_localPlayer = this; }
@@ -154,6 +163,7 @@ public class MonsterAI : BaseAI
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
     public GameObject Follow;
     public bool UpdateAI(float dt) { if (Follow) MoveTowards(Follow.transform.position - transform.position, false); return true; }
+    void FixedUpdate() => UpdateAI(Time.deltaTime);
     public void SetFollowTarget(GameObject go) => Follow = go;
 }
 
@@ -180,9 +190,21 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
     public bool HaveValidUser() => User != 0;
     public bool Interact(Humanoid character, bool repeat, bool alternativeMode) { if (repeat) return false; User = (character as Player)?.GetPlayerID() ?? 0; if (character is Player p) p.Doodad = this; return true; }
     public void RPC_RemoveSaddle(long sender, Vector3 userPoint) => Object.Destroy(gameObject);
-    public string GetHoverText() => Localization.instance.Localize("Saddle");
+    public string GetHoverText() => Localization.instance.Localize("Saddle\n[<color=yellow><b>$KEY_Use</b></color>] Ride\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] Remove saddle");
     public string GetHoverName() => "Saddle";
-    public bool UpdateRiding(float dt) => HaveValidUser();
+    int m_speed;
+    /// <summary>The rider's keys: Forward walks, Left and Right turn; the rider sits on the saddle.</summary>
+    public bool UpdateRiding(float dt)
+    {
+        if (!HaveValidUser()) return false;
+        bool forward = ZInput.GetButton("Forward");
+        m_speed = forward ? 1 : 0;
+        float turn = (ZInput.GetButton("Right") ? 1f : 0f) - (ZInput.GetButton("Left") ? 1f : 0f);
+        m_character.SetLookDir(Quaternion.Euler(0f, turn * 45f, 0f) * m_character.transform.forward);
+        m_character.SetMoveDir(forward ? m_character.transform.forward : Vector3.zero);
+        if (Player.m_localPlayer != null && Player.m_localPlayer.GetDoodadController() == this) Player.m_localPlayer.transform.position = transform.position;
+        return true;
+    }
 }
 
 public class Chair : MonoBehaviour, Interactable
@@ -211,7 +233,8 @@ public class GameCamera : MonoBehaviour
     public float m_maxDistance = 6f, m_distance = 4f;
     void Awake() { instance = this; }
     void LateUpdate() => UpdateCamera(Time.deltaTime);
-    void UpdateCamera(float dt) { }
+    /// <summary>The camera stays within its maximum distance.</summary>
+    void UpdateCamera(float dt) => m_distance = Mathf.Min(m_distance, m_maxDistance);
     /// <summary>How far the camera may back off from the point before something is in the way.</summary>
     bool RayTestPoint(Vector3 point, Vector3 offset, Vector3 dir, float maxDist, out float distance)
     {
