@@ -83,7 +83,7 @@ namespace TordaVik.Example
                 odb.m_items.Add(go);
                 return go;
             }
-            foreach (var name in new[] { "Wood", "Stone", "Resin", "LeatherScraps", "DeerHide" }) Item(name, 50);
+            foreach (var name in new[] { "Wood", "Stone", "Resin", "LeatherScraps", "DeerHide", "Bronze" }) Item(name, 50);
             Item("Coins", 999);
             var hammer = Item("Hammer", 1);
             var table = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = hammer.AddComponent<PieceTable>();
@@ -139,6 +139,15 @@ namespace TordaVik.Example
                 if (crop != null) zs.GetPrefab(grown).GetComponent<Pickable>().m_itemPrefab = Item(crop, 50);
                 seeds.m_pieces.Add(plant);
             }
+            // Crafting stations, and two tools made (and so repaired) at the forge and at the black forge.
+            foreach (var (name, station) in new[] { ("forge", "$piece_forge"), ("piece_workbench", "$piece_workbench"), ("blackforge", "$piece_blackforge"), ("piece_magetable", "$piece_magetable") })
+            {
+                var piece = Make(name, new Vector3(2, 1.5f, 1), typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(CraftingStation));
+                piece.GetComponent<CraftingStation>().m_name = station;
+                table.m_pieces.Add(piece);
+            }
+            foreach (var (tool, station) in new[] { ("AxeBronze", "forge"), ("KnifeBlackMetal", "blackforge") })
+                odb.m_recipes.Add(new Recipe { m_item = Item(tool, 1).GetComponent<ItemDrop>(), m_craftingStation = zs.GetPrefab(station).GetComponent<CraftingStation>() });
             zs.GetPrefab("piece_chest_wood").AddComponent<Container>().m_privacy = Container.PrivacySetting.Public;
             // Other mods' item drawer and pantry plate, which the intake fills first.
             foreach (var (name, store) in new[] { ("piece_drawer", typeof(ItemDrawers.Game.DrawerComponent)), ("piece_pantry", typeof(TigerPlates.PantryCrate)) })
@@ -164,7 +173,7 @@ namespace TordaVik.Example
                 case "set": Set(string.Join(" ", a.Skip(1).Take(a.Length - 2)), a[^1]); break;
                 case "sync": SynchronizationManager.RaiseSynchronized(true, null); break;
                 case "walk": Player.transform.position = At(a, 1); break;
-                case "where": Say(a.Length == 1 ? "at " + Player.transform.position : Nearest<MonoBehaviour>(a[1]) is { } thing ? a[1] + " at " + thing.transform.position + ", facing " + thing.transform.eulerAngles.y.ToString("0", CultureInfo.InvariantCulture) + "°" : "nothing here called " + a[1]); break;
+                case "where": Say(a.Length == 1 ? "at " + Player.transform.position : Nearest<Transform>(a[1]) is { } thing ? a[1] + " at " + thing.transform.position + ", facing " + thing.transform.eulerAngles.y.ToString("0", CultureInfo.InvariantCulture) + "°" : "nothing here called " + a[1]); break;
                 case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); break;
                 case "place": Place(a[1], At(a, 2)); break;
                 case "use": Use(a[1], a.Contains("alt"), a.Contains("crouch")); break;
@@ -177,6 +186,7 @@ namespace TordaVik.Example
                 case "teleport": Say(Player.TeleportTo(At(a, 1), Player.transform.rotation, true) ? "at " + Player.transform.position : "still at " + Player.transform.position); break;
                 case "buy": Buy(a[1]); break;
                 case "hold": ZInput.Held.Add(a[1]); Frames(int.Parse(a[2])); ZInput.Held.Remove(a[1]); break;
+                case "wear": if (Carried(a[1]) is { } worn) worn.m_durability = float.Parse(a[2], CultureInfo.InvariantCulture); break;
                 case "dismount": Player.StopDoodadControl(); break;
                 case "spawn": ZNetScene.instance.CreateObject(ZDOMan.instance.CreateNewZDO(At(a, 2), a[1].GetStableHashCode())); break;
                 case "camera": Say("camera " + GameCamera.instance.m_distance.ToString("0.0", CultureInfo.InvariantCulture) + " m"); break;
@@ -194,7 +204,7 @@ namespace TordaVik.Example
         static Vector3 At(string[] a, int i) => new Vector3(float.Parse(a[i], CultureInfo.InvariantCulture), float.Parse(a[i + 1], CultureInfo.InvariantCulture), float.Parse(a[i + 2], CultureInfo.InvariantCulture));
 
         /// <summary>The nearest live object called by this (prefab) name that has the part.</summary>
-        public T Nearest<T>(string name) where T : class => Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
+        public T Nearest<T>(string name) where T : class => Object.FindObjectsByType<Component>(FindObjectsSortMode.None)
             .Where(b => b is T && Utils.GetPrefabName(b.gameObject) == name)
             .OrderBy(b => Vector3.Distance(b.transform.position, Player.transform.position)).FirstOrDefault() as T;
 

@@ -38,7 +38,7 @@ internal static class Prefabs
     internal static readonly int PlayerHash = "Player".GetStableHashCode();
 
     /// <summary>True for either trailer flavour: the plain trailer and the passenger trailer.</summary>
-    internal static bool IsTrailerPrefab(int hash) => hash == TrailerHash || hash == PassengerHash;
+    internal static bool IsTrailerPrefab(int hash) => hash == TrailerHash || hash == PassengerHash || hash == RepairHash;
 
     /// <summary>Passenger and repair trailers have no room of their own.</summary>
     internal static bool IsRoomlessPrefab(int hash) => hash == PassengerHash || hash == RepairHash;
@@ -218,6 +218,8 @@ internal static class Prefabs
             // The finally clears the flag even if the build throws, so no later trailer build is
             // taken for a passenger one.
             if (Passenger == null) { _buildingPassenger = true; try { Passenger = BuildWagon(zs, PassengerName, true); } finally { _buildingPassenger = false; } }
+            // The repair trailer is a goods trailer's model under its own name, with its looks-only stations.
+            if (Repair == null && (Repair = BuildWagon(zs, TrailerName, true)) != null) { Repair.name = RepairName; Repair.GetComponent<Piece>().m_name = RepairTrailer.DefaultName; RepairDeco.AddTo(Repair); }
             if (Crate.Prefab == null) Crate.Build(zs, Holder);
             // Runs on every call, not only when the crate is first built.
             Crate.AddToHaldor();
@@ -226,7 +228,7 @@ internal static class Prefabs
 
         // Outside the try so that prefabs built before a failure are still registered; Contains
         // keeps repeated calls from adding duplicates.
-        foreach (var p in new[] { Wagon, Shell, Soil, DraftLox, Trailer, Room, Crate.Prefab, Passenger })
+        foreach (var p in new[] { Wagon, Shell, Soil, DraftLox, Trailer, Room, Crate.Prefab, Passenger, Repair })
             if (p != null && !zs.m_prefabs.Contains(p))
                 zs.m_prefabs.Add(p);
 
@@ -258,6 +260,7 @@ internal static class Prefabs
         if (Soil != null) SetupPiece(Soil, odb, Cfg.SoilRecipe.Value);
         if (Trailer != null) SetupPiece(Trailer, odb, Cfg.TrailerRecipe.Value);
         if (Passenger != null) SetupPiece(Passenger, odb, Cfg.PassengerRecipe.Value);
+        if (Repair != null) SetupPiece(Repair, odb, Cfg.RepairRecipe.Value);
 
         EnsureIcons();
         var category = ResolveCategory(Cfg.BuildTab.Value);
@@ -278,6 +281,7 @@ internal static class Prefabs
         Toggle(Soil, Cfg.Soil.Value && Systems.Soil);
         Toggle(Trailer, Cfg.Trailers.Value && Systems.Caravan);
         Toggle(Passenger, Cfg.Passengers.Value && Systems.Caravan);
+        Toggle(Repair, Cfg.RepairTrailers.Value && Systems.Caravan);
         RefreshLocalBuildMenu();
     }
 

@@ -43,6 +43,9 @@ namespace TordaVik
             r.Register(RpcWagonPlaced, PocketServer.RPC_WagonPlaced);
             r.Register<ZDOID, int, int>(RpcLinkReq, PocketServer.RPC_LinkReq);
             r.Register<ZDOID, int, string>(RpcLinkResp, VarcisTrailer.RPC_LinkResp);
+            r.Register<int>("TordaVik_RepairReq", PocketServer.RPC_RepairReq);
+            r.Register<int, string>("TordaVik_RepairInfo", RepairTrailer.RPC_RepairInfo);
+            r.Register<int>("TordaVik_RepairInfoReq", PocketServer.RPC_RepairInfoReq);
             Packing.RegisterRpcs(r);
         }
 

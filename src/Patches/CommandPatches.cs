@@ -124,6 +124,12 @@ namespace TordaVik.Patches
                         + "\n  to keep it, set [10 - Caravan] Passenger bench placement = " + Benches.Line(shape));
                 });
 
+            new Terminal.ConsoleCommand("varcis_repairinfo", "TordaVik (admin): varcis_repairinfo [Varcis id] — the repair stations inside a Varcis (without an id: the nearest linked repair trailer's)",
+                delegate (Terminal.ConsoleEventArgs args) { RepairTrailer.InfoCommand(args.Args); });
+
+            new Terminal.ConsoleCommand("varcis_repairdeco", "TordaVik: varcis_repairdeco [part side height along [scale] [turn] | auto] — move and size the repair trailer's stations live and print the config line",
+                delegate (Terminal.ConsoleEventArgs args) { RepairDeco.Command(args.Args); });
+
             new Terminal.ConsoleCommand("varcis_goto", "TordaVik (admin): varcis_goto <id> — enter any pocket (e.g. one whose wagon is gone)",
                 delegate (Terminal.ConsoleEventArgs args)
                 {
