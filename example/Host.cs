@@ -40,6 +40,7 @@ namespace TordaVik.Example
             Terminal = game.AddComponent<Terminal>();
             game.AddComponent<StoreGui>();
             game.AddComponent<GameCamera>();
+            game.AddComponent<Minimap>();
             game.AddComponent<Game>();
             Templates(zs, odb);
             game.SetActive(true);
@@ -190,6 +191,8 @@ namespace TordaVik.Example
                 case "dismount": Player.StopDoodadControl(); break;
                 case "spawn": ZNetScene.instance.CreateObject(ZDOMan.instance.CreateNewZDO(At(a, 2), a[1].GetStableHashCode())); break;
                 case "camera": Say("camera " + GameCamera.instance.m_distance.ToString("0.0", CultureInfo.InvariantCulture) + " m"); break;
+                case "pin": Minimap.instance.AddPin(At(a, 1), Minimap.PinType.Icon0, a.Length > 4 ? a[4] : "", true, false, 0L, default); break;
+                case "pins": foreach (var pin in Minimap.instance.m_pins.Concat(Minimap.instance.m_playerPins)) Say(pin.m_name + " at " + pin.m_pos + (pin.Shown ? "" : " (hidden)")); break;
                 case "put": Put(a[1], int.Parse(a[2]), a[3]); break;
                 case "contents": Contents(a[1]); break;
                 case "cover": Cover(a.Length > 1 ? a[1] : null); break;

@@ -255,7 +255,7 @@ public class GameCamera : MonoBehaviour
 public class Minimap : MonoBehaviour
 {
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea, Hildir1 }
-    public class PinData { public string m_name; public PinType m_type; public Vector3 m_pos; public Sprite m_icon; public bool m_save; }
+    public class PinData { public string m_name; public PinType m_type; public Vector3 m_pos; public Sprite m_icon; public bool m_save, Shown; }
     public static Minimap instance;
     public readonly List<PinData> m_pins = new List<PinData>(), m_playerPins = new List<PinData>();
     void Awake() { instance = this; }
@@ -265,8 +265,16 @@ public class Minimap : MonoBehaviour
         var p = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save }; m_pins.Add(p); return p;
     }
     public void RemovePin(PinData pin) => m_pins.Remove(pin);
-    void UpdatePlayerPins(float dt) { }
-    void UpdatePins() { }
+    /// <summary>A pin at each player's position.</summary>
+    void UpdatePlayerPins(float dt)
+    {
+        var players = Player.GetAllPlayers();
+        while (m_playerPins.Count < players.Count) m_playerPins.Add(new PinData { m_type = PinType.Player });
+        while (m_playerPins.Count > players.Count) m_playerPins.RemoveAt(m_playerPins.Count - 1);
+        for (int i = 0; i < players.Count; i++) { m_playerPins[i].m_name = players[i].GetPlayerName(); m_playerPins[i].m_pos = players[i].transform.position; }
+    }
+    /// <summary>Draws the pins that lie where the map shows.</summary>
+    void UpdatePins() { foreach (var p in m_pins.Concat(m_playerPins)) p.Shown = IsPointVisible(p.m_pos, null); }
     bool IsPointVisible(Vector3 p, UnityEngine.UI.RawImage map) => true;
 }
 
