@@ -18,12 +18,13 @@ namespace TordaVik.Example
         public readonly Player Player;
         public readonly Terminal Terminal;
 
-        public Host()
+        /// <summary>A fresh world; the settings file from an earlier run is read when its folder is given.</summary>
+        public Host(string configDirectory = null)
         {
             Runtime.Reset();
             Heightmap.Cultivated.Clear();
             TerrainOp.Done.Clear();
-            BaseUnityPlugin.ConfigDirectory = Directory.CreateTempSubdirectory("TordaVik").FullName;
+            BaseUnityPlugin.ConfigDirectory = configDirectory ?? Directory.CreateTempSubdirectory("TordaVik").FullName;
             // BepInEx loads the plug-in before the game's scene wakes up.
             Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
             new ZDOMan(1L);
@@ -171,7 +172,7 @@ namespace TordaVik.Example
             {
                 case "quit": return false;
                 case "frames": Frames(a.Length > 1 ? int.Parse(a[1]) : 1); break;
-                case "set": Set(string.Join(" ", a.Skip(1).Take(a.Length - 2)), a[^1]); break;
+                case "set": Set(line.Substring(line.IndexOf("set") + 4).Trim()); break;
                 case "sync": SynchronizationManager.RaiseSynchronized(true, null); break;
                 case "walk": Player.transform.position = At(a, 1); break;
                 case "where": Say(a.Length == 1 ? "at " + Player.transform.position : Nearest<Transform>(a[1]) is { } thing ? a[1] + " at " + thing.transform.position + ", facing " + thing.transform.eulerAngles.y.ToString("0", CultureInfo.InvariantCulture) + "°" : "nothing here called " + a[1]); break;
@@ -319,10 +320,11 @@ namespace TordaVik.Example
 
         public void Frames(int n) { for (int i = 0; i < n; i++) Runtime.Frame(); }
 
-        /// <summary>Changes a setting by its key, in whatever section it stands.</summary>
-        public void Set(string key, string value)
+        /// <summary>Changes a setting by its key, in whatever section it stands; the value is the rest of the line.</summary>
+        public void Set(string keyAndValue)
         {
-            Plugin.Config.Entries.First(e => e.Key == key).SetSerializedValue(value);
+            var entry = Plugin.Config.Entries.First(e => keyAndValue.StartsWith(e.Key + " "));
+            entry.SetSerializedValue(keyAndValue.Substring(entry.Key.Length + 1));
         }
 
         /// <summary>The game closes: the plug-in's OnDestroy runs.</summary>
