@@ -18,10 +18,13 @@ namespace TordaVik.Example
         public readonly Player Player;
         public readonly Terminal Terminal;
 
-        /// <summary>A fresh world; the settings file from an earlier run is read when its folder is given.</summary>
-        public Host(string configDirectory = null)
+        /// <summary>A fresh world; the settings file from an earlier run is read when its folder is given, and the
+        /// stand-ins of the other mods are loaded when asked.</summary>
+        public Host(string configDirectory = null, bool otherMods = false)
         {
             Runtime.Reset();
+            BepInEx.Bootstrap.Chainloader.PluginInfos.Clear();
+            if (otherMods) LoadOtherMods();
             Heightmap.Cultivated.Clear();
             TerrainOp.Done.Clear();
             BaseUnityPlugin.ConfigDirectory = configDirectory ?? Directory.CreateTempSubdirectory("TordaVik").FullName;
@@ -194,6 +197,7 @@ namespace TordaVik.Example
                 case "camera": Say("camera " + GameCamera.instance.m_distance.ToString("0.0", CultureInfo.InvariantCulture) + " m"); break;
                 case "pin": Minimap.instance.AddPin(At(a, 1), Minimap.PinType.Icon0, a.Length > 4 ? a[4] : "", true, false, 0L, default); break;
                 case "pins": foreach (var pin in Minimap.instance.m_pins.Concat(Minimap.instance.m_playerPins)) Say(pin.m_name + " at " + pin.m_pos + (pin.Shown ? "" : " (hidden)")); break;
+                case "call": Call(a[1], a[2], At(a, 3), a.Skip(6).Select(n => float.Parse(n, CultureInfo.InvariantCulture)).ToArray()); break;
                 case "put": Put(a[1], int.Parse(a[2]), a[3]); break;
                 case "contents": Contents(a[1]); break;
                 case "cover": Cover(a.Length > 1 ? a[1] : null); break;
@@ -316,6 +320,23 @@ namespace TordaVik.Example
             if (piece != null) { Say(Nearest<WearNTear>(piece) is { } wear ? piece + (wear.HaveRoof() ? " has a roof" : " has no roof") : "nothing here called " + piece); return; }
             global::Cover.GetCoverForPoint(Player.transform.position, out float cover, out bool roof);
             Say("cover " + (cover * 100).ToString("0") + " %, " + (roof ? "under a roof" : "no roof") + ", weather " + (EnvMan.instance.Forced == "" ? "the world's" : EnvMan.instance.Forced));
+        }
+
+        /// <summary>Loads the other mods' stand-ins (their assembly loads only here) and registers them.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static void LoadOtherMods() => OtherMods.Loader.Install();
+
+        /// <summary>Calls a static method of another mod as it would, with the point, the numbers in turn (else 1), or the plant nearest the point.</summary>
+        public void Call(string type, string method, Vector3 at, float[] numbers)
+        {
+            int next = 0;
+            var m = HarmonyLib.AccessTools.TypeByName(type)?.GetMethod(method);
+            var field = HarmonyLib.AccessTools.TypeByName(type)?.GetField(method);
+            if (m == null && field != null) { Say(type + "." + method + " = " + (field.GetValue(null) is Array list ? list.Length + " item(s)" : field.GetValue(null))); return; }
+            if (m == null) { Say("no " + type + "." + method + " loaded"); return; }
+            var plant = Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).OrderBy(p => Vector3.Distance(p.transform.position, at)).FirstOrDefault();
+            var args = m.GetParameters().Select(p => p.ParameterType == typeof(Vector3) ? at : p.ParameterType == typeof(float) ? (next < numbers.Length ? numbers[next++] : 1f) : (object)plant).ToArray();
+            Say(type + "." + method + " = " + m.Invoke(null, args));
         }
 
         public void Frames(int n) { for (int i = 0; i < n; i++) Runtime.Frame(); }
