@@ -180,7 +180,7 @@ namespace TordaVik.Example
                 case "walk": Player.transform.position = At(a, 1); break;
                 case "where": Say(a.Length == 1 ? "at " + Player.transform.position : Nearest<Transform>(a[1]) is { } thing ? a[1] + " at " + thing.transform.position + ", facing " + thing.transform.eulerAngles.y.ToString("0", CultureInfo.InvariantCulture) + "°" : "nothing here called " + a[1]); break;
                 case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); break;
-                case "place": Place(a[1], At(a, 2)); break;
+                case "place": if (a.Contains("alt")) ZInput.Held.Add("AltPlace"); try { Place(a[1], At(a, 2)); } finally { ZInput.Held.Remove("AltPlace"); } break;
                 case "use": Use(a[1], a.Contains("alt"), a.Contains("crouch")); break;
                 case "hover": Say(Nearest<Hoverable>(a[1])?.GetHoverText() ?? "nothing here called " + a[1]); break;
                 case "text": TextInput.instance.Pending?.SetText(string.Join(" ", a.Skip(1))); break;

@@ -142,6 +142,12 @@ public class Player : Humanoid
         return true;
     }
     public GameObject Placed;
+    /// <summary>Builds a piece at a point, as a placement does.</summary>
+    public void PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool useItem)
+    {
+        var go = Object.Instantiate(piece.gameObject, pos, rot);
+        go.GetComponent<ZNetView>()?.GetZDO()?.Set(ZDOVars.s_creator, PlayerID);
+    }
     public void UpdatePlacement(bool takeInput, float dt) { UpdatePlacementGhost(false); if (takeInput && Selected != null) TryPlacePiece(Selected); }
 }
 

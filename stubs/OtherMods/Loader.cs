@@ -15,11 +15,18 @@ namespace OtherMods
     {
         public static readonly string[] Guids = { "Norger.Vedr", "com.sorterworks.greydwarfsorter", "treextr.pathofvalheiman", "ru.ivest.steadyframe" };
 
+        static bool s_patched;
+
         public static void Install()
         {
             foreach (var guid in Guids) Chainloader.PluginInfos[guid] = new PluginInfo();
-            new Harmony("stand-in.pathofvalheiman").Patch(AccessTools.Method(typeof(Minimap), "Update"), postfix: new HarmonyMethod(typeof(PassiveTree.CraftDungeonMap.Minimap_Update), "Postfix"));
             new GameObject("SteadyFrame").AddComponent<SteadyFrame.SceneStreaming.ZoneUnload.Runner>();
+            // The mods' own patches go in once per process, as their plug-ins load once.
+            if (s_patched) return;
+            s_patched = true;
+            var pov = new Harmony("stand-in.pathofvalheiman");
+            pov.Patch(AccessTools.Method(typeof(Minimap), "Update"), postfix: new HarmonyMethod(typeof(PassiveTree.CraftDungeonMap.Minimap_Update), "Postfix"));
+            PassiveTree.MassPlant.Install(pov);
         }
     }
 }
@@ -96,6 +103,108 @@ namespace PassiveTree
                 s_zone = zone;
                 RefreshRooms(player.transform.position);
             }
+        }
+    }
+}
+
+namespace PassiveTree
+{
+    /// <summary>Crop spacing: twice the grow radius, and whether a crop has that room at a spot.</summary>
+    public static class Farming
+    {
+        public static float Spacing(Plant plant) => Mathf.Max(0.5f, plant.m_growRadius * 2f);
+        public static bool Room(Plant plant, Vector3 pos, float mult) => !Object.FindObjectsByType<Plant>(FindObjectsSortMode.None)
+            .Any(o => o != plant && Vector3.Distance(o.transform.position, pos) < plant.m_growRadius * mult);
+    }
+
+    /// <summary>Plants a row of crops at once: placing a crop with the alternative key held sows the row of cells
+    /// along the player's facing, each on cultivated ground with room to grow, as far as seeds and stamina go.</summary>
+    public static class MassPlant
+    {
+        public const int Cells = 5, Cap = 10;
+        public static Quaternion aimFrame, shownFrame;
+        public static float aimStep, shownStep;
+        public static bool aimJoined, shownJoined;
+        static Vector3? s_shownAt;
+
+        internal static void Install(Harmony harmony)
+        {
+            harmony.Patch(AccessTools.Method(typeof(Player), "UpdatePlacementGhost"), postfix: new HarmonyMethod(typeof(MassPlant), nameof(GhostPostfix)));
+            harmony.Patch(AccessTools.Method(typeof(Player), "TryPlacePiece"), postfix: new HarmonyMethod(typeof(MassPlant), nameof(PlacedPostfix)));
+        }
+        static Plant Crop(Player player) => ZInput.GetButton("AltPlace") ? player.GetSelectedPiece()?.GetComponent<Plant>() : null;
+        public static void GhostPostfix(Player __instance) { if (Crop(__instance) is { } plant) Show(__instance, plant); else s_shownAt = null; }
+        public static void PlacedPostfix(Player __instance, Piece piece, bool __result)
+        {
+            if (__result && Crop(__instance) is { } plant) Sow(__instance, piece, plant, __instance.Placed.transform.position, __instance.Placed.transform.rotation);
+        }
+
+        /// <summary>The ground under a spot: a collider within 2 m below or above it, else the terrain there.</summary>
+        public static bool Ground(Vector3 pos, out Vector3 ground)
+        {
+            ground = pos;
+            if (Physics.Raycast(pos + Vector3.up * 2f, Vector3.down, out var hit, 4f, LayerMask.GetMask("terrain", "Default", "static_solid"))) { ground = hit.point; return true; }
+            ground.y = ZoneSystem.instance.GetGroundHeight(pos);
+            return Mathf.Abs(ground.y - pos.y) < 2f;
+        }
+        public static bool Cultivated(Vector3 pos) => Heightmap.FindHeightmap(pos).IsCultivated(pos);
+        /// <summary>Nothing but the ground within the crop's spacing.</summary>
+        public static bool Free(Plant plant, Vector3 pos) => Physics.OverlapSphereNonAlloc(pos + Vector3.up * 0.3f, Farming.Spacing(plant) * 0.5f, new Collider[1], LayerMask.GetMask("Default", "piece", "piece_nonsolid")) == 0;
+        public static bool Taken(Vector3 pos) => Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Any(p => Vector3.Distance(p.transform.position, pos) < 0.1f);
+        /// <summary>How many crops the row may take: the seeds carried, up to the cap.</summary>
+        public static int Affordable(Player player, Piece piece, ref int seeds)
+        {
+            seeds = piece.m_resources.Length == 0 ? Cap : piece.m_resources.Min(r => player.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name) / Mathf.Max(1, r.m_amount));
+            return Mathf.Min(Cap, seeds);
+        }
+        public static float BuildStamina(Player player) => 2f;
+        public static bool Shown(Vector3 point) => s_shownAt.HasValue && Vector3.Distance(s_shownAt.Value, point) < 0.5f;
+        /// <summary>Lines the row up along the player's facing, one spacing apart.</summary>
+        public static void Aim(Vector3 point, Plant plant, Vector3 hint)
+        {
+            aimFrame = Quaternion.LookRotation(Player.m_localPlayer != null ? Player.m_localPlayer.transform.forward : Vector3.forward);
+            aimStep = Farming.Spacing(plant);
+            aimJoined = false;
+        }
+        public static List<Vector3> Bed(Vector3 point, Quaternion frame, Plant plant)
+        {
+            float step = Farming.Spacing(plant);
+            return Enumerable.Range(0, Cells).Select(i => point + frame * Vector3.right * (i - Cells / 2) * step).ToList();
+        }
+        public static List<Vector3> Nearest(List<Vector3> cells, Vector3 point) => cells.OrderBy(c => Vector3.Distance(c, point)).ToList();
+        /// <summary>Lines a crop up with an existing bed when one is near.</summary>
+        public static void Preview(Vector3 point, Plant plant)
+        {
+            shownJoined = Ground(point, out _) && Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Any(p => p != plant && Vector3.Distance(p.transform.position, point) < Farming.Spacing(plant) * 2f);
+        }
+        /// <summary>The row preview: the cells where the row would go.</summary>
+        public static void Show(Player player, Plant plant)
+        {
+            var point = player.m_placementGhost.transform.position;
+            Aim(point, plant, Vector3.zero);
+            Preview(point, plant);
+            shownFrame = aimFrame; shownStep = aimStep;
+            int ok = 0;
+            foreach (var cell in Bed(point, aimFrame, plant))
+                if (Ground(cell, out var g) && (!plant.m_needCultivatedGround || Cultivated(g)) && Free(plant, g)) ok++;
+            s_shownAt = ok > 1 ? point : null;
+        }
+        /// <summary>Sows the row around the crop just placed.</summary>
+        public static void Sow(Player player, Piece piece, Plant plant, Vector3 point, Quaternion rot)
+        {
+            if (!Shown(point)) Aim(point, plant, Vector3.zero);
+            int seeds = 0, limit = Affordable(player, piece, ref seeds), placed = 0;
+            foreach (var cell in Nearest(Bed(point, aimFrame, plant), point))
+            {
+                if (Vector3.Distance(cell, point) < 0.1f || !Ground(cell, out var at) || Taken(at)) continue;
+                if (placed >= limit || !player.HaveStamina(BuildStamina(player))) break;
+                if ((plant.m_needCultivatedGround && !Cultivated(at)) || !Free(plant, at)) continue;
+                player.PlacePiece(piece, at, rot, false, false);
+                player.ConsumeResources(piece.m_resources, 0);
+                player.UseStamina(BuildStamina(player));
+                placed++;
+            }
+            player.Message(MessageHud.MessageType.TopLeft, "Planted: " + (placed + 1));
         }
     }
 }

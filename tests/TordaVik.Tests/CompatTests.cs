@@ -74,6 +74,23 @@ public class CompatTests
     }
 
     [Fact]
+    public void MassPlantingSowsARowOnTheSoilInsideAndOnCultivatedGroundOutside()
+    {
+        var host = Inside();
+        // The row runs along the player's right; soil tiles lie there on both sides of the one at (-1350, 2000, -1340).
+        foreach (float side in new[] { -2f, 2f })
+        {
+            var soil = new Vector3(-1350f, 2000f, -1340f) + host.Player.transform.right * side;
+            host.Run(FormattableString.Invariant($"place LV_VarcisSoil {soil.x} {soil.y} {soil.z}"));
+        }
+        host.Run("place sapling_turnip -1350.5 2000.5 -1339.5 alt");
+        Assert.True(UnityEngine.Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Count(p => Utils.GetPrefabName(p.gameObject) == "sapling_turnip") > 1);
+        foreach (var line in Outside.Append("place cultivate 23 32 20").Append("place sapling_turnip 20 32 20 alt")) host.Run(line);
+        Assert.Equal("Planted: 4", host.Player.Messages.Last());
+        host.Quit();
+    }
+
+    [Fact]
     public void TheDungeonMapDrawsTheVarcisRoomsInsideOnly()
     {
         var host = Inside("frames 2");
