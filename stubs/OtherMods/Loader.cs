@@ -1,7 +1,8 @@
 // Stand-ins for the other mods TordaVik works with (a seasonal-farming mod, a farming worker mod,
-// a dungeon-map mod, a frame-steadying mod): only the types and members TordaVik looks up by
-// name, doing the plain work their callers need. The host loads this assembly only when asked,
-// and Install registers them in the stand-in Chainloader as BepInEx would.
+// a dungeon-map and mass-planting mod, a frame-steadying mod; a chunk loader, a bottling mod and an
+// extra-pieces mod are only registered): only the types and members TordaVik looks up by name,
+// doing the plain work their callers need. The host loads this assembly only when asked, and
+// Install registers them in the stand-in Chainloader as BepInEx would.
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
@@ -13,7 +14,9 @@ namespace OtherMods
 {
     public static class Loader
     {
-        public static readonly string[] Guids = { "Norger.Vedr", "com.sorterworks.greydwarfsorter", "treextr.pathofvalheiman", "ru.ivest.steadyframe" };
+        // The last three only need to be found: TordaVik reaches nothing of theirs.
+        public static readonly string[] Guids = { "Norger.Vedr", "com.sorterworks.greydwarfsorter", "treextr.pathofvalheiman", "ru.ivest.steadyframe",
+            "quandru.QuanChunkLoader", "sighsorry.BottleShips", "Norger.HDAdditionalPieces" };
 
         static bool s_patched;
 

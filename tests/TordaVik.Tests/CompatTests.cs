@@ -40,9 +40,11 @@ public class CompatTests
     public void WithoutTheOtherModsEachCompatIsAbsentAndWithThemEachApplies()
     {
         string without = Example(""), with = Example("othermods");
-        foreach (var absent in new[] { "Vedr greenhouse: not needed (Vedr not installed)", "Kvist farming on Varcis Soil: not needed", "PoV dungeon map inside a Varcis: not needed", "SteadyFrame not installed." })
+        foreach (var absent in new[] { "Vedr greenhouse: not needed (Vedr not installed)", "Kvist farming on Varcis Soil: not needed", "PoV dungeon map inside a Varcis: not needed",
+            "mass planting on soil not needed", "SteadyFrame not installed.", "Quan's Chunk Loader not installed.", "BottleShips not installed.", "HD Additional Pieces not installed." })
             Assert.Contains(absent, without);
-        foreach (var applied in new[] { "Vedr greenhouse: applied", "Kvist farming on Varcis Soil: applied", "PoV dungeon map inside a Varcis: applied", "SteadyFrame zone unload guard: applied" })
+        foreach (var applied in new[] { "Vedr greenhouse: applied", "Kvist farming on Varcis Soil: applied", "PoV dungeon map inside a Varcis: applied", "PoV mass planting on soil: applied",
+            "SteadyFrame zone unload guard: applied", "Quan's Chunk Loader detected", "BottleShips detected", "HD Additional Pieces detected" })
             Assert.Contains(applied, with);
     }
 
