@@ -75,7 +75,7 @@ namespace UnityEngine
         {
             lock (Live)
                 return Live.OfType<T>().Where(o => !o.Destroyed && (inactive == FindObjectsInactive.Include
-                    || !(o is Component c) || c.gameObject != null && c.gameObject.activeInHierarchy)).ToArray();
+                    || !(o is Component c) || c.gameObject.activeInHierarchy)).ToArray();
         }
         public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
     }

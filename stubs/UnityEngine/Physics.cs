@@ -111,7 +111,9 @@ namespace UnityEngine
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 half, Collider[] results, Quaternion rot, int mask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
-            var box = new Transform { rotation = rot }.TransformBounds(new Bounds(Vector3.zero, half * 2f)); box.center = center;
+            // The turned box's corners, without a Transform (one made here would stay among the live objects).
+            var box = new Bounds(center, Vector3.zero);
+            for (int i = 0; i < 8; i++) box.Encapsulate(center + rot * Vector3.Scale(half, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
             return Fill(Live(mask, q).Where(c => c.bounds.Intersects(box)), results);
         }
 
