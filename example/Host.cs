@@ -180,7 +180,7 @@ namespace TordaVik.Example
                 case "walk": Player.transform.position = At(a, 1); break;
                 case "where": Say(a.Length == 1 ? "at " + Player.transform.position : Nearest<Transform>(a[1]) is { } thing ? a[1] + " at " + thing.transform.position + ", facing " + thing.transform.eulerAngles.y.ToString("0", CultureInfo.InvariantCulture) + "°" : "nothing here called " + a[1]); break;
                 case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); break;
-                case "place": if (a.Contains("alt")) ZInput.Held.Add("AltPlace"); try { Place(a[1], At(a, 2)); } finally { ZInput.Held.Remove("AltPlace"); } break;
+                case "place": Holding("AltPlace", a.Contains("alt"), () => Place(a[1], At(a, 2))); break;
                 case "use": Use(a[1], a.Contains("alt"), a.Contains("crouch")); break;
                 case "hover": Say(Nearest<Hoverable>(a[1])?.GetHoverText() ?? "nothing here called " + a[1]); break;
                 case "text": TextInput.instance.Pending?.SetText(string.Join(" ", a.Skip(1))); break;
@@ -190,7 +190,7 @@ namespace TordaVik.Example
                 case "useitem": UseItem(a[1]); break;
                 case "teleport": Say(Player.TeleportTo(At(a, 1), Player.transform.rotation, true) ? "at " + Player.transform.position : "still at " + Player.transform.position); break;
                 case "buy": Buy(a[1]); break;
-                case "hold": ZInput.Held.Add(a[1]); Frames(int.Parse(a[2])); ZInput.Held.Remove(a[1]); break;
+                case "hold": Holding(a[1], true, () => Frames(int.Parse(a[2]))); break;
                 case "wear": if (Carried(a[1]) is { } worn) worn.m_durability = float.Parse(a[2], CultureInfo.InvariantCulture); break;
                 case "dismount": Player.StopDoodadControl(); break;
                 case "spawn": ZNetScene.instance.CreateObject(ZDOMan.instance.CreateNewZDO(At(a, 2), a[1].GetStableHashCode())); break;
@@ -206,6 +206,14 @@ namespace TordaVik.Example
                     break;
             }
             return true;
+        }
+
+        /// <summary>Does something with a key held down, when asked to.</summary>
+        static void Holding(string key, bool held, Action act)
+        {
+            if (held) ZInput.Held.Add(key);
+            try { act(); }
+            finally { ZInput.Held.Remove(key); }
         }
 
         static void Say(string text) => System.Console.WriteLine(text);
@@ -245,9 +253,7 @@ namespace TordaVik.Example
         {
             var target = Nearest<Interactable>(name);
             if (target == null) { Say("nothing here called " + name); return; }
-            if (crouch) ZInput.Held.Add("Crouch");
-            try { target.Interact(Player, false, alt); }
-            finally { ZInput.Held.Remove("Crouch"); }
+            Holding("Crouch", crouch, () => target.Interact(Player, false, alt));
         }
 
         /// <summary>Takes a piece down with the hammer, when the game allows it.</summary>

@@ -13,11 +13,8 @@ public class CompatTests
     static Host Inside(params string[] lines)
     {
         ManualLogSource.Lines.Clear();
-        var host = new Host(null, true);
-        foreach (var line in new[] { "give Wood 60", "give Stone 20", "give LeatherScraps 12", "give DeerHide 4", "give Resin 6", "place LV_VarcisWagon 5 32 5",
-            "frames 300", "use LV_VarcisWagon", "frames 2", "place LV_VarcisSoil -1350 2000 -1340", "place sapling_carrot -1350.5 2000.5 -1340.5" }.Concat(lines))
-            host.Run(line);
-        return host;
+        return WagonTests.WithWagon(new Host(null, true), new[] { "frames 240", "use LV_VarcisWagon", "frames 2", "place LV_VarcisSoil -1350 2000 -1340",
+            "place sapling_carrot -1350.5 2000.5 -1340.5" }.Concat(lines).ToArray());
     }
 
     /// <summary>Outside, by a carrot sapling on cultivated ground at (20, 32, 20) and a stone floor at (24, 32, 20).</summary>

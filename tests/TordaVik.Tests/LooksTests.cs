@@ -33,9 +33,7 @@ public class LooksTests
         Assert.True(CanvasWidth(host) > narrow);
         var settings = BaseUnityPlugin.ConfigDirectory;
         host.Quit();
-        host = new Host(settings);
-        foreach (var line in new[] { "give Wood 60", "give Stone 20", "give LeatherScraps 12", "give DeerHide 4", "give Resin 6", "place LV_VarcisWagon 5 32 5", "frames 2" })
-            host.Run(line);
+        host = WagonTests.WithWagon(new Host(settings));
         Assert.Equal(narrow, CanvasWidth(host), 0.01f);
         host.Quit();
     }

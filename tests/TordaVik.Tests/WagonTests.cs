@@ -14,7 +14,12 @@ public class WagonTests
     internal static Host WithWagon(params string[] lines)
     {
         ManualLogSource.Lines.Clear();
-        var host = new Host();
+        return WithWagon(new Host(), lines);
+    }
+
+    /// <summary>The same, on a host already started.</summary>
+    internal static Host WithWagon(Host host, params string[] lines)
+    {
         foreach (var line in new[] { "give Wood 300", "give Stone 100", "give LeatherScraps 60", "give DeerHide 40", "give Resin 40", "place LV_VarcisWagon 5 32 5", "frames 60" }.Concat(lines))
             host.Run(line);
         return host;
