@@ -118,7 +118,7 @@ namespace TordaVik.Example
             Make("Cart", new Vector3(2, 1.5f, 3), typeof(ZNetView), typeof(Piece), typeof(Vagon));
             foreach (var (name, size) in new[] { ("stone_floor_2x2", new Vector3(2, 0.5f, 2)), ("stone_wall_4x2", new Vector3(4, 2, 0.5f)),
                 ("wood_door", new Vector3(1.5f, 2, 0.2f)), ("wood_floor", new Vector3(2, 0.2f, 2)),
-                ("piece_chest_wood", new Vector3(1.5f, 1, 1)), ("sign", new Vector3(1, 0.6f, 0.1f)) })
+                ("piece_chest_wood", new Vector3(1.5f, 1, 1)), ("sign", new Vector3(1, 0.6f, 0.1f)), ("piece_beehive", new Vector3(1, 1.5f, 1)) })
             {
                 var piece = Make(name, size, typeof(ZNetView), typeof(Piece), typeof(WearNTear));
                 piece.GetComponent<Piece>().m_name = name.Replace('_', ' ');
@@ -140,7 +140,7 @@ namespace TordaVik.Example
                 plant.GetComponent<Plant>().m_biome = Heightmap.Biome.Meadows | Heightmap.Biome.Plains;
                 plant.GetComponent<Plant>().m_growRadius = 0.5f;
                 plant.GetComponent<Plant>().m_destroyIfCantGrow = true;
-                plant.GetComponent<Plant>().m_grownPrefabs = new[] { crop != null ? Make(grown, new Vector3(0.5f, 0.6f, 0.5f), typeof(ZNetView), typeof(Pickable)) : Make(grown, new Vector3(1, 8, 1), typeof(ZNetView), typeof(TreeBase)) };
+                plant.GetComponent<Plant>().m_grownPrefabs = new[] { crop != null ? Make(grown, new Vector3(0.5f, 0.6f, 0.5f), typeof(ZNetView), typeof(Pickable), typeof(StaticPhysics)) : Make(grown, new Vector3(1, 8, 1), typeof(ZNetView), typeof(TreeBase)) };
                 if (crop != null) zs.GetPrefab(grown).GetComponent<Pickable>().m_itemPrefab = Item(crop, 50);
                 seeds.m_pieces.Add(plant);
             }
@@ -158,7 +158,13 @@ namespace TordaVik.Example
             foreach (var (name, store) in new[] { ("piece_drawer", typeof(ItemDrawers.Game.DrawerComponent)), ("piece_pantry", typeof(TigerPlates.PantryCrate)) })
                 table.m_pieces.Add(Make(name, new Vector3(1, 1, 0.5f), typeof(ZNetView), typeof(Piece), store));
             zs.GetPrefab("sign").AddComponent<Sign>();
+            // The hive looks for cover from the top of its box.
+            var hive = zs.GetPrefab("piece_beehive").AddComponent<Beehive>();
+            hive.m_coverPoint = new GameObject("coverPoint").transform;
+            hive.m_coverPoint.SetParent(hive.transform, false);
+            hive.m_coverPoint.localPosition = new Vector3(0, 1.5f, 0);
             var lox = Make("Lox", new Vector3(2, 2.5f, 4), typeof(ZNetView), typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
+            lox.transform.Find("visual").gameObject.layer = LayerMask.NameToLayer("character");
             lox.GetComponent<Tameable>().m_saddle = new GameObject("saddle", typeof(Sadle)).GetComponent<Sadle>();
             lox.GetComponent<Tameable>().m_saddle.transform.SetParent(lox.transform, false);
             lox.GetComponent<Tameable>().m_saddle.m_character = lox.GetComponent<Character>();
@@ -194,7 +200,7 @@ namespace TordaVik.Example
                 case "wear": if (Carried(a[1]) is { } worn) worn.m_durability = float.Parse(a[2], CultureInfo.InvariantCulture); break;
                 case "dismount": Player.StopDoodadControl(); break;
                 case "spawn": ZNetScene.instance.CreateObject(ZDOMan.instance.CreateNewZDO(At(a, 2), a[1].GetStableHashCode())); break;
-                case "camera": Say("camera " + GameCamera.instance.m_distance.ToString("0.0", CultureInfo.InvariantCulture) + " m"); break;
+                case "camera": Say("camera " + GameCamera.instance.m_distance.ToString("0.0", CultureInfo.InvariantCulture) + " m, " + GameCamera.instance.Behind.ToString("0.0", CultureInfo.InvariantCulture) + " m clear behind the player"); break;
                 case "pin": Minimap.instance.AddPin(At(a, 1), Minimap.PinType.Icon0, a.Length > 4 ? a[4] : "", true, false, 0L, default); break;
                 case "pins": foreach (var pin in Minimap.instance.m_pins.Concat(Minimap.instance.m_playerPins)) Say(pin.m_name + " at " + pin.m_pos + (pin.Shown ? "" : " (hidden)")); break;
                 case "call": Call(a[1], a[2], At(a, 3), a.Skip(6).Select(n => float.Parse(n, CultureInfo.InvariantCulture)).ToArray()); break;
@@ -240,12 +246,15 @@ namespace TordaVik.Example
             Player.PlaceMode = true;
             Player.LookPoint = point;
             Player.Placed = null;
+            // A terrain tool's piece does its work when placed: what it changed is said.
+            int changed = Player.Selected.GetComponent<TerrainOp>() != null ? TerrainOp.Done.Count : -1;
             Player.UpdatePlacement(true, Time.deltaTime);
             // The hammer is put away: build mode ends and the ghost goes.
             Player.PlaceMode = false;
             Player.Selected = null;
             Player.UpdatePlacementGhost(false);
-            Say(Player.Placed is not null ? "placed " + name + " at " + point : "can't place " + name + " there");
+            if (Player.Placed is not null && changed >= 0) Say(TerrainOp.Done.Count > changed ? name + " changed the ground at " + point : name + " left the ground at " + point + " as it was");
+            else Say(Player.Placed is not null ? "placed " + name + " at " + point : "can't place " + name + " there");
         }
 
         /// <summary>Presses use (alt: with the alternative key held; crouch: while crouching) on the nearest object of that name.</summary>
@@ -350,7 +359,8 @@ namespace TordaVik.Example
         /// <summary>Changes a setting by its key, in whatever section it stands; the value is the rest of the line.</summary>
         public void Set(string keyAndValue)
         {
-            var entry = Plugin.Config.Entries.First(e => keyAndValue.StartsWith(e.Key + " "));
+            var entry = Plugin.Config.Entries.FirstOrDefault(e => keyAndValue.StartsWith(e.Key + " "));
+            if (entry == null) { Say("no setting called " + keyAndValue); return; }
             entry.SetSerializedValue(keyAndValue.Substring(entry.Key.Length + 1));
         }
 

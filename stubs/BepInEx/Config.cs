@@ -55,11 +55,20 @@ namespace BepInEx.Configuration
 
         public string GetSerializedValue() => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
 
+        /// <summary>Sets the value from its text; a text that doesn't parse is warned of and the value kept.</summary>
         public void SetSerializedValue(string text)
         {
-            BoxedValue = SettingType.IsEnum ? Enum.Parse(SettingType, text, true)
-                : TypeDescriptor.GetConverter(SettingType).ConvertFromString(null, CultureInfo.InvariantCulture, text);
+            try
+            {
+                BoxedValue = SettingType.IsEnum ? Enum.Parse(SettingType, text, true)
+                    : TypeDescriptor.GetConverter(SettingType).ConvertFromString(null, CultureInfo.InvariantCulture, text);
+            }
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is NotSupportedException)
+            {
+                Log.LogWarning("[" + Section + "] " + Key + ": '" + text + "' is not a valid value; it stays " + GetSerializedValue());
+            }
         }
+        static readonly Logging.ManualLogSource Log = new Logging.ManualLogSource("BepInEx");
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase

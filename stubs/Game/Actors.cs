@@ -208,7 +208,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
         float turn = (ZInput.GetButton("Right") ? 1f : 0f) - (ZInput.GetButton("Left") ? 1f : 0f);
         m_character.SetLookDir(Quaternion.Euler(0f, turn * 45f, 0f) * m_character.transform.forward);
         m_character.SetMoveDir(forward ? m_character.transform.forward : Vector3.zero);
-        if (Player.m_localPlayer != null && Player.m_localPlayer.GetDoodadController() == this) Player.m_localPlayer.transform.position = transform.position;
+        if (Player.m_localPlayer != null && Player.m_localPlayer.GetDoodadController() == this) Player.m_localPlayer.transform.SetPositionAndRotation(transform.position, transform.rotation);
         return true;
     }
 }
@@ -237,22 +237,31 @@ public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
     public float m_maxDistance = 6f, m_distance = 4f;
+    /// <summary>How far behind the player's head the camera stands, pulled in front of what is in the way.</summary>
+    public float Behind;
+    static int BlockMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece");
     void Awake() { instance = this; }
     void LateUpdate() => UpdateCamera(Time.deltaTime);
-    /// <summary>The camera stays within its maximum distance.</summary>
-    void UpdateCamera(float dt) => m_distance = Mathf.Min(m_distance, m_maxDistance);
+    /// <summary>The camera stays within its maximum distance, and in front of what stands behind the player.</summary>
+    void UpdateCamera(float dt)
+    {
+        m_distance = Mathf.Min(m_distance, m_maxDistance);
+        var p = Player.m_localPlayer;
+        if (p == null) return;
+        RayTestPoint(p.transform.position + Vector3.up * p.GetHeight(), Vector3.zero, -p.transform.forward, m_distance, out Behind);
+    }
     /// <summary>How far the camera may back off from the point before something is in the way.</summary>
     bool RayTestPoint(Vector3 point, Vector3 offset, Vector3 dir, float maxDist, out float distance)
     {
         distance = maxDist;
-        if (!Physics.SphereCast(point + offset, 0.2f, dir, out var hit, maxDist, -1)) return false;
+        if (!Physics.SphereCast(point + offset, 0.2f, dir, out var hit, maxDist, BlockMask)) return false;
         distance = hit.distance;
         return true;
     }
     bool RayTestPoint(Vector3 point, Vector3 dir, float maxDist, out Vector3 hitPoint)
     {
         hitPoint = point + dir * maxDist;
-        if (!Physics.Raycast(point, dir, out var hit, maxDist, -1)) return false;
+        if (!Physics.Raycast(point, dir, out var hit, maxDist, BlockMask)) return false;
         hitPoint = hit.point;
         return true;
     }

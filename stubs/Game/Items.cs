@@ -290,13 +290,16 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     public bool Interact(Humanoid character, bool hold, bool alt) { if (hold) return false; Opened = true; return true; }
 }
 
-public class Beehive : MonoBehaviour
+public class Beehive : MonoBehaviour, Hoverable
 {
     public Transform m_coverPoint;
     public float m_maxCover = 0.25f;
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     bool CheckBiome() => (Heightmap.FindBiome(transform.position) & m_biome) != 0;
     bool HaveFreeSpace() { Cover.GetCoverForPoint(m_coverPoint != null ? m_coverPoint.position : transform.position, out float c, out bool roof); return c <= m_maxCover; }
+    /// <summary>The hive's state from its two checks, as the game's hive shows it.</summary>
+    public string GetHoverText() => "Beehive\n" + (!CheckBiome() ? "The bees don't like this biome" : !HaveFreeSpace() ? "The bees need more free space" : "The bees are content");
+    public string GetHoverName() => "Beehive";
 }
 
 public class WearNTear : MonoBehaviour

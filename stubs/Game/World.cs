@@ -173,6 +173,15 @@ public class Cover
 
 public class StaticPhysics : MonoBehaviour
 {
+    /// <summary>Once awake, the object drops to its fall height, and its ZDO keeps where it landed.</summary>
+    void Start()
+    {
+        var p = transform.position;
+        float fall = GetFallHeight();
+        if (p.y <= fall) return;
+        transform.position = new Vector3(p.x, fall, p.z);
+        GetComponent<ZNetView>()?.GetZDO()?.SetPosition(transform.position);
+    }
     public float GetFallHeight() => ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(transform.position) : 0f;
 }
 

@@ -2,6 +2,7 @@
 // textures). Nothing is drawn here: these hold the values the mod sets and reads back.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.Rendering
 {
@@ -46,7 +47,9 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        public static Shader Find(string name) => new Shader { name = name };
+        /// <summary>The shaders there are: those the host's and the mod's materials use.</summary>
+        static readonly Dictionary<string, Shader> Known = new[] { "Standard", "Legacy Shaders/Diffuse", "Sprites/Default" }.ToDictionary(n => n, n => new Shader { name = n });
+        public static Shader Find(string name) => Known.TryGetValue(name, out var shader) ? shader : null;
         public bool isSupported => true;
     }
 

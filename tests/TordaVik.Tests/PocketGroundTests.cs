@@ -31,6 +31,22 @@ public class PocketGroundTests
     }
 
     [Fact]
+    public void TheRiddenCameraSeesPastTheWagonAHiveInsideIsContentUntilAFloorCoversItAndACropStaysOnTheSoil()
+    {
+        var host = WagonTests.WithWagon("walk 5 32 0", "frames 240", "use saddle", "frames 100");
+        Assert.Equal(14f, GameCamera.instance.Behind, 1);
+        host.Run("dismount");
+        host.Run("use LV_VarcisWagon");
+        foreach (var line in new[] { "frames 2", "place LV_VarcisSoil -1350 2000 -1340", "place sapling_carrot -1350.5 2000.5 -1340.5", "place piece_beehive -1356 2000 -1344" }) host.Run(line);
+        Assert.EndsWith("content", host.Nearest<Hoverable>("piece_beehive").GetHoverText());
+        host.Run("place wood_floor -1356 2003 -1344");
+        Assert.EndsWith("free space", host.Nearest<Hoverable>("piece_beehive").GetHoverText());
+        host.Run("frames 600");
+        Assert.Equal(2000.5f, Named<Pickable>("Pickable_Carrot").transform.position.y);
+        host.Quit();
+    }
+
+    [Fact]
     public void TheBuildCursorOnTheSolidCeilingPlacesNothing()
     {
         var host = InsideWithSoil("place wood_floor -1350 2008 -1344");
