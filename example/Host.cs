@@ -118,7 +118,7 @@ namespace TordaVik.Example
             Make("Cart", new Vector3(2, 1.5f, 3), typeof(ZNetView), typeof(Piece), typeof(Vagon));
             foreach (var (name, size) in new[] { ("stone_floor_2x2", new Vector3(2, 0.5f, 2)), ("stone_wall_4x2", new Vector3(4, 2, 0.5f)),
                 ("wood_door", new Vector3(1.5f, 2, 0.2f)), ("wood_floor", new Vector3(2, 0.2f, 2)),
-                ("piece_chest_wood", new Vector3(1.5f, 1, 1)), ("sign", new Vector3(1, 0.6f, 0.1f)), ("piece_beehive", new Vector3(1, 1.5f, 1)) })
+                ("piece_chest_wood", new Vector3(1.5f, 1, 1)), ("sign", new Vector3(1, 0.6f, 0.1f)), ("piece_beehive", new Vector3(1, 1.5f, 1)), ("piece_windmill", new Vector3(2, 3, 2)) })
             {
                 var piece = Make(name, size, typeof(ZNetView), typeof(Piece), typeof(WearNTear));
                 piece.GetComponent<Piece>().m_name = name.Replace('_', ' ');
@@ -158,11 +158,18 @@ namespace TordaVik.Example
             foreach (var (name, store) in new[] { ("piece_drawer", typeof(ItemDrawers.Game.DrawerComponent)), ("piece_pantry", typeof(TigerPlates.PantryCrate)) })
                 table.m_pieces.Add(Make(name, new Vector3(1, 1, 0.5f), typeof(ZNetView), typeof(Piece), store));
             zs.GetPrefab("sign").AddComponent<Sign>();
-            // The hive looks for cover from the top of its box.
+            // The hive looks for cover from the top of its box, the windmill from its propeller's.
+            Transform Top(Component part, string name, float height)
+            {
+                var point = new GameObject(name).transform;
+                point.SetParent(part.transform, false);
+                point.localPosition = new Vector3(0, height, 0);
+                return point;
+            }
             var hive = zs.GetPrefab("piece_beehive").AddComponent<Beehive>();
-            hive.m_coverPoint = new GameObject("coverPoint").transform;
-            hive.m_coverPoint.SetParent(hive.transform, false);
-            hive.m_coverPoint.localPosition = new Vector3(0, 1.5f, 0);
+            hive.m_coverPoint = Top(hive, "coverPoint", 1.5f);
+            var mill = zs.GetPrefab("piece_windmill").AddComponent<Windmill>();
+            mill.m_propeller = Top(mill, "propeller", 3f);
             var lox = Make("Lox", new Vector3(2, 2.5f, 4), typeof(ZNetView), typeof(ZSyncTransform), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
             lox.transform.Find("visual").gameObject.layer = LayerMask.NameToLayer("character");
             lox.GetComponent<Tameable>().m_saddle = new GameObject("saddle", typeof(Sadle)).GetComponent<Sadle>();

@@ -714,6 +714,20 @@ internal static class Packing
             __result = true;
     }
 
+    // A windmill inside a pocket gets no cover, so the pocket's shelter doesn't stop it...
+    public static void WindmillCoverPostfix(Windmill __instance, ref float ___m_cover)
+    {
+        if (Cfg.Windmills.Value && K.InPocketBand(__instance.transform.position))
+            ___m_cover = 0f;
+    }
+
+    // ...and runs at no less than the set share of full wind; a stronger real wind still counts.
+    public static void WindmillPowerPostfix(Windmill __instance, ref float __result)
+    {
+        if (Cfg.Windmills.Value && K.InPocketBand(__instance.transform.position))
+            __result = Mathf.Max(__result, Cfg.WindmillPower.Value);
+    }
+
     public static void CoverPostfix(Vector3 __0, ref float __1, ref bool __2)
     {
         // With shelter on, a point inside a pocket counts as fully covered (1) and under a roof.

@@ -188,6 +188,7 @@ namespace TordaVik
         internal static bool Pins;
         internal static bool IntakeSet;
         internal static bool Bees;
+        internal static bool Windmills;
         internal static bool CeilingCursor;
         internal static bool Core;
         internal static bool Wagon;
@@ -364,6 +365,11 @@ namespace TordaVik
                 .Add(typeof(Beehive), "CheckBiome", null, P, null, "BeeBiomePostfix")
                 .Add(typeof(Beehive), "HaveFreeSpace", null, P, "BeeSpacePrefix")
                 .Apply();
+            Windmills = new PatchSet("windmills inside a Varcis (no cover, at least the set wind power)")
+                .Add(typeof(Windmill), "CheckCover", null, P, null, "WindmillCoverPostfix")
+                .Add(typeof(Windmill), "GetPowerOutput", null, P, null, "WindmillPowerPostfix")
+                .Apply();
+            LiveState("windmills inside a Varcis", Windmills, Cfg.Windmills.Value);
             LiveState("sheltered and roofed inside the Varcis", Shelter, Cfg.Sheltered.Value);
             Plugin.Info("solid ceiling collider: currently " + (Cfg.RealCeiling.Value ? "on" : "off") + " (admin-only setting; each Varcis interior logs the collider it got when it loads)");
             Type I = typeof(Intake);

@@ -302,6 +302,18 @@ public class Beehive : MonoBehaviour, Hoverable
     public string GetHoverName() => "Beehive";
 }
 
+public class Windmill : MonoBehaviour, Hoverable
+{
+    public Transform m_propeller;
+    float m_cover;
+    void Update() => CheckCover();
+    void CheckCover() => Cover.GetCoverForPoint(m_propeller != null ? m_propeller.position : transform.position, out m_cover, out bool roof);
+    /// <summary>The wind's power, less the share the windmill's cover takes.</summary>
+    public float GetPowerOutput() => EnvMan.instance.GetWindIntensity() * (1f - m_cover);
+    public string GetHoverText() => "Windmill\npower " + GetPowerOutput().ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+    public string GetHoverName() => "Windmill";
+}
+
 public class WearNTear : MonoBehaviour
 {
     public GameObject m_new, m_worn, m_broken;

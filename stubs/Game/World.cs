@@ -156,6 +156,9 @@ public class EnvMan : MonoBehaviour
     public static EnvMan instance;
     public Light m_dirLight;
     public string Forced = "";
+    /// <summary>The wind, a share of a full gale.</summary>
+    public float Wind = 0.5f;
+    public float GetWindIntensity() => Wind;
     void Awake() { instance = this; }
     public void SetForceEnvironment(string env) => Forced = env ?? "";
 }

@@ -47,6 +47,20 @@ public class PocketGroundTests
     }
 
     [Fact]
+    public void AWindmillInsideRunsAtTheSetWindPowerUntilTheSettingIsOff()
+    {
+        var host = InsideWithSoil("place piece_windmill -1356 2000 -1344", "frames 2");
+        var mill = host.Nearest<Windmill>("piece_windmill");
+        Assert.Equal(0.6f, mill.GetPowerOutput(), 2);
+        host.Run("set Windmill power 0.9");
+        Assert.Equal(0.9f, mill.GetPowerOutput(), 2);
+        host.Run("set Windmills turn false");
+        host.Run("frames 2");
+        Assert.Equal(0f, mill.GetPowerOutput());
+        host.Quit();
+    }
+
+    [Fact]
     public void TheBuildCursorOnTheSolidCeilingPlacesNothing()
     {
         var host = InsideWithSoil("place wood_floor -1350 2008 -1344");
