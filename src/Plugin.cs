@@ -76,6 +76,12 @@ namespace TordaVik
             Cfg.WagonBuildable.SettingChanged += (s, e) => Prefabs.RegisterHammer(ObjectDB.instance);
             Cfg.Soil.SettingChanged += (s, e) => Prefabs.RegisterHammer(ObjectDB.instance);
             Cfg.BuildTab.SettingChanged += (s, e) => Prefabs.RegisterHammer(ObjectDB.instance);
+            Cfg.TrailerRecipe.SettingChanged += (s, e) => Prefabs.RegisterHammer(ObjectDB.instance);
+            Cfg.PassengerRecipe.SettingChanged += (s, e) => Prefabs.RegisterHammer(ObjectDB.instance);
+            Cfg.RepairRecipe.SettingChanged += (s, e) => Prefabs.RegisterHammer(ObjectDB.instance);
+            Cfg.Trailers.SettingChanged += (s, e) => Prefabs.RegisterHammer(ObjectDB.instance);
+            Cfg.Passengers.SettingChanged += (s, e) => Prefabs.RegisterHammer(ObjectDB.instance);
+            Cfg.RepairTrailers.SettingChanged += (s, e) => Prefabs.RegisterHammer(ObjectDB.instance);
         }
 
         internal static string OnOff(bool b) { return b ? "on" : "off"; }

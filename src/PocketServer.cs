@@ -864,6 +864,7 @@ namespace TordaVik
         {
             _boundNet = null;
             _scannedOnce = false;
+            _repairSent.Clear();
             Pockets.Clear();
             PocketZones.Clear();
             _warnedOrphans.Clear();

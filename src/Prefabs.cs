@@ -219,7 +219,13 @@ internal static class Prefabs
             // taken for a passenger one.
             if (Passenger == null) { _buildingPassenger = true; try { Passenger = BuildWagon(zs, PassengerName, true); } finally { _buildingPassenger = false; } }
             // The repair trailer is a goods trailer's model under its own name, with its looks-only stations.
-            if (Repair == null && (Repair = BuildWagon(zs, TrailerName, true)) != null) { Repair.name = RepairName; Repair.GetComponent<Piece>().m_name = RepairTrailer.DefaultName; RepairDeco.AddTo(Repair); }
+            if (Repair == null && (Repair = BuildWagon(zs, TrailerName, true)) != null)
+            {
+                Repair.name = RepairName;
+                Repair.GetComponent<Piece>().m_name = RepairTrailer.DefaultName;
+                Repair.GetComponent<Piece>().m_description = "An open wagon of smithing tools, with no room inside. Build it behind a varcis and link it: it follows the caravan, and using it repairs your gear with the crafting stations inside that varcis, at their levels. One per varcis.";
+                RepairDeco.AddTo(Repair);
+            }
             if (Crate.Prefab == null) Crate.Build(zs, Holder);
             // Runs on every call, not only when the crate is first built.
             Crate.AddToHaldor();

@@ -23,7 +23,13 @@ internal static class Core
 
     public static void ObjectDBPostfix(ObjectDB __instance) => Prefabs.RegisterHammer(__instance);
 
-    public static void GameStartPostfix() => VarcisClient.RegisterRpcs();
+    public static void GameStartPostfix()
+    {
+        VarcisClient.RegisterRpcs();
+        // A new world: the last one's repair stations and caravan pins are forgotten.
+        RepairTrailer.Reset();
+        MapPins.Clear();
+    }
 }
 
 /// <summary>

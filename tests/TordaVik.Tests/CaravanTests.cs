@@ -9,6 +9,21 @@ public class CaravanTests
     static VarcisTrailer Trailer(string prefab) => VarcisTrailer.All.Last(t => t.name.StartsWith(prefab));
 
     [Fact]
+    public void TrailerRecipesAndTogglesApplyRightAway()
+    {
+        var host = new TordaVik.Example.Host();
+        host.Run("give Wood 10");
+        host.Run("set Trailer recipe Wood:5");
+        host.Place("LV_CaravanTrailer", new Vector3(5, 32, 20));
+        Assert.NotNull(host.Player.Placed);
+        host.Player.Placed = null;
+        host.Run("set Caravan trailers false");
+        host.Place("LV_CaravanTrailer", new Vector3(5, 32, 30));
+        Assert.Null(host.Player.Placed);
+        host.Quit();
+    }
+
+    [Fact]
     public void TrailersOfEachKindLinkAndAGoodsTrailerOpensItsRoom()
     {
         var host = WagonTests.WithWagon("walk 5 32 20", "place LV_CaravanTrailer 5 32 20", "use LV_CaravanTrailer",

@@ -67,7 +67,7 @@ public class CompatTests
         Assert.False(GreydwarfSorter.Farming.SoilScan.Paved(new Vector3(-1350.5f, 2000.5f, -1340.5f)));
         foreach (var line in Outside) host.Run(line);
         Assert.Equal(32f, GreydwarfSorter.Worker.Placement.Ground(new Vector3(20f, 35f, 20f)).y);
-        Assert.Equal("not on the ground", GreydwarfSorter.Farming.FarmIndex.WhyNot(new Vector3(20f, 2000f, 20f)));
+        Assert.Equal("", GreydwarfSorter.Farming.FarmIndex.WhyNot(new Vector3(20f, 32f, 20f)));
         Assert.True(GreydwarfSorter.Farming.SoilScan.Paved(new Vector3(24f, 32.5f, 20f)));
         host.Quit();
     }
@@ -75,15 +75,13 @@ public class CompatTests
     [Fact]
     public void MassPlantingSowsARowOnTheSoilInsideAndOnCultivatedGroundOutside()
     {
-        var host = Inside();
-        // The row runs along the player's right; soil tiles lie there on both sides of the one at (-1350, 2000, -1340).
-        foreach (float side in new[] { -2f, 2f })
-        {
-            var soil = new Vector3(-1350f, 2000f, -1340f) + host.Player.transform.right * side;
-            host.Run(FormattableString.Invariant($"place LV_VarcisSoil {soil.x} {soil.y} {soil.z}"));
-        }
+        var host = Inside("set Debug logging true");
+        // The row runs along the player's right; a soil tile lies there on one side of the one at (-1350, 2000, -1340), none on the other.
+        var soil = new Vector3(-1350f, 2000f, -1340f) + host.Player.transform.right * 2f;
+        host.Run(FormattableString.Invariant($"place LV_VarcisSoil {soil.x} {soil.y} {soil.z}"));
         host.Run("place sapling_turnip -1350.5 2000.5 -1339.5 alt");
-        Assert.True(UnityEngine.Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Count(p => Utils.GetPrefabName(p.gameObject) == "sapling_turnip") > 1);
+        Assert.Contains(ManualLogSource.Lines, l => l.Contains("pocket sowing: Planted: 2 ") && l.Contains("not on soil 2"));
+        Assert.Equal(2, UnityEngine.Object.FindObjectsByType<Plant>(FindObjectsSortMode.None).Count(p => Utils.GetPrefabName(p.gameObject) == "sapling_turnip"));
         foreach (var line in Outside.Append("place cultivate 23 32 20").Append("place sapling_turnip 20 32 20 alt")) host.Run(line);
         Assert.Equal("Planted: 4", host.Player.Messages.Last());
         host.Quit();

@@ -26,6 +26,17 @@ public class RepairTests
     }
 
     [Fact]
+    public void AfterTheWorldRestartsARepairTrailerShowsTheNewWorldsStationsNotTheOldOnes()
+    {
+        var host = Linked();
+        Assert.Contains("$piece_forge", host.Nearest<Hoverable>("LV_RepairTrailer").GetHoverText());
+        host.Quit();
+        host = WagonTests.WithWagon(new[] { "give Bronze 4", "frames 240", "walk 5 32 20", "place LV_RepairTrailer 5 32 20", "use LV_RepairTrailer crouch", "frames 2" });
+        Assert.DoesNotContain("$piece_forge", host.Nearest<Hoverable>("LV_RepairTrailer").GetHoverText());
+        host.Quit();
+    }
+
+    [Fact]
     public void VarcisRepairInfoListsTheStationsByIdOrNearbyAndRefusesAnUnknownId()
     {
         var host = Linked("varcis_repairinfo", "varcis_repairinfo 7", "varcis_repairinfo x");
