@@ -254,13 +254,14 @@ namespace TordaVik.Example
             Player.LookPoint = point;
             Player.Placed = null;
             // A terrain tool's piece does its work when placed: what it changed is said.
-            int changed = Player.Selected.GetComponent<TerrainOp>() != null ? TerrainOp.Done.Count : -1;
+            bool terrain = Player.Selected.GetComponent<TerrainOp>() != null;
+            int done = TerrainOp.Done.Count;
             Player.UpdatePlacement(true, Time.deltaTime);
             // The hammer is put away: build mode ends and the ghost goes.
             Player.PlaceMode = false;
             Player.Selected = null;
             Player.UpdatePlacementGhost(false);
-            if (Player.Placed is not null && changed >= 0) Say(TerrainOp.Done.Count > changed ? name + " changed the ground at " + point : name + " left the ground at " + point + " as it was");
+            if (Player.Placed is not null && terrain) Say(TerrainOp.Done.Count > done ? name + " changed the ground at " + point : name + " left the ground at " + point + " as it was");
             else Say(Player.Placed is not null ? "placed " + name + " at " + point : "can't place " + name + " there");
         }
 

@@ -58,15 +58,18 @@ namespace BepInEx.Configuration
         /// <summary>Sets the value from its text; a text that doesn't parse is warned of and the value kept.</summary>
         public void SetSerializedValue(string text)
         {
+            object value;
             try
             {
-                BoxedValue = SettingType.IsEnum ? Enum.Parse(SettingType, text, true)
+                value = SettingType.IsEnum ? Enum.Parse(SettingType, text, true)
                     : TypeDescriptor.GetConverter(SettingType).ConvertFromString(null, CultureInfo.InvariantCulture, text);
             }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is NotSupportedException)
+            catch (Exception)
             {
                 Log.LogWarning("[" + Section + "] " + Key + ": '" + text + "' is not a valid value; it stays " + GetSerializedValue());
+                return;
             }
+            BoxedValue = value;
         }
         static readonly Logging.ManualLogSource Log = new Logging.ManualLogSource("BepInEx");
     }
@@ -100,11 +103,6 @@ namespace BepInEx.Configuration
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
         public override Type SettingType => typeof(T);
-
-        internal void Load(string text)
-        {
-            try { SetSerializedValue(text); } catch (Exception) { }
-        }
     }
 
     /// <summary>A settings file: "[section]" headers and "key = value" lines.</summary>
@@ -137,7 +135,7 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             _entries.Add(entry);
             _loading = true;
-            if (_saved.TryGetValue((section, key), out var text)) entry.Load(text);
+            if (_saved.TryGetValue((section, key), out var text)) entry.SetSerializedValue(text);
             _loading = false;
             Save();
             return entry;

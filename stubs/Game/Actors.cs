@@ -239,7 +239,7 @@ public class GameCamera : MonoBehaviour
     public float m_maxDistance = 6f, m_distance = 4f;
     /// <summary>How far behind the player's head the camera stands, pulled in front of what is in the way.</summary>
     public float Behind;
-    static int BlockMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece");
+    static readonly int BlockMask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece");
     void Awake() { instance = this; }
     void LateUpdate() => UpdateCamera(Time.deltaTime);
     /// <summary>The camera stays within its maximum distance, and in front of what stands behind the player.</summary>
