@@ -121,8 +121,8 @@ namespace TordaVik
             if (chestIcon != null) shared.m_icons = new[] { chestIcon };
             // m_dropPrefab pointing at the prefab lets Is match this item by name.
             idrop.m_itemData = new ItemDrop.ItemData { m_shared = shared, m_stack = 1, m_quality = 1, m_dropPrefab = go };
-            ApplySettings();
             Prefab = go;
+            ApplySettings();
             return go;
         }
 

@@ -74,13 +74,18 @@ internal static class ExitFlap
             verts.Add(new Vector3(0.04f + bow, b.y, b.x));
             uvs.Add(new Vector2(0.6f, v * 2f));
         }
+        // The back face has its own copy of the vertices, from n on, so its normals don't cancel
+        // the front's.
+        int n = verts.Count;
+        verts.AddRange(verts.ToArray());
+        uvs.AddRange(uvs.ToArray());
         for (int r = 0; r < rows; r++)
         {
             int o = r * 2;
             // Row r uses vertices 2r to 2r+3. Each quad is added with both windings so the cloth
             // shows from either side: 12 quads give 48 triangles.
             tris.AddRange(new[] { o, o + 2, o + 1, o + 1, o + 2, o + 3 });
-            tris.AddRange(new[] { o, o + 1, o + 2, o + 1, o + 3, o + 2 });
+            tris.AddRange(new[] { n + o, n + o + 1, n + o + 2, n + o + 1, n + o + 3, n + o + 2 });
         }
         Mesh mesh = new Mesh { name = "lv_exit_flap" };
         mesh.SetVertices(verts);

@@ -40,7 +40,10 @@ namespace TordaVik
                 }
                 else if (c is CapsuleCollider cap)
                 {
-                    local = new Bounds(cap.center, new Vector3(cap.radius * 2f, cap.height, cap.radius * 2f));
+                    // The height lies along the capsule's own direction: 0 is x, 1 is y, 2 is z.
+                    Vector3 size = Vector3.one * cap.radius * 2f;
+                    size[cap.direction] = cap.height;
+                    local = new Bounds(cap.center, size);
                 }
                 else
                 {

@@ -25,7 +25,7 @@ namespace TordaVik
                 Vector3 p = d.transform.position;
                 // Cheap height filter ahead of any GetComponent call; items outside this band are
                 // never moved.
-                if (p.y > 2950f || p.y < 1340f) continue;
+                if (!K.InPocketBand(p)) continue;
                 ZNetView z = d.GetComponent<ZNetView>();
                 if (z == null || !z.IsValid() || !z.IsOwner()) continue;
                 foreach (PocketShell sh in PocketShell.All)

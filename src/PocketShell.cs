@@ -450,7 +450,7 @@ namespace TordaVik
                     float ds = Mathf.Clamp(SouthX, -half + dw / 2f, half - dw / 2f) + y;
                     if (ds > half - 0.9f) ds -= 2f * y;
                     Sign(vis, new Vector3(ds, 2.1f, -half), Vector3.forward);
-                    Sign(vis, new Vector3(ds, 2.1f, -half - 2f * T), Vector3.back);
+                    Sign(vis, new Vector3(ds, 2.1f, -half - T), Vector3.back);
                 }
             }
             else

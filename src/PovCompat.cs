@@ -385,7 +385,8 @@ namespace TordaVik
             // The pocket test uses the player's position, not the clicked point.
             if (player == null || piece == null || plant == null || !Cfg.Soil.Value || !K.InPocketBand(player.transform.position)) return true;
 
-            if (!Resolve()) { Plugin.Diag("pocket sowing: PoV's internals didn't match, so PoV sows this bed itself"); return true; }
+            // Where PoV's own Sow runs in a pocket, its checks and placements are counted.
+            if (!Resolve()) { Plugin.Diag("pocket sowing: PoV's internals didn't match, so PoV sows this bed itself"); _inSow = true; return true; }
             try
             {
                 bool shown = (bool)_shown.Invoke(null, new object[] { point });
@@ -466,6 +467,7 @@ namespace TordaVik
                 // Reflection wraps a thrown exception in TargetInvocationException, so the inner
                 // message is the useful one.
                 Plugin.Warn("pocket sowing failed, falling back to PoV's own: " + (e.InnerException ?? e).Message);
+                _inSow = true;
                 return true;
             }
         }

@@ -160,9 +160,12 @@ namespace TordaVik
             }
             catch (Exception e)
             {
-                // The owner id must be the one Plugin.Harmony patches under. Otherwise Unpatch
-                // finds nothing of ours to remove.
-                foreach (MethodBase m in done) Plugin.Harmony.Unpatch(m, HarmonyPatchType.All, "lynx.TordaVik");
+                // Only this set's own patch methods come off, so other sets' patches on the same
+                // method stay.
+                foreach (var it in _items)
+                    if (done.Contains(it.target))
+                        foreach (HarmonyMethod h in new[] { it.prefix, it.postfix, it.transpiler, it.finalizer })
+                            if (h != null) Plugin.Harmony.Unpatch(it.target, h.method);
                 Plugin.Error(_system + ": not applied — patching failed: " + e.Message);
                 return false;
             }
@@ -265,11 +268,13 @@ namespace TordaVik
             ClickLog = new PatchSet("pocket planting click log (diagnostics)")
                 .Add(typeof(Player), "UpdatePlacement", null, typeof(Patches.ClickLog), "UpdatePlacementPrefix")
                 .Apply();
+            // The Player methods patched so far, each with its finalizer and prefix.
+            var patched = new List<(MethodInfo orig, string fin, string pre)>();
             try
             {
                 // These are installed directly rather than through a PatchSet. A missing Player
                 // method is skipped, while a missing patch method throws and is logged by the
-                // catch below.
+                // catch below, which takes off the ones already patched.
                 void bs(string method, string fin, string pre = null)
                 {
                     MethodInfo orig = AccessTools.Method(typeof(Player), method);
@@ -280,14 +285,18 @@ namespace TordaVik
                     pp.AddFinalizer(new HarmonyMethod(AccessTools.Method(typeof(Patches.ClickLog), fin)) { priority = Priority.Last });
                     if (pre != null) pp.AddPrefix(new HarmonyMethod(AccessTools.Method(typeof(Patches.ClickLog), pre)) { priority = Priority.First });
                     pp.Patch();
+                    patched.Add((orig, fin, pre));
                 }
                 bs("UpdatePlacement", "UpdatePlacementFinalizer");
                 bs("TryPlacePiece", "TryPlaceFinalizer", "TryPlacePrefix");
                 bs("UpdatePlacementGhost", "GhostFinalizer");
-                Plugin.Info("click-path error log: applied (Player.UpdatePlacement, TryPlacePiece, UpdatePlacementGhost)");
+                Plugin.Info("click-path error log: applied (Player." + string.Join(", ", patched.ConvertAll(p => p.orig.Name)) + ")");
             }
             catch (Exception e)
             {
+                foreach (var (orig, fin, pre) in patched)
+                    foreach (string name in new[] { fin, pre })
+                        if (name != null) Plugin.Harmony.Unpatch(orig, AccessTools.Method(typeof(Patches.ClickLog), name));
                 Plugin.Warn("click-path error log: not applied — " + e.Message);
             }
             Environment = new PatchSet("clear weather / no rain wear in pockets")

@@ -302,11 +302,12 @@ namespace TordaVik
                 // Ownership is claimed first so this client's writes to the ZDO take effect.
                 _view.ClaimOwnership();
                 z.Set("lv_linked", false);
+                // Logged before a roomless trailer's caravan id is dropped, so it names the caravan left.
+                Plugin.Diag($"caravan {Pid}: trailer '{TrailerName}' (room {RoomId}) unlinked");
                 if (Roomless) z.Set("lv_pid", 0);  // it's no longer "one of this wagon's trailers"
                 // A goods trailer keeps its caravan and room ids, so it still opens its room and
                 // can relink later through this method.
                 player.Message(MessageHud.MessageType.Center, $"'{TrailerName}' unlinked.{(Roomless ? " It stays here." : " It stays here and still opens its room.")}");
-                Plugin.Diag($"caravan {Pid}: trailer '{TrailerName}' (room {RoomId}) unlinked");
             }
             else
             {

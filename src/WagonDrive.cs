@@ -272,7 +272,8 @@ namespace TordaVik
             rot = Quaternion.LookRotation(Vector3.ProjectOnPlane(fwd, up).normalized, up);
             // The share of the axle span at which local z = 0 lies. With the defaults, 1.3 / 3.6 ≈
             // 0.36, so a front at 10 m and a rear at 11 m put the origin at about 10.36 m.
-            float gz = Mathf.InverseLerp(wg.FrontZ, wg.RearZ, 0f);
+            // With both axles on one side of z = 0 it lies outside 0..1, and the height is extrapolated.
+            float gz = -wg.FrontZ / (wg.RearZ - wg.FrontZ);
             origin.y = Mathf.LerpUnclamped(front, rear, gz);
         }
 

@@ -258,7 +258,8 @@ internal static class WheelSplit
             // This is the same test as the shaft drop. With dropShafts those pieces are already
             // gone, so only beams steer.
             bool isArm = !dropShafts && (b.max.z < fz - fr * 0.5f && b.size.z > 1.2f || b.max.z < fz - fr - 1f);
-            if (isBeam || isArm) { it.Steer = true; steered++; }
+            // With no front wheel there is no pivot for them, so they stay with the hull.
+            if ((isBeam || isArm) && System.Array.IndexOf(isFront, true) >= 0) { it.Steer = true; steered++; }
         }
 
         // What stays: everything that is not on a wheel or on the front axle.  A loose triangle that

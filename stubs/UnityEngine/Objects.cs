@@ -63,6 +63,7 @@ namespace UnityEngine
             if (original is GameObject go) return go.CloneTree(parent, pos, rot);
             if (original is Component c) return c.gameObject.CloneTree(parent, pos, rot).GetComponents<Component>()[Array.IndexOf(c.gameObject.GetComponents<Component>(), c)];
             var copy = (Object)original.MemberwiseClone();
+            (copy as Mesh)?.Unshare();
             copy.Destroyed = false;
             typeof(Object).GetField("_id", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(copy, ++_nextId);
             lock (Live) Live.Add(copy);

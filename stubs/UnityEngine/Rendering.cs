@@ -18,7 +18,9 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        readonly List<int[]> _subs = new List<int[]> { new int[0] };
+        List<int[]> _subs = new List<int[]> { new int[0] };
+        /// <summary>A copy made by Instantiate gets its own list of sub meshes.</summary>
+        internal void Unshare() => _subs = new List<int[]>(_subs);
         public Bounds bounds;
         public Vector3[] vertices = new Vector3[0];
         public Vector3[] normals = new Vector3[0];
@@ -42,7 +44,18 @@ namespace UnityEngine
             foreach (var v in vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() => normals = new Vector3[vertices.Length];
+        /// <summary>Each vertex's normal is the sum of its triangles' face normals, normalised.</summary>
+        public void RecalculateNormals()
+        {
+            normals = new Vector3[vertices.Length];
+            foreach (var t in _subs)
+                for (int i = 0; i + 2 < t.Length; i += 3)
+                {
+                    var face = Vector3.Cross(vertices[t[i + 1]] - vertices[t[i]], vertices[t[i + 2]] - vertices[t[i]]);
+                    normals[t[i]] += face; normals[t[i + 1]] += face; normals[t[i + 2]] += face;
+                }
+            for (int i = 0; i < normals.Length; i++) normals[i] = normals[i].normalized;
+        }
     }
 
     public class Shader : Object

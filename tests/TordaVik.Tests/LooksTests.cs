@@ -53,4 +53,29 @@ public class LooksTests
         Assert.Contains(ManualLogSource.Lines, l => l.Contains("varcis_benches: now side 0.80 m, height 2.10 m, along 0.00 m"));
         host.Quit();
     }
+
+    [Fact]
+    public void CuttingOutTheWheelsOfAModelOnOneAxleKeepsItsAxleBeam()
+    {
+        var host = new Host();
+        var root = new GameObject("cart");
+        var visual = new GameObject("visual");
+        visual.transform.SetParent(root.transform, false);
+        var points = new System.Collections.Generic.List<Vector3>();
+        var triangles = new System.Collections.Generic.List<int>();
+        // A body, two wheels on one axle and the beam between them.
+        foreach (var (center, size) in new[] { (new Vector3(0, 2, 0), new Vector3(3, 2, 6)), (new Vector3(-1.4f, 0.6f, 0), new Vector3(0.2f, 1.2f, 1.2f)),
+            (new Vector3(1.4f, 0.6f, 0), new Vector3(0.2f, 1.2f, 1.2f)), (new Vector3(0, 0.6f, 0), new Vector3(2.6f, 0.2f, 0.2f)) })
+        {
+            int first = points.Count;
+            for (int corner = 0; corner < 8; corner++) points.Add(center + Vector3.Scale(size / 2, new Vector3((corner & 1) * 2 - 1, (corner >> 1 & 1) * 2 - 1, (corner >> 2) * 2 - 1)));
+            // A strip through the eight corners holds the box together.
+            for (int corner = 0; corner < 6; corner++) triangles.AddRange(new[] { first + corner, first + corner + 1, first + corner + 2 });
+        }
+        visual.AddComponent<MeshFilter>().sharedMesh = new Mesh { vertices = points.ToArray(), triangles = triangles.ToArray() };
+        visual.AddComponent<MeshRenderer>();
+        TordaVik.WheelSplit.Split(root, "visual");
+        Assert.Equal(triangles.Count, root.GetComponentsInChildren<MeshFilter>(true).Sum(m => m.sharedMesh.triangles.Length));
+        host.Quit();
+    }
 }

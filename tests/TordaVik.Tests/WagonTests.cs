@@ -40,6 +40,8 @@ public class WagonTests
         host.Run("frames 100");
         Assert.DoesNotContain(ManualLogSource.Lines, l => l.Contains("[Error"));
         Assert.Contains("It's bigger on the inside!", host.Player.Messages);
+        // The exit's cloth flaps are lit from both sides: no normal cancels out.
+        Assert.All(host.Nearest<MeshFilter>("flap").sharedMesh.normals, n => Assert.Equal(1f, n.magnitude, 0.01f));
 
         host.Run("use ExitDoor");
         PocketServer.ExitPoint(Wagon, out var beside, out _);
