@@ -247,6 +247,8 @@ internal static class WheelSplit
         // A front wheel lies ahead of the middle and within 0.5 m of the frontmost wheel. For z
         // -1.0, -0.8, 1.5 and 1.6, the middle is 0.325 and the first two steer.
         for (int w = 0; w < wheels.Count; w++) isFront[w] = wheels[w].C.z < center && Mathf.Abs(wheels[w].C.z - fz) < 0.5f;
+        bool haveFront = false;
+        foreach (bool f in isFront) haveFront |= f;
         // The beam of the front axle, and (when the shafts are kept) the shafts ahead of it, are not on
         // a wheel but swing with the front wheels.
         int steered = 0;
@@ -259,7 +261,7 @@ internal static class WheelSplit
             // gone, so only beams steer.
             bool isArm = !dropShafts && (b.max.z < fz - fr * 0.5f && b.size.z > 1.2f || b.max.z < fz - fr - 1f);
             // With no front wheel there is no pivot for them, so they stay with the hull.
-            if ((isBeam || isArm) && System.Array.IndexOf(isFront, true) >= 0) { it.Steer = true; steered++; }
+            if ((isBeam || isArm) && haveFront) { it.Steer = true; steered++; }
         }
 
         // What stays: everything that is not on a wheel or on the front axle.  A loose triangle that
@@ -294,8 +296,6 @@ internal static class WheelSplit
         // The front axle's pieces, under one pivot at the front wheels' line, turn about the car's
         // vertical.
         Transform? steer = null;
-        bool haveFront = false;
-        foreach (bool f in isFront) haveFront |= f;
         if (haveFront && fz < float.MaxValue)
         {
             var sp = new GameObject(SteerPivotName); sp.layer = mf.gameObject.layer;
