@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using HarmonyLib;
 using UnityEngine;
-using static TordaVik.S;
 
 namespace TordaVik
 {

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using static TordaVik.S;
 
 namespace TordaVik
 {
