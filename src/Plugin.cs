@@ -97,9 +97,9 @@ namespace TordaVik
             // Each tick has its own try, so a server-side failure never skips the client tick in
             // the same frame.
             try { PocketServer.Tick(); }
-            catch (Exception ex) { Plugin.Log.LogError("TordaVik: pocket server tick failed: " + ex); }
+            catch (Exception ex) { Error("pocket server tick failed: " + ex); }
             try { VarcisClient.Tick(); }
-            catch (Exception ex) { Plugin.Log.LogError("TordaVik: client tick failed: " + ex); }
+            catch (Exception ex) { Error("client tick failed: " + ex); }
         }
 
         void OnDestroy()

@@ -1541,7 +1541,7 @@ namespace TordaVik
             }
             int pid = NextPid();
             Vector3 center = ZoneSystem.GetZonePos(zone);
-            center.y = 2000f;
+            center.y = K.PocketY;
             Pocket p = CreateShell(pid, center, wagon);
             Pockets[pid] = p;
             _shells.Add(p.Shell);

@@ -316,7 +316,7 @@ namespace TordaVik
                 KeepLoaded = TordaVik.KeepLoaded.Resolve() && new PatchSet("pockets kept loaded")
                     .Add(typeof(ZNetScene), "RemoveObjects", null, typeof(TordaVik.KeepLoaded), "RemoveObjectsPrefix")
                     .Apply();
-                Plugin.Log.LogInfo("TordaVik: pockets kept loaded: " + (KeepLoaded ? "applied" : "not applied"));
+                Plugin.Info("pockets kept loaded: " + (KeepLoaded ? "applied" : "not applied"));
                 if (KeepLoaded)
                 {
                     // Only considered once the keep-loaded patches are in.
@@ -328,7 +328,7 @@ namespace TordaVik
                         Plugin.Info("pockets count as active area: off by config (vanilla's safe 'fully supported, no wear' state is kept for unattended pockets)");
                 }
             }
-            else Plugin.Log.LogInfo("TordaVik: pockets kept loaded: off by config");
+            else Plugin.Info("pockets kept loaded: off by config");
             if (Cfg.ServerPickFix.Value)
             {
                 // The transpiler runs during Apply, so Replaced is read afterwards. The fix counts

@@ -158,7 +158,7 @@ internal static class WagonGuard
         if (Intake.HasItems(zdo))
         {
             __result = false;
-            ((Character)Player.m_localPlayer)?.Message(MessageHud.MessageType.Center,
+            Player.m_localPlayer?.Message(MessageHud.MessageType.Center,
                 "Empty the Varcis Intake first");
             return;
         }
