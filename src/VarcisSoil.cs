@@ -275,7 +275,7 @@ namespace TordaVik
                 // These are installed directly rather than through a PatchSet. A missing Player
                 // method is skipped, while a missing patch method throws and is logged by the
                 // catch below, which takes off the ones already patched.
-                void bs(string method, string fin, string pre = null)
+                void PatchClickPath(string method, string fin, string pre = null)
                 {
                     MethodInfo orig = AccessTools.Method(typeof(Player), method);
                     if (orig == null) return;
@@ -287,9 +287,9 @@ namespace TordaVik
                     pp.Patch();
                     patched.Add((orig, fin, pre));
                 }
-                bs("UpdatePlacement", "UpdatePlacementFinalizer");
-                bs("TryPlacePiece", "TryPlaceFinalizer", "TryPlacePrefix");
-                bs("UpdatePlacementGhost", "GhostFinalizer");
+                PatchClickPath("UpdatePlacement", "UpdatePlacementFinalizer");
+                PatchClickPath("TryPlacePiece", "TryPlaceFinalizer", "TryPlacePrefix");
+                PatchClickPath("UpdatePlacementGhost", "GhostFinalizer");
                 Plugin.Info("click-path error log: applied (Player." + string.Join(", ", patched.ConvertAll(p => p.orig.Name)) + ")");
             }
             catch (Exception e)
