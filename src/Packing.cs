@@ -74,8 +74,8 @@ internal static class Packing
         r.Register(RpcPackedListReq, PocketServer.RPC_PackedListReq);
         r.Register(RpcCaravanListReq, PocketServer.RPC_CaravanListReq);
         r.Register<ZPackage>(RpcFx, RPC_Fx);
-        r.Register<ZDOID>("TordaVik_IntakeTarget", PocketServer.RPC_IntakeTarget);
-        r.Register<string>("TordaVik_IntakeTargetResp", Intake.RPC_TargetResp);
+        r.Register<ZDOID>(Intake.RpcTarget, PocketServer.RPC_IntakeTarget);
+        r.Register<string>(Intake.RpcTargetResp, Intake.RPC_TargetResp);
 
         _packed.Clear();   // a new server is a new list, and asking is free
 

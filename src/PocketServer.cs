@@ -393,7 +393,7 @@ namespace TordaVik
 
         internal static void RPC_IntakeTarget(long sender, ZDOID id)
         {
-            void Say(string m) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_IntakeTargetResp", m); }
+            void Say(string m) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, Intake.RpcTargetResp, m); }
             if (!Ready) { return; }
             ZDO z = ZDOMan.instance.GetZDO(id);
             if (z == null) { Say("That chest isn't loaded on the server yet"); return; }
@@ -472,7 +472,7 @@ namespace TordaVik
             void No(string why)
             {
                 Plugin.Diag("packing refused: " + why);
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_PackResp", 0, why, "", 0);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, Packing.RpcPackResp, 0, why, "", 0);
             }
             if (!Ready) return;
             if (!Cfg.Packing.Value) { No("Packing a Varcis is turned off on this server."); return; }
@@ -544,12 +544,12 @@ namespace TordaVik
             Plugin.Info("caravan " + pid + " ('" + (pl.Name.Length > 0 ? pl.Name : "Varcis") + "') packed by " + who + ": the varcis, " + cars.Count + " trailer(s) and " + (draft.Count > 0 ? "its draft lox" : "no lox") + "; crate " + crate + ". The interior stays as it is" + (Cfg.PackedKeepRunning.Value ? " and keeps running." : " (not kept loaded while packed)."));
 
             _lastPacked = null;
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_PackResp", 1, "Packed the caravan into a crate.", data, crate);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, Packing.RpcPackResp, 1, "Packed the caravan into a crate.", data, crate);
         }
 
         internal static void RPC_UnpackReq(long sender, int pid, int serial, ZPackage poses)
         {
-            void Resp(int code, string m) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_UnpackResp", code, m, pid, serial); }
+            void Resp(int code, string m) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, Packing.RpcUnpackResp, code, m, pid, serial); }
             if (!Ready) { return; }
             Pocket p;
             if (!Pockets.TryGetValue(pid, out p)) { Resp(2, "This crate's caravan no longer exists."); return; }
@@ -683,12 +683,12 @@ namespace TordaVik
             ZPackage z = new ZPackage();
             z.Write(spots.Count);
             foreach (Vector3 v in spots) { z.Write(v); }
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TordaVik_Fx", new object[] { z });
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, Packing.RpcFx, z);
         }
 
         internal static void RPC_RecoverReq(long sender, int pid, ZPackage poses)
         {
-            void Say(string m) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", m); }
+            void Say(string m) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, VarcisClient.RpcListResp, m); }
             if (!Ready) return;
             if (!IsAdmin(sender)) { Say("caravan_recover: admins only."); return; }
             if (!Pockets.TryGetValue(pid, out var p)) { Say("caravan_recover: there's no pocket " + pid + " (see caravan_list)."); return; }
@@ -717,7 +717,7 @@ namespace TordaVik
 
         internal static void RPC_ReplaceReq(long sender, int pid)
         {
-            void Resp(int ok, string m, string data, int serial) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ReplaceResp", ok, m, data, serial, pid); }
+            void Resp(int ok, string m, string data, int serial) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, Packing.RpcReplaceResp, ok, m, data, serial, pid); }
             if (!Ready) { return; }
             Pocket p;
             if (!Pockets.TryGetValue(pid, out p) || !p.Packed) { Resp(0, "That caravan isn't packed any more", "", 0); return; }
@@ -1065,7 +1065,7 @@ namespace TordaVik
             if (s == _lastPacked && !(periodic && Time.time >= _nextPackedSend)) { return; }
             _lastPacked = s;
             _nextPackedSend = Time.time + 60f;
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "TordaVik_Caravans", s);
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, Packing.RpcPackedList, s);
         }
 
         internal static void RPC_PackedListReq(long sender)
@@ -1078,7 +1078,7 @@ namespace TordaVik
         internal static void RPC_CaravanListReq(long sender)
         {
             if (!Ready) { return; }
-            if (!IsAdmin(sender)) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", "caravan_list: admins only."); return; }
+            if (!IsAdmin(sender)) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, VarcisClient.RpcListResp, "caravan_list: admins only."); return; }
             StringBuilder sb = new StringBuilder();
             sb.Append("caravan_list: ").Append(Pockets.Count).Append(" caravan(s)");
             foreach (Pocket p in Pockets.Values)
@@ -1103,7 +1103,7 @@ namespace TordaVik
                 sb.Append(", " + p.Rooms.Count + " trailer room(s), " + p.Stuff + " object(s) in the varcis's own rooms");
             }
             string msg = sb.ToString();
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", msg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, VarcisClient.RpcListResp, msg);
         }
 
         // ---- pocket zones ---------------------------------------------------
@@ -1391,7 +1391,7 @@ namespace TordaVik
         private static void LinkResp(long to, ZDOID trailer, bool ok, string msg)
         {
             if (!ok) { Plugin.Diag("trailer link refused: " + msg); }
-            ZRoutedRpc.instance.InvokeRoutedRPC(to, "TordaVik_LinkResp", trailer, ok ? 1 : 0, msg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(to, VarcisClient.RpcLinkResp, trailer, ok ? 1 : 0, msg);
         }
 
         // a room trailer gets an empty room left by an earlier trailer, or a new
@@ -1692,7 +1692,7 @@ namespace TordaVik
             if (rt != null && rt.IsValid() && rt.GetPrefab() == Prefabs.TrailerHash)
             {
                 ExitPoint(rt, out exitPos, out exitRot);
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ExitResp", 1, exitPos, exitRot);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, VarcisClient.RpcExitResp, 1, exitPos, exitRot);
                 return;
             }
 
@@ -1703,7 +1703,7 @@ namespace TordaVik
                 if (wagon != null) { status = 1; ExitPoint(wagon, out exitPos, out exitRot); }
                 else { status = 2; }
             }
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ExitResp", status, exitPos, exitRot);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, VarcisClient.RpcExitResp, status, exitPos, exitRot);
         }
 
         // the pocket keeps a cache of its wagon, but the real association is the
@@ -1744,7 +1744,7 @@ namespace TordaVik
         internal static void RPC_ListReq(long sender)
         {
             if (!Ready) { return; }
-            if (!IsAdmin(sender)) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", "varcis_list: admins only."); return; }
+            if (!IsAdmin(sender)) { ZRoutedRpc.instance.InvokeRoutedRPC(sender, VarcisClient.RpcListResp, "varcis_list: admins only."); return; }
             StringBuilder sb = new StringBuilder();
             sb.Append("varcis_list: ").Append(Pockets.Count).Append(" pocket(s)");
             if (Systems.KeepLoaded) { sb.Append(", kept loaded: ").Append(KeepLoaded.Summary()); }
@@ -1770,7 +1770,7 @@ namespace TordaVik
                       .Append(r.Corridor > 0.01f ? "  corridor " + r.Corridor.ToString("0") + " m" : "");
                 }
             }
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", sb.ToString());
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, VarcisClient.RpcListResp, sb.ToString());
         }
 
         internal static void RPC_GotoReq(long sender, int pid)
@@ -1780,7 +1780,7 @@ namespace TordaVik
             Vector3 pos = Vector3.zero;
             Pocket p;
             if (IsAdmin(sender) && Pockets.TryGetValue(pid, out p)) { status = 1; pos = p.Center + Layout.ArriveLocal(p.RoomSize); }
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_GotoResp", status, pos);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, VarcisClient.RpcGotoResp, status, pos);
         }
 
         static readonly Dictionary<int, string> _repairSent = new Dictionary<int, string>();
@@ -1837,7 +1837,7 @@ namespace TordaVik
                 foreach (var f in found)
                     msg += "\n  " + f.Name + " level " + f.Level + " at " + K.V(f.Pos) + (f.Extensions.Count > 0 ? ", extensions: " + string.Join(", ", f.Extensions) : ", no extensions");
             }
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "TordaVik_ListResp", msg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, VarcisClient.RpcListResp, msg);
         }
 
         static void ResolveTrailers()

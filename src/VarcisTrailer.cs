@@ -269,7 +269,7 @@ namespace TordaVik
             player.Message(MessageHud.MessageType.Center, $"Linking to '{lead.WagonName}'…");
             // Sends the trailer id, the caravan id and 1 for large or 0 for standard; the reply
             // arrives through RPC_LinkResp.
-            ZRoutedRpc.instance.InvokeRoutedRPC(VarcisClient.Server, "TordaVik_LinkReq", Zdo.m_uid, lead.ZdoPublic.GetInt("lv_pid", 0), large ? 1 : 0);
+            ZRoutedRpc.instance.InvokeRoutedRPC(VarcisClient.Server, VarcisClient.RpcLinkReq, Zdo.m_uid, lead.ZdoPublic.GetInt("lv_pid", 0), large ? 1 : 0);
         }
 
         internal static void RPC_LinkResp(long sender, ZDOID trailer, int ok, string message)

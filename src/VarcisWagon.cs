@@ -51,7 +51,7 @@ namespace TordaVik
             // Only the owner asks, and only while no interior id is stored. Every Awake before the
             // server answers asks again, for example after a reload.
             if (_view != null && _view.IsValid() && _view.IsOwner() && _view.GetZDO().GetInt("lv_pid", 0) <= 0 && ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC(VarcisClient.Server, "TordaVik_WagonPlaced");
+                ZRoutedRpc.instance.InvokeRoutedRPC(VarcisClient.Server, VarcisClient.RpcWagonPlaced);
         }
 
         private ZDO Zdo => _view != null && _view.IsValid() ? _view.GetZDO() : null;

@@ -155,7 +155,7 @@ namespace TordaVik.Patches
                         return;
                     }
 
-                    ZRoutedRpc.instance.InvokeRoutedRPC(VarcisClient.Server, "TordaVik_CaravanListReq");
+                    ZRoutedRpc.instance.InvokeRoutedRPC(VarcisClient.Server, Packing.RpcCaravanListReq);
                 });
 
             new Terminal.ConsoleCommand("caravan_recover", "TordaVik (admin): caravan_recover <id> — set up a fresh varcis (with a trailer for each room) for that caravan in front of you",
@@ -208,7 +208,7 @@ namespace TordaVik.Patches
                         pkg.Write(boxes[i].Item2);
                     }
 
-                    ZRoutedRpc.instance.InvokeRoutedRPC(VarcisClient.Server, "TordaVik_RecoverReq", id, pkg);
+                    ZRoutedRpc.instance.InvokeRoutedRPC(VarcisClient.Server, Packing.RpcRecoverReq, id, pkg);
                 });
         }
     }
