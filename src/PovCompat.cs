@@ -39,7 +39,7 @@ namespace TordaVik
 
         internal static void Apply()
         {
-            if (!Chainloader.PluginInfos.ContainsKey("treextr.pathofvalheiman"))
+            if (!Chainloader.PluginInfos.ContainsKey(Compat.PovGuid))
             {
                 Plugin.Info("Path of Valheiman not installed: mass planting on soil not needed");
                 return;
@@ -75,7 +75,7 @@ namespace TordaVik
             // false.
             if (_inserted != 1)
             {
-                Plugin.Harmony.Unpatch(ground, HarmonyPatchType.Transpiler, "lynx.TordaVik");
+                Plugin.Harmony.Unpatch(ground, HarmonyPatchType.Transpiler, Plugin.GUID);
                 Plugin.Warn("PoV mass planting on soil: not applied — expected one layer mask in MassPlant.Ground, found " + _inserted + "; left PoV unchanged");
                 return;
             }

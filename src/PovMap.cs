@@ -21,7 +21,7 @@ namespace TordaVik
 
         internal static void Apply()
         {
-            if (!Chainloader.PluginInfos.ContainsKey("treextr.pathofvalheiman"))
+            if (!Chainloader.PluginInfos.ContainsKey(Compat.PovGuid))
             {
                 Plugin.Info("PoV dungeon map inside a Varcis: not needed (Path of Valheiman not installed)");
                 return;

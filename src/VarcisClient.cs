@@ -104,7 +104,7 @@ namespace TordaVik
             // The entry spot is saved only from outside the band. Moving between pockets, or a
             // goto from inside, keeps the original outside point for Fallback.
             if (!K.InPocketBand(p.transform.position))
-                p.m_customData["TordaVik.entry"] = K.Ser(p.transform.position);
+                p.m_customData[K.EntryKey] = K.Ser(p.transform.position);
 
             // With no look direction given, the player faces +X on arrival.
             if (!p.TeleportTo(arrive, Quaternion.LookRotation(look ?? Vector3.right), false))
@@ -170,7 +170,7 @@ namespace TordaVik
             string where;
             // A saved entry that lies inside the pocket band is treated as unusable, so the
             // fallback moves on to the bed or the world spawn.
-            if (p.m_customData.TryGetValue("TordaVik.entry", out var s) && K.TryDeser(s, out to) && !K.InPocketBand(to))
+            if (p.m_customData.TryGetValue(K.EntryKey, out var s) && K.TryDeser(s, out to) && !K.InPocketBand(to))
                 where = "where you entered";
             else
             {
