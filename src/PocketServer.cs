@@ -153,8 +153,8 @@ namespace TordaVik
             AccessTools.MethodDelegate<System.Func<Inventory, bool, Vector2i>>(
                 AccessTools.Method(typeof(Inventory), "FindEmptySlot", new[] { typeof(bool) }));
         // pocket -> (intake hash, retry time): an intake that didn't fit is retried rarely
-        private static readonly Dictionary<int, System.ValueTuple<int, float>> _stuck =
-            new Dictionary<int, System.ValueTuple<int, float>>();
+        private static readonly Dictionary<int, (int, float)> _stuck =
+            new Dictionary<int, (int, float)>();
         private static float _nextIntake;
 
         internal static readonly int LoxHash = "LV_DraftLox".GetStableHashCode();
@@ -293,13 +293,13 @@ namespace TordaVik
                 if (driven) { continue; }
 
                 int hash = Hash(w.GetByteArray(ZDOVars.s_items, null));
-                System.ValueTuple<int, float> stuck;
+                (int, float) stuck;
                 if (_stuck.TryGetValue(p.Pid, out stuck) && stuck.Item1 == hash && t < stuck.Item2) { continue; }
                 if (!Own(w, true)) { continue; }
                 try
                 {
                     if (Empty(p, w)) { _stuck.Remove(p.Pid); }
-                    else { _stuck[p.Pid] = new System.ValueTuple<int, float>(hash, t + 60f); }
+                    else { _stuck[p.Pid] = (hash, t + 60f); }
                 }
                 catch (System.Exception e) { Plugin.Warn("varcis intake of caravan " + p.Pid + ": " + e.Message); }
             }
