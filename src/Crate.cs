@@ -162,7 +162,7 @@ namespace TordaVik
             _iconDone = true;
             try
             {
-                var icon = Prefabs.RenderIconPublic(Prefab);
+                var icon = Prefabs.RenderIcon(Prefab);
                 if (icon != null) { Shared.m_icons = new[] { icon }; Plugin.Diag("packed caravan icon rendered"); }
             }
             catch (Exception e)

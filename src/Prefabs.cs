@@ -354,8 +354,6 @@ internal static class Prefabs
         }
     }
 
-    internal static Sprite RenderIconPublic(GameObject prefab) => RenderIcon(prefab);
-
     // ---- mesh copies ----
 
     internal static int CopyMeshes(GameObject src, Transform parent, out Bounds bounds) => CopyMeshes(src, parent, out bounds, null);
@@ -411,7 +409,7 @@ internal static class Prefabs
     }
 
     /// <summary>Renders a build icon from a temporary copy of the prefab's visible meshes.</summary>
-    private static Sprite RenderIcon(GameObject prefab)
+    internal static Sprite RenderIcon(GameObject prefab)
     {
         var stage = new GameObject(prefab.name + "_iconcopy");
         // Built far below the world so the temporary copy stays out of the way of the scene while
