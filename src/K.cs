@@ -164,7 +164,7 @@ namespace TordaVik
     }
 
 
-    // The crate's geometry, one definition for every caller.
+    // The varcis pocket's geometry (its two rooms side by side along x), one definition for every caller.
     internal static class Layout
     {
         internal const float WallThickness = 0.5f;
