@@ -499,7 +499,7 @@ internal static class Packing
         {
             Trader.TradeItem t = _selected.Invoke(gui);
             // A crate is recognised by its prefab name, and only while the crate prefab exists.
-            isCrate = t != null && t.m_prefab != null && Crate.Prefab != null && t.m_prefab.gameObject.name == "LV_PackedCaravan";
+            isCrate = t != null && t.m_prefab != null && Crate.Prefab != null && t.m_prefab.gameObject.name == Crate.PrefabName;
         }
         catch { }
     }

@@ -83,7 +83,7 @@ namespace TordaVik
         {
             var list = new List<ZDO>();
             if (serial == 0) return list;
-            CollectPrefab("LV_DraftLox", _scratch);
+            CollectPrefab(Prefabs.LoxName, _scratch);
             foreach (var z in _scratch) if (z != null && z.IsValid() && z.GetInt("lv_loxserial", 0) == serial) list.Add(z);
             return list;
         }
@@ -157,7 +157,7 @@ namespace TordaVik
             new Dictionary<int, (int, float)>();
         private static float _nextIntake;
 
-        internal static readonly int LoxHash = "LV_DraftLox".GetStableHashCode();
+        internal static readonly int LoxHash = Prefabs.LoxName.GetStableHashCode();
         private static bool Own(ZDO z, bool ask)
         {
             if (z.IsOwner()) { return true; }
@@ -761,7 +761,7 @@ namespace TordaVik
         private static int RemoveGroundCrates(int pid, int keepSerial)
         {
             int removed = 0;
-            CollectPrefab("LV_PackedCaravan", _scratch);
+            CollectPrefab(Crate.PrefabName, _scratch);
             foreach (ZDO z in _scratch)
             {
                 if (z == null || !z.IsValid()) { continue; }
@@ -781,7 +781,7 @@ namespace TordaVik
         {
             _groundCrates.Clear();
             if (Crate.Prefab == null) { return; }
-            CollectPrefab("LV_PackedCaravan", _scratch);
+            CollectPrefab(Crate.PrefabName, _scratch);
             foreach (ZDO z in _scratch)
             {
                 if (z == null || !z.IsValid()) { continue; }
@@ -912,11 +912,11 @@ namespace TordaVik
         {
             if (full)
             {
-                CollectPrefab("LV_VarcisWagon", _wagons); CollectPrefab("LV_PocketShell", _shells);
-                CollectPrefab("LV_CaravanRoom", _rooms);
-                CollectPrefab("LV_CaravanTrailer", _trailers);
-                CollectPrefab("LV_PassengerTrailer", _passengerTmp); _trailers.AddRange(_passengerTmp);
-                CollectPrefab("LV_RepairTrailer", _passengerTmp); _trailers.AddRange(_passengerTmp);
+                CollectPrefab(Prefabs.WagonName, _wagons); CollectPrefab(Prefabs.ShellName, _shells);
+                CollectPrefab(Prefabs.RoomName, _rooms);
+                CollectPrefab(Prefabs.TrailerName, _trailers);
+                CollectPrefab(Prefabs.PassengerName, _passengerTmp); _trailers.AddRange(_passengerTmp);
+                CollectPrefab(Prefabs.RepairName, _passengerTmp); _trailers.AddRange(_passengerTmp);
                 _wagonIds.Clear(); foreach (var z in _wagons) _wagonIds.Add(z.m_uid);
                 _shellIds.Clear(); foreach (var z in _shells) _shellIds.Add(z.m_uid);
                 _roomIds.Clear(); foreach (var z in _rooms) _roomIds.Add(z.m_uid);

@@ -61,8 +61,8 @@ namespace TordaVik
             // Without a valid net view there is no ZDO, so the kind comes from the object's name
             // prefix. Such a trailer stays out of All, so no lookup or rope code sees it.
             _ghost = _view == null || !_view.IsValid();
-            Kind = _ghost ? (gameObject.name.StartsWith("LV_PassengerTrailer") ? TrailerKind.Passenger
-                           : gameObject.name.StartsWith("LV_RepairTrailer") ? TrailerKind.Repair : TrailerKind.Goods)
+            Kind = _ghost ? (gameObject.name.StartsWith(Prefabs.PassengerName) ? TrailerKind.Passenger
+                           : gameObject.name.StartsWith(Prefabs.RepairName) ? TrailerKind.Repair : TrailerKind.Goods)
                           : Prefabs.KindOf(_view.GetZDO().GetPrefab());
             if (!_ghost) All.Add(this);
         }
