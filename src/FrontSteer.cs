@@ -52,7 +52,7 @@ public class FrontSteer : MonoBehaviour
         Vector3? target = null;
         if (_wagon != null)
         {
-            DraftLox? lox = _wagon.FindLox();
+            DraftLox lox = _wagon.FindLox();
             // A draft animal more than 12 m from the axle leaves the axle straight.
             if (lox != null && Vector3.Distance(lox.transform.position, front) < 12f)
                 target = lox.transform.position;

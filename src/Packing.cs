@@ -140,7 +140,7 @@ internal static class Packing
     }
 
     // The caravan whose pocket covers this position, if any.
-    internal static Packed? CaravanAt(Vector3 pos)
+    internal static Packed CaravanAt(Vector3 pos)
     {
         if (!K.InPocketBand(pos)) return null;
         foreach (Packed q in Caravans.Values)

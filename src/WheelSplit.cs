@@ -168,7 +168,7 @@ internal static class WheelSplit
             for (int i = 0; i + 2 < t.Length; i += 3)
             {
                 int root2 = Find(t[i]);
-                if (!parts.TryGetValue(root2, out Island? p)) parts[root2] = p = new Island();
+                if (!parts.TryGetValue(root2, out Island p)) parts[root2] = p = new Island();
                 // Packs the sub mesh and the triangle's start index into one int, decoded again
                 // further down. Sub mesh 2, index 30 gives 200000030. Indices must stay below
                 // 100000000.
@@ -295,7 +295,7 @@ internal static class WheelSplit
         Vector3 axis = mf.transform.InverseTransformDirection(root.right).normalized; // the wheel's turn line, in the mesh's space
         // The front axle's pieces, under one pivot at the front wheels' line, turn about the car's
         // vertical.
-        Transform? steer = null;
+        Transform steer = null;
         if (haveFront && fz < float.MaxValue)
         {
             var sp = new GameObject(SteerPivotName); sp.layer = mf.gameObject.layer;

@@ -42,19 +42,19 @@ internal static class Access
     /// <summary>
     /// The ghost of what is being placed, kept in a private field.
     /// </summary>
-    private static System.Reflection.FieldInfo? _ghost;
+    private static FieldInfo _ghost;
 
     /// <summary>
     /// The placement status field, and the method that makes the ghost draw as valid or invalid.  They go
     /// together, so they are read and written as one.
     /// </summary>
-    private static System.Reflection.FieldInfo? _status;
-    private static System.Reflection.MethodInfo? _setValid;
+    private static FieldInfo _status;
+    private static MethodInfo _setValid;
 
     /// <summary>
     /// Player's own ray onto the world and the pieces under the cursor.
     /// </summary>
-    private static System.Reflection.MethodInfo? _rayTest;
+    private static MethodInfo _rayTest;
 
     /// <summary>
     /// This build's placement ghost, or null.
@@ -92,7 +92,7 @@ internal static class Access
     /// collider is found by casting down through the point on the game's piece layers; failing that, the
     /// first collider of the piece the ray test reported is used.
     /// </summary>
-    internal static bool PieceRay(Player p, out Vector3 point, out Collider? hitCollider)
+    internal static bool PieceRay(Player p, out Vector3 point, out Collider hitCollider)
     {
         point = Vector3.zero; hitCollider = null;
         if (_rayTest == null) _rayTest = AccessTools.Method(typeof(Player), "PieceRayTest");
