@@ -316,7 +316,7 @@ namespace TordaVik
         // true: nothing is left behind because it wouldn't fit
         private static bool Empty(Pocket p, ZDO w)
         {
-            Inventory iv = Intake.LoadInv(w, 4, 2);
+            Inventory iv = Intake.LoadInv(w, Intake.Width, Intake.Height);
             if (iv.NrOfItems() == 0) { return true; }
             bool full = false;
             List<Dest> dest = Destinations(p);

@@ -259,7 +259,7 @@ namespace TordaVik
             if (Lox) Plugin.Info("draft lox trampling: currently " + (Cfg.Trample.Value ? "on (wild growth up to " + Cfg.TrampleMaxHealth.Value.ToString("0") + " health)" : "off") + " (admin-only setting)");
             // Caravans also follow the core set and need no patches of their own.
             Caravan = Core;
-            if (Caravan) Plugin.Info("caravan trailers: currently " + (Cfg.Trailers.Value ? "on" : "off") + " (max " + Cfg.MaxTrailers.Value + " per caravan, Standard rooms " + RoomLayout.EvenSize(Cfg.StandardRoom.Value) + " m, Large rooms " + RoomLayout.EvenSize(Cfg.LargeRoom.Value) + " m; neighbouring rooms share one " + 0.5f.ToString("0.0", K.Inv) + " m wall, Large rooms in a second row beside them; admin-only setting)");
+            if (Caravan) Plugin.Info("caravan trailers: currently " + (Cfg.Trailers.Value ? "on" : "off") + " (max " + Cfg.MaxTrailers.Value + " per caravan, Standard rooms " + RoomLayout.EvenSize(Cfg.StandardRoom.Value) + " m, Large rooms " + RoomLayout.EvenSize(Cfg.LargeRoom.Value) + " m; neighbouring rooms share one " + Layout.WallThickness.ToString("0.0", K.Inv) + " m wall, Large rooms in a second row beside them; admin-only setting)");
             TreeGuard = new PatchSet("no trees in pockets")
                 .Add(typeof(Player), "UpdatePlacementGhost", null, typeof(Patches.WagonGuard), null, "TreeGhostPostfix")
                 .Add(typeof(Player), "TryPlacePiece", null, typeof(Patches.WagonGuard), "TreeTryPlacePrefix", null)
